@@ -40,6 +40,12 @@ namespace GH_Plugin.InlineChat
             RegisterCommand(new UnitTestCommand(_context));
             RegisterCommand(new BuildCommand(_context));
             RegisterCommand(new RunCommand(_context));
+            RegisterCommand(new ExplainCommand(_context));
+            RegisterCommand(new ScriptCommand(_context));
+            RegisterCommand(new GeneralCommand(_context));
+            RegisterCommand(new HelpCommand(_context));
+            RegisterCommand(new ConfigCommand(_context));
+            RegisterCommand(new TestBackendCommand(_context));
 
             // Set command registry in context for nested command execution
             _context.CommandRegistry = _commands;

@@ -1211,7 +1211,7 @@ namespace GH_Plugin.InlineChat
                 var insertLocation = GetDocumentLocationFromFormPosition();
                 
                 // Execute command
-                _commandExecutor.ExecuteCommand(commandText, _canvas, insertLocation);
+                _commandExecutor.ExecuteCommandAsync(commandText, _canvas, insertLocation);
             }
 
             // Close chat

@@ -4,7 +4,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
 using System.Reflection;
 using Rhino;
-using Rhino.Geometry;
 using GH_Plugin.InlineChat.Configuration;
 using GH_Plugin.InlineChat.Tutorial;
 
@@ -184,7 +183,7 @@ namespace GH_Plugin.InlineChat
         /// </summary>
         public override Guid ComponentGuid
         {
-            get { return new Guid("A5F3E8D7-9C4B-4A2E-8F1D-3B7C9E2A6D4F"); }
+            get { return new Guid("3E7B9C41-6D2A-4F85-B0C3-8A1E5D7F2C96"); }
         }
 
         /// <summary>

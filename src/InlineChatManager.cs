@@ -6,7 +6,6 @@ using System.Linq;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI;
 using Grasshopper.Kernel;
-using Rhino.Geometry;
 
 namespace GH_Plugin.InlineChat
 {
@@ -322,7 +321,7 @@ namespace GH_Plugin.InlineChat
                     // pan.
                     var uiCanvasPoint = viewport.UnprojectPoint(canvasLocation);
 
-                    _commandExecutor.ExecuteCommand(inputText, _canvas, uiCanvasPoint);
+                    _commandExecutor.ExecuteCommandAsync(inputText, _canvas, uiCanvasPoint);
                 }
                 // Return always closes the box, also when the input was empty and nothing ran.
                 HideChat();
@@ -641,7 +640,7 @@ namespace GH_Plugin.InlineChat
                     var viewport = _canvas.Viewport;
                     var uiCanvasPoint = viewport.UnprojectPoint(canvasLocation);
 
-                    _commandExecutor.ExecuteCommand(inputText, _canvas, uiCanvasPoint);
+                    _commandExecutor.ExecuteCommandAsync(inputText, _canvas, uiCanvasPoint);
                     HideChat();
                 }
             }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Special;
 using GH_Plugin.InlineChat.Configuration;
+using GH_Plugin.InlineChat.Services;
+using Grasshopper.GUI.Canvas;
+using InlineChat.Logging;
 
 
 namespace GH_Plugin.InlineChat.Authentication
@@ -67,6 +70,49 @@ namespace GH_Plugin.InlineChat.Authentication
         /// True while the login dialog flow is active.
         /// </summary>
         public bool IsLoginFlowActive { get; set; } = false;
+
+        /// <summary>
+        /// The open login dialog, or null when none is open.
+        /// </summary>
+        private LoginDialog _loginDialog;
+
+        /// <summary>
+        /// Opens the login dialog centred on the canvas, or brings the open one forward. On
+        /// success the API key is stored as the chat window's login stores it.
+        /// </summary>
+        public void StartLoginFlow(GH_Canvas canvas)
+        {
+            if (_loginDialog != null)
+            {
+                _loginDialog.BringToFront();
+                return;
+            }
+
+            IsLoginFlowActive = true;
+            // With a key already stored the dialog opens on the "already configured" screen.
+            _loginDialog = new LoginDialog(canvas, OnLoginSuccess, null, IsConfigured);
+            // Every way out (success, cancel, close, host shutdown) ends in Closed.
+            _loginDialog.Closed += (s, e) =>
+            {
+                _loginDialog = null;
+                IsLoginFlowActive = false;
+            };
+            _loginDialog.ShowAtCenter();
+        }
+
+        private void OnLoginSuccess(string apiKey)
+        {
+            if (ApiKeyManager.StoreApiKey(apiKey))
+            {
+                DevelopmentLogger.LogInfo("AuthenticationManager", "Login succeeded; API key stored");
+                // Report OS / Rhino / GH to the backend now that auth is live.
+                EnvironmentReporter.ReportIfChanged();
+            }
+            else
+            {
+                DevelopmentLogger.LogWarning("AuthenticationManager", "Failed to store API key locally");
+            }
+        }
     }
 
     /// <summary>

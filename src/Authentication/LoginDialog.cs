@@ -10,18 +10,6 @@ using InlineChat.Logging;
 namespace GH_Plugin.InlineChat.Authentication
 {
     /// <summary>
-    /// State of the login dialog flow
-    /// </summary>
-    public enum LoginDialogState
-    {
-        Email,              // Step 1: Enter email
-        Otp,                // Step 2: Enter OTP code
-        ProfileCompletion,  // Step 3 (new users only): Enter name
-        AlreadyConfigured,  // API key already exists
-        Success             // Setup complete
-    }
-
-    /// <summary>
     /// Multi-step login/signup dialog for Ant authentication.
     /// </summary>
     public class LoginDialog : Form

@@ -1,3 +1,4 @@
+using Grasshopper;
 using Grasshopper.Kernel;
 using InlineChat.Logging;
 using System;

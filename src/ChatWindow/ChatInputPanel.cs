@@ -7,7 +7,6 @@ using Eto.Forms;
 using Eto.Drawing;
 using Grasshopper;
 using GH_Plugin.InlineChat.Utils;
-using GH_Plugin.InlineChat.Settings;
 
 namespace GH_Plugin.InlineChat.ChatWindow
 {

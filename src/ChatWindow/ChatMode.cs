@@ -1,12 +1,14 @@
 namespace GH_Plugin.InlineChat.ChatWindow
 {
     /// <summary>
-    /// Chat mode selector: Ask, Build or Dev.
+    /// Chat mode selector: Ask, Build, Dev, Edit or Script.
     /// </summary>
     public enum ChatMode
     {
         Ask,
         Build,
-        Dev
+        Dev,
+        Edit,
+        Script
     }
 }

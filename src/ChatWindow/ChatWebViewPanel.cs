@@ -6,7 +6,6 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json;
-using GH_Plugin.InlineChat.Drawing;
 using GH_Plugin.InlineChat.GraphNetwork.Core;
 using GH_Plugin.InlineChat.GraphNetwork.Schema;
 using GH_Plugin.InlineChat.Services;

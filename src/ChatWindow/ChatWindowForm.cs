@@ -33,7 +33,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         // Cached welcome cards fetched from the backend. When null (first window
         // open before fetch completes, or backend unavailable), the built-in
         // DefaultWelcomeCards are used.
-        private static readonly List<WelcomeCardData> DefaultWelcomeCards = new List<WelcomeCardData>
+        internal static readonly List<WelcomeCardData> DefaultWelcomeCards = new List<WelcomeCardData>
         {
             new WelcomeCardData
             {
@@ -105,7 +105,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 if (!_nativeResizeEnabled)
                 {
                     if (IsWindows)
-                        _nativeResizeEnabled = BorderlessResizeHelper.Enable(
+                        _nativeResizeEnabled = NativeWindowHelper.EnableBorderlessResize(
                             NativeHandle, MinFormSize.Width, MinFormSize.Height,
                             MaxFormSize.Width, MaxFormSize.Height);
                     else if (PlatformHelper.IsMacOS)
@@ -256,7 +256,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         {
             foreach (var msg in _session.Messages)
             {
-                _messagePanel.AddMessage(msg, isAnimated: true);
+                _messagePanel.AddMessage(msg, dismissLoading: true);
             }
 
             if (_session.Messages.Count == 0)
@@ -601,7 +601,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     if (role == MessageRole.Assistant && !string.IsNullOrEmpty(msg.BuildTraceJson))
                         _messagePanel.ReplayBuildCard(message.Id, msg.BuildTraceJson);
                     else
-                        _messagePanel.AddMessage(message, isAnimated: true);
+                        _messagePanel.AddMessage(message, dismissLoading: true);
                 }
 
                 if (detail.Files != null)
@@ -667,7 +667,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             Application.Instance?.AsyncInvoke(() =>
             {
                 _session.AddMessage(message);
-                _messagePanel.AddMessage(message, isAnimated: true);
+                _messagePanel.AddMessage(message, dismissLoading: true);
             });
         }
 
@@ -676,7 +676,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             Application.Instance?.AsyncInvoke(() =>
             {
                 _session.AddMessage(message);
-                _messagePanel.AddMessage(message, isAnimated: false);
+                _messagePanel.AddMessage(message, dismissLoading: false);
             });
         }
 
@@ -690,7 +690,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             {
                 var msg = new ChatMessage(MessageRole.Warning, "This conversation is getting long, so older messages may be left out of the AI's context. Start a New Chat for the most accurate responses.");
                 _session.AddMessage(msg);
-                _messagePanel.AddMessage(msg, isAnimated: true);
+                _messagePanel.AddMessage(msg, dismissLoading: true);
             });
         }
 
@@ -781,7 +781,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
 
                 var msg = new ChatMessage(MessageRole.System, "The AI has some clarifying questions before proceeding.");
                 _session.AddMessage(msg);
-                _messagePanel.AddMessage(msg, isAnimated: true);
+                _messagePanel.AddMessage(msg, dismissLoading: true);
 
                 // The submit and skip callbacks run the caller's actions outside the UI dispatch,
                 // straight after queueing the summary and loading card; the caller decides which
@@ -952,7 +952,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 // notice start over.
                 _messagePanel.ClearMessages();
                 foreach (var msg in _session.Messages)
-                    _messagePanel.AddMessage(msg, isAnimated: true);
+                    _messagePanel.AddMessage(msg, dismissLoading: true);
                 _currentAssistantMessage = null;
                 _conversationLengthNoticeShown = false;
             });
@@ -1341,7 +1341,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     // used on the UI thread after Task.Run starts.
                     using (bitmap)
                     {
-                        bitmap.Save(tempPath, ImageFormat.Png);
+                        bitmap.Save(tempPath, System.Drawing.Imaging.ImageFormat.Png);
                     }
                     // Route through the same attach path as paste/drop so the capture
                     // becomes a normal attachment (single upload path).
@@ -1575,7 +1575,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             // The user message is added to the session and panel before ShowLoading and before
             // CommandRequested, so the loading card and any reply appear below it.
             _session.AddMessage(userMessage);
-            _messagePanel.AddMessage(userMessage, isAnimated: true);
+            _messagePanel.AddMessage(userMessage, dismissLoading: true);
 
             RefreshChips(_session.SessionFiles);
             _currentAssistantMessage = null;

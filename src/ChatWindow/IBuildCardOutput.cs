@@ -37,10 +37,10 @@ namespace GH_Plugin.InlineChat.ChatWindow
         /// <summary>
         /// Update a step row's state; sub is an optional inline status string.
         /// </summary>
-        void UpdateBuildStepState(string runId, int index, string state, string sub);
+        void UpdateBuildStepState(string runId, int index, string state, string sub = null);
 
         /// <summary>Start a new titled pass row under the given step.</summary>
-        void AddPass(string runId, int index, int attempt, string label);
+        void AddPass(string runId, int index, int attempt, string label = null);
 
         /// <summary>Append a tool chip under the step's pass row.</summary>
         void AddPassChip(string runId, int index, int attempt, string toolName);
@@ -69,7 +69,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         /// <summary>
         /// Finish the Build card once the run is done.
         /// </summary>
-        void FinishBuildCard(string runId, bool success, string summary);
+        void FinishBuildCard(string runId, bool success, string summary = null);
 
         /// <summary>
         /// Remove step rows from the given index onward.

@@ -52,7 +52,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         /// <summary>
         /// Called when a command completes, reports success/failure summary to the user.
         /// </summary>
-        void OnCommandComplete(bool success, string summary);
+        void OnCommandComplete(bool success, string summary = null);
 
         /// <summary>
         /// Append the thumbs-up/down feedback prompt to the chat history for a

@@ -192,7 +192,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
 
             // Colours are read on every paint, so a theme change shows up on the next frame
             // without rebuilding the control.
-            var theme = Themes.ChatThemeManager.Instance.Colors;
+            var theme = ChatThemeManager.Instance.Colors;
 
             // Colors
             var spinnerColor = theme.AccentPrimary;

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Eto.Forms;
 using Eto.Drawing;
-using GH_Plugin.InlineChat.Themes;
 using GH_Plugin.InlineChat.Utils;
 
 namespace GH_Plugin.InlineChat.ChatWindow

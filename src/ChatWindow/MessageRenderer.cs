@@ -5,7 +5,6 @@ namespace GH_Plugin.InlineChat.ChatWindow
 {
     using Eto.Drawing;
     using Eto.Forms;
-    using Themes;
 
     /// <summary>
     /// Renders a ChatMessage into an Eto.Forms Control for display in the chat window.
@@ -14,7 +13,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
     public static class MessageRenderer
     {
         private static readonly bool IsWindows = GH_Plugin.InlineChat.Utils.PlatformHelper.IsWindows;
-        private static ChatThemeColors Theme => Themes.ChatThemeManager.Instance.Colors;
+        private static ChatThemeColors Theme => ChatThemeManager.Instance.Colors;
 
         /// <summary>
         /// Consolas is a Windows font; other platforms use Menlo.
@@ -224,6 +223,49 @@ namespace GH_Plugin.InlineChat.ChatWindow
             bubble.Content = label;
             container.Content = bubble;
             return container;
+        }
+
+        /// <summary>
+        /// Renders the built-in welcome cards (title plus markdown body) as one vertical stack.
+        /// </summary>
+        public static Control RenderAllWelcomeCards(int availableWidth)
+        {
+            var cards = new StackLayout
+            {
+                Orientation = Orientation.Vertical,
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Padding(12, 4, 12, 4),
+                Spacing = 8,
+            };
+
+            int innerWidth = TextWidth(availableWidth);
+
+            foreach (var card in ChatWindowForm.DefaultWelcomeCards)
+            {
+                var content = new StackLayout
+                {
+                    Orientation = Orientation.Vertical,
+                    HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                    Spacing = 4,
+                };
+                content.Items.Add(new Label
+                {
+                    Text = card.Title ?? "",
+                    Font = new Font(SystemFont.Bold, 10),
+                    TextColor = Theme.PrimaryText,
+                    Width = innerWidth,
+                });
+                content.Items.Add(RenderMarkdownContent(card.Body ?? "", innerWidth));
+
+                cards.Items.Add(new Panel
+                {
+                    BackgroundColor = Theme.AssistantBubble,
+                    Padding = new Padding(12, 8),
+                    Content = content,
+                });
+            }
+
+            return cards;
         }
 
         /// <summary>

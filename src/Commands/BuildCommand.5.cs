@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Rhino;
@@ -10,20 +9,11 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
-using InlineChat.Core;
-using InlineChat.Execution;
-using InlineChat.Guardian;
-using InlineChat.Intent;
 using InlineChat.Logging;
-using InlineChat.Tooling;
-using GH_Plugin.Commands;
-using GH_Plugin.UI;
 using GH_Plugin.InlineChat.ChatWindow;
 using GH_Plugin.InlineChat.Services;
-using GH_Plugin.InlineChat.Stubs;
 using GH_Plugin.InlineChat.UI;
 using GH_Plugin.InlineChat.Commands.Utilities;
-using GH_Plugin.InlineChat.Runtime;
 
 namespace GH_Plugin.InlineChat.Commands
 {
@@ -203,8 +193,8 @@ namespace GH_Plugin.InlineChat.Commands
 
                         // The same touchedComponentIds set is passed to every sub-task, so it
                         // builds up across the whole run.
-                        var subTaskResult = await RunSubTaskAsync(canvas, document, response.NextSubTask,
-                            originalUserPrompt, displayNames, touchedComponentIds);
+                        var subTaskResult = await RunSubTaskAsync(response.NextSubTask, document,
+                            touchedComponentIds, displayNames, canvas, originalUserPrompt);
 
                         Context.ChatOutput?.ShowLoading("Planner is choosing the next step...");
                         // A fresh client is made and disposed for each resume call rather than
@@ -239,7 +229,7 @@ namespace GH_Plugin.InlineChat.Commands
         /// Cancel hook (user clicked Stop). Closes the build card, reports the
         /// cancellation, then best-effort tells the backend to drop the run.
         /// </summary>
-        public override async Task CancelAsync()
+        public async Task CancelAsync()
         {
             // The card is keyed by run id, so without one there is no card entry to close.
             if (Card != null && !string.IsNullOrEmpty(Context.RunId))

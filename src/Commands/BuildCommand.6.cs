@@ -13,7 +13,7 @@ namespace GH_Plugin.InlineChat.Commands
     /// </summary>
     public partial class BuildCommand : CommandBase
     {
-        protected override async Task ExecuteAsync(Grasshopper.GUI.Canvas.GH_Canvas canvas, string arguments)
+        public override async Task ExecuteAsync(Grasshopper.GUI.Canvas.GH_Canvas canvas, string arguments, System.Drawing.PointF? chatLocation)
         {
             var document = canvas.Document;
             if (document == null) return;
@@ -126,6 +126,7 @@ namespace GH_Plugin.InlineChat.Commands
             }
         }
 
+#if BUILDCOMMAND_LEGACY // a third RunSubTaskAsync (a polling loop nothing calls; built: .7), left out of the build
         private async Task RunSubTaskAsync(
             Grasshopper.Kernel.GH_Document document,
             Guid scriptGuid,
@@ -144,5 +145,6 @@ namespace GH_Plugin.InlineChat.Commands
                 await System.Threading.Tasks.Task.Delay(delayMs);
             }
         }
+#endif // BUILDCOMMAND_LEGACY
     }
 }

@@ -96,11 +96,11 @@ namespace GH_Plugin.InlineChat.Commands
                 switch (kind)
                 {
                     case "edit":
-                        value = await ApplyEditSubTaskAsync(canvas, document, subTask, response, originalUserPrompt, displayNames, allTouchedGuids);
+                        value = await ExecuteEditSubTaskAsync(document, subTask, response, allTouchedGuids, displayNames, canvas);
                         break;
                     case "csharp":
                     case "python":
-                        value = await ApplyScriptSubTaskAsync(canvas, document, subTask, response, originalUserPrompt, displayNames, allTouchedGuids, scopedNode);
+                        value = await ExecuteScriptSubTaskAsync(document, subTask, response, scopedNode, allTouchedGuids, originalUserPrompt, displayNames, canvas);
                         break;
                     default:
                         // An unknown kind returns at once, skipping the per-step schema attachment

@@ -8,7 +8,6 @@ using Grasshopper.Kernel;
 using InlineChat.Logging;
 using GH_Plugin.InlineChat.ChatWindow;
 using GH_Plugin.InlineChat.Configuration;
-using GH_Plugin.InlineChat.GrasshopperIntegration;
 using GH_Plugin.InlineChat.Services;
 using GH_Plugin.InlineChat.UI;
 

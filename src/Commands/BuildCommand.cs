@@ -12,12 +12,10 @@ using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Special;
 using GH_Plugin.InlineChat.ChatWindow;
 using GH_Plugin.InlineChat.Commands.Utilities;
-using GH_Plugin.InlineChat.Geometry;
 using GH_Plugin.InlineChat.GraphNetwork.Core;
 using GH_Plugin.InlineChat.GraphNetwork.Schema;
 using GH_Plugin.InlineChat.SDK.Mappers;
 using GH_Plugin.InlineChat.Services;
-using GH_Plugin.InlineChat.ToolCalls;
 using GH_Plugin.InlineChat.Tools.DefinitionEditor;
 using GH_Plugin.InlineChat.UI;
 using InlineChat.Logging;
@@ -43,6 +41,7 @@ namespace GH_Plugin.InlineChat.Commands
         public override bool RequiresBackend => true;
         public override bool ModifiesDefinition => true;
 
+#if BUILDCOMMAND_LEGACY // older copies of ExecuteAsync (built: .6) and DriveOrchestrationLoopAsync (built: .5), left out of the build
         public override async Task ExecuteAsync(GH_Canvas canvas, string arguments, PointF? chatLocation)
         {
             LogCommandStart("build", arguments);
@@ -281,6 +280,7 @@ namespace GH_Plugin.InlineChat.Commands
             Context.ChatOutput?.OnCommandComplete(false, envelope.Summary);
             LogCommandEnd("cycle_cap");
         }
+#endif // BUILDCOMMAND_LEGACY
 
         private async Task EndAsCancelledAsync()
         {
@@ -293,6 +293,7 @@ namespace GH_Plugin.InlineChat.Commands
             LogCommandEnd("cancelled");
         }
 
+#if BUILDCOMMAND_LEGACY // older copies of RunSubTaskAsync (built: .7) and ApplyEditSubTaskAsync (built: .3 ExecuteEditSubTaskAsync), left out of the build
         private async Task<BuildSubTaskResultPayload> RunSubTaskAsync(
             GH_Canvas canvas,
             GH_Document document,
@@ -461,6 +462,7 @@ namespace GH_Plugin.InlineChat.Commands
 
             return BuildSuccessResult(subTask, outcome.Result?.Message ?? "Edit applied");
         }
+#endif // BUILDCOMMAND_LEGACY
 
         private static string OpsLine(int n)
         {
@@ -570,6 +572,7 @@ namespace GH_Plugin.InlineChat.Commands
             return capped;
         }
 
+#if BUILDCOMMAND_LEGACY // older copies of ApplyScriptSubTaskAsync (built: .4 ExecuteScriptSubTaskAsync), left out of the build
         private async Task<BuildSubTaskResultPayload> ApplyScriptSubTaskAsync(
             GH_Canvas canvas,
             GH_Document document,
@@ -631,6 +634,7 @@ namespace GH_Plugin.InlineChat.Commands
                 startIteration: 0,
                 preResolvedTarget: preResolvedTarget);
         }
+#endif // BUILDCOMMAND_LEGACY
 
         private static string ExtractScriptCodeFromOps(DefinitionEditRequest request)
         {
@@ -827,15 +831,15 @@ namespace GH_Plugin.InlineChat.Commands
                         // Fire-and-forget is used here: the awaiting caller observes completion
                         // only through tcs, which SafeResumeClarificationAsync sets once the
                         // resume finishes.
-                        _ = SafeResumeClarificationAsync(canvas, document, pausedState, answers, skipped: false,
-                            originalUserPrompt, displayNames, allTouchedGuids, tcs);
+                        _ = SafeResumeClarificationAsync(pausedState, answers, false, canvas, document,
+                            originalUserPrompt, displayNames, tcs);
                     },
                     () =>
                     {
                         stopWhilePaused.Dispose();
-                        _ = SafeResumeClarificationAsync(canvas, document, pausedState,
-                            new Dictionary<string, ClarificationAnswer>(), skipped: true,
-                            originalUserPrompt, displayNames, allTouchedGuids, tcs);
+                        _ = SafeResumeClarificationAsync(pausedState,
+                            new Dictionary<string, ClarificationAnswer>(), true, canvas, document,
+                            originalUserPrompt, displayNames, tcs);
                     },
                     document);
                 return tcs.Task;
@@ -850,6 +854,7 @@ namespace GH_Plugin.InlineChat.Commands
             return tcs.Task;
         }
 
+#if BUILDCOMMAND_LEGACY // older copies of SafeResumeClarificationAsync (built: .8), left out of the build
         private async Task SafeResumeClarificationAsync(
             GH_Canvas canvas,
             GH_Document document,
@@ -880,6 +885,7 @@ namespace GH_Plugin.InlineChat.Commands
             // awaiting caller's task never completes.
             tcs.TrySetResult(result);
         }
+#endif // BUILDCOMMAND_LEGACY
 
         private void SyncContextFromResponse(BackendResponse response)
         {

@@ -30,7 +30,7 @@ namespace GH_Plugin.InlineChat.Commands
         /// A test client, when set, is returned as the same instance on every call; otherwise a new
         /// backend client is created per call, which callers dispose.
         /// </summary>
-        public object GetBackendClient()
+        public dynamic GetBackendClient()
         {
             return _testBackendClient != null ? _testBackendClient : new GH_Plugin.InlineChat.Services.BackendApiClient(null);
         }

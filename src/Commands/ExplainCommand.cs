@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
-using GH_Plugin.InlineChat.Commands.Base;
 using GH_Plugin.InlineChat.SDK.Mappers;
 using GH_Plugin.InlineChat.Commands.Utilities;
 using GH_Plugin.InlineChat.GraphNetwork.Core;

@@ -474,6 +474,18 @@ namespace GH_Plugin.InlineChat.Database
     }
 
     /// <summary>
+    /// Data structure for storing one assembly's name and version.
+    /// </summary>
+    internal class AssemblyInfo
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("version")]
+        public string Version { get; set; }
+    }
+
+    /// <summary>
     /// Data structure for storing user object information.
     /// </summary>
     internal class UserObjectInfo

@@ -114,7 +114,7 @@ namespace GH_Plugin.InlineChat.Database
                 // null during the first build.
                 if (IsBuilding)
                 {
-                    InlineChat.Logging.DevelopmentLogger.LogWarning(
+                    global::InlineChat.Logging.DevelopmentLogger.LogWarning(
                         "ComponentDatabaseBuilder",
                         nameof(BuildDatabaseInternal),
                         "Build already in progress, returning existing database");
@@ -199,7 +199,7 @@ namespace GH_Plugin.InlineChat.Database
                 {
                     // Log a compact summary at warning level so degraded extraction is visible.
                     var exampleNames = string.Join(" | ", extractionFailures.Take(3));
-                    InlineChat.Logging.DevelopmentLogger.LogWarning(
+                    global::InlineChat.Logging.DevelopmentLogger.LogWarning(
                         "ComponentDatabaseBuilder",
                         $"[{nameof(BuildDatabaseInternal)}] {extractionFailures.Count} component(s) failed extraction or extracted with errors. Examples: {exampleNames}");
                 }
@@ -221,14 +221,14 @@ namespace GH_Plugin.InlineChat.Database
                     {
                         // Save to components_database folder in main project
                         SaveToComponentDatabaseFolder(database);
-                        InlineChat.Logging.DevelopmentLogger.LogInfo(
+                        global::InlineChat.Logging.DevelopmentLogger.LogInfo(
                             "ComponentDatabaseBuilder",
                             nameof(BuildDatabaseInternal),
                             $"Database built and saved to file ({totalComponents} components, {errors} errors, {buildStartTime.ElapsedMilliseconds} ms)");
                     }
                     catch (Exception saveEx)
                     {
-                        InlineChat.Logging.DevelopmentLogger.LogError(
+                        global::InlineChat.Logging.DevelopmentLogger.LogError(
                             "ComponentDatabaseBuilder",
                             saveEx,
                             $"Failed to save database to file, but database is available in memory: {saveEx.Message}");
@@ -236,7 +236,7 @@ namespace GH_Plugin.InlineChat.Database
                 }
                 else
                 {
-                    InlineChat.Logging.DevelopmentLogger.LogInfo(
+                    global::InlineChat.Logging.DevelopmentLogger.LogInfo(
                         "ComponentDatabaseBuilder",
                         nameof(BuildDatabaseInternal),
                         $"Database built in memory only ({totalComponents} components, {errors} errors, {buildStartTime.ElapsedMilliseconds} ms)");
@@ -246,7 +246,7 @@ namespace GH_Plugin.InlineChat.Database
             }
             catch (Exception ex)
             {
-                InlineChat.Logging.DevelopmentLogger.LogError(
+                global::InlineChat.Logging.DevelopmentLogger.LogError(
                     "ComponentDatabaseBuilder",
                     ex,
                     $"Failed to build component database: {ex.Message}");
@@ -302,7 +302,7 @@ namespace GH_Plugin.InlineChat.Database
             }
             catch (Exception ex)
             {
-                InlineChat.Logging.DevelopmentLogger.LogError(
+                global::InlineChat.Logging.DevelopmentLogger.LogError(
                     "ComponentDatabaseBuilder",
                     ex,
                     $"Failed to save database files: {ex.Message}");
@@ -469,7 +469,7 @@ namespace GH_Plugin.InlineChat.Database
             catch (Exception ex)
             {
                 const string loggerPrefix = "ComponentDatabaseBuilder";
-                InlineChat.Logging.DevelopmentLogger.LogWarning(
+                global::InlineChat.Logging.DevelopmentLogger.LogWarning(
                     loggerPrefix,
                     $"[{nameof(FindProxyForComponent)}] Lookup failed for {component?.GetType().Name}: {ex.GetType().Name}: {ex.Message}");
                 return null;
@@ -811,7 +811,7 @@ namespace GH_Plugin.InlineChat.Database
 
                 if (string.IsNullOrEmpty(baseDirectory))
                 {
-                    InlineChat.Logging.DevelopmentLogger.LogWarning(
+                    global::InlineChat.Logging.DevelopmentLogger.LogWarning(
                         "ComponentDatabaseBuilder",
                         nameof(LoadFromComponentDatabaseFolder),
                         "Unable to determine base directory for loading database");
@@ -833,7 +833,7 @@ namespace GH_Plugin.InlineChat.Database
                     // even though IsInitialized is set.
                     Database = database;
                     IsInitialized = true;
-                    InlineChat.Logging.DevelopmentLogger.LogInfo(
+                    global::InlineChat.Logging.DevelopmentLogger.LogInfo(
                         "ComponentDatabaseBuilder",
                         nameof(LoadFromComponentDatabaseFolder),
                         $"Database loaded from: {databasePath} ({database?.Metadata?.TotalComponents ?? 0} components)");
@@ -844,7 +844,7 @@ namespace GH_Plugin.InlineChat.Database
             }
             catch (Exception ex)
             {
-                InlineChat.Logging.DevelopmentLogger.LogError(
+                global::InlineChat.Logging.DevelopmentLogger.LogError(
                     "ComponentDatabaseBuilder",
                     ex,
                     $"Failed to load database: {ex.Message}");

@@ -8,7 +8,6 @@ using System.Text;
 using GH_Plugin.InlineChat.Configuration;
 using InlineChat.Logging;
 using GH_Plugin.InlineChat.Authentication;
-using InlineChat.Models;
 using Grasshopper;
 using Grasshopper.Kernel;
 using GH_Plugin.InlineChat.Tools.ParameterDataSampler;
@@ -730,7 +729,9 @@ namespace GH_Plugin.InlineChat.Services
                 Plan = pausedState.Plan,
                 ClarificationPendingToolCallId = pendingToolCallId,
                 PreResolvedResolutions = preResolvedResolutions,
-                RunId = pausedState.RunId
+                RunId = pausedState.RunId,
+                RequestedComponentGuids = pausedState.RequestedComponentGuids,
+                RoundtripCount = pausedState.RoundtripCount
             };
         }
 
@@ -786,6 +787,233 @@ namespace GH_Plugin.InlineChat.Services
                 FeedbackText = feedbackText ?? string.Empty
             };
             return await SendGenericCommandAsync("feedback", request, cancellationToken);
+        }
+
+        public async Task<BackendResponse> SendExplainCommandAsync(string schemaInformation, string userPrompt, bool skipGuardian = false, CancellationToken cancellationToken = default)
+        {
+            CommandRequest request = new CommandRequest
+            {
+                Command = "explain",
+                SchemaInformation = schemaInformation ?? string.Empty,
+                UserPrompt = userPrompt ?? string.Empty
+            };
+
+            return await SendCommandAsync("explain", request, skipGuardian, cancellationToken);
+        }
+
+        public async Task<BackendResponse> SendScriptCommandAsync(string userPrompt, string language, string schemaInformation, int iterationCount, int maxIterations, string? previousCode, string? previousError, bool skipGuardian = false, bool? useAgenticMode = null, string? conversationId = null, string? scriptPlan = null, string? clarificationContext = null, CancellationToken cancellationToken = default)
+        {
+            ScriptCommandRequest request = new ScriptCommandRequest
+            {
+                Command = "script",
+                Language = NormalizeBuildScriptLanguage(language),
+                UserPrompt = userPrompt ?? string.Empty,
+                SchemaInformation = schemaInformation ?? string.Empty,
+                IterationCount = iterationCount,
+                MaxIterations = maxIterations,
+                PreviousCode = previousCode,
+                PreviousError = previousError,
+                UseAgenticMode = useAgenticMode,
+                ConversationId = conversationId,
+                ScriptPlan = scriptPlan,
+                ClarificationContext = clarificationContext
+            };
+
+            return await SendCommandAsync("script", request, skipGuardian, cancellationToken);
+        }
+
+        public async Task<BackendResponse> SendScriptOrchestrateAsync(string userPrompt, string schemaInformation, bool databaseInitRequired, string? componentsDatabase, string? conversationId = null, CancellationToken cancellationToken = default)
+        {
+            CommandRequest request = new CommandRequest
+            {
+                Command = "script",
+                UserPrompt = userPrompt ?? string.Empty,
+                SchemaInformation = schemaInformation ?? string.Empty,
+                DatabaseInitRequired = databaseInitRequired,
+                ComponentsDatabase = componentsDatabase ?? string.Empty,
+                ConversationId = conversationId
+            };
+
+            return await PostScriptOrchestrateAsync("script/orchestrate", request, cancellationToken);
+        }
+
+        public async Task<BackendResponse> ResumeScriptOrchestrateAsync(UI.EditPausedState pausedState, Dictionary<string, UI.ClarificationAnswer> answers, bool skipped, string? additionalSchemaInformation = null, CancellationToken cancellationToken = default)
+        {
+            Dictionary<string, ResumeEditAnswer> mappedAnswers = answers?.ToDictionary(
+                kvp => kvp.Key,
+                kvp => new ResumeEditAnswer
+                {
+                    QuestionId = kvp.Value.QuestionId,
+                    TextValue = kvp.Value.TextValue,
+                    SelectedOption = kvp.Value.SelectedOption,
+                    SelectedComponentsSchema = kvp.Value.SelectedComponentsSchema
+                }) ?? new Dictionary<string, ResumeEditAnswer>();
+
+            var request = new ResumeEditRequest
+            {
+                RunId = pausedState?.RunId,
+                PendingPauseResolutions = BuildResolutionList(pausedState!, mappedAnswers, skipped, additionalSchemaInformation)
+            };
+
+            return await PostScriptOrchestrateAsync("script/orchestrate/resume", request, cancellationToken);
+        }
+
+        /// <summary>
+        /// Answers an extract_right_click_schemas pause: the schemas (null where extraction
+        /// failed), keyed by the requested guid or name, go back as one JSON object.
+        /// </summary>
+        public async Task<BackendResponse> ResumeScriptOrchestrateWithPropertiesAsync(UI.EditPausedState pausedState, Dictionary<string, string> rightClickSchemas, CancellationToken cancellationToken = default)
+        {
+            var request = new ResumeEditRequest
+            {
+                RunId = pausedState?.RunId,
+                PendingPauseResolutions = new List<PendingPauseResolutionRequest>
+                {
+                    new PendingPauseResolutionRequest
+                    {
+                        PendingToolCallId = pausedState?.ClarificationPendingToolCallId,
+                        PauseType = "extract_right_click_schemas",
+                        AdditionalSchemaInformation = JsonConvert.SerializeObject(rightClickSchemas ?? new Dictionary<string, string>())
+                    }
+                }
+            };
+
+            return await PostScriptOrchestrateAsync("script/orchestrate/resume", request, cancellationToken);
+        }
+
+        /// <summary>
+        /// Posts a script-orchestrate request or resume. The reply has the edit shape: the plan, the
+        /// definition operations in Response, and the intent fields in AdditionalData.
+        /// </summary>
+        private async Task<BackendResponse> PostScriptOrchestrateAsync(string endpoint, object request, CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                if (!_hasApiKey)
+                {
+                    return new BackendResponse
+                    {
+                        Success = false,
+                        ErrorMessage = "❌ No API key configured\n\nPlease set your API key using Ant's Login / Signup component\n"
+                    };
+                }
+
+                var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
+                HttpResponseMessage response = await _httpClient.PostAsync("/api/commands/" + endpoint, content, cancellationToken);
+                string responseContent = await response.Content.ReadAsStringAsync();
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    string errorMessage;
+                    try
+                    {
+                        errorMessage = JsonConvert.DeserializeObject<EditCommandResponse>(responseContent)?.ErrorMessage ?? $"Backend API error: {response.StatusCode}";
+                    }
+                    catch
+                    {
+                        errorMessage = $"Backend API error: {response.StatusCode} - {responseContent}";
+                    }
+
+                    return new BackendResponse
+                    {
+                        Success = false,
+                        ErrorMessage = errorMessage,
+                        IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
+                        IsRateLimited = response.StatusCode == (HttpStatusCode)429
+                    };
+                }
+
+                EditCommandResponse editResponse = JsonConvert.DeserializeObject<EditCommandResponse>(responseContent)!;
+                if (editResponse.PausedState != null)
+                {
+                    return new BackendResponse
+                    {
+                        Success = true,
+                        IsPaused = true,
+                        PausedState = ConvertEditPausedState(editResponse.PausedState),
+                        ConversationId = editResponse.ConversationId,
+                        RunId = editResponse.RunId ?? editResponse.PausedState.RunId,
+                        Status = editResponse.Status
+                    };
+                }
+
+                return new BackendResponse
+                {
+                    Success = editResponse.Success,
+                    Content = editResponse.Response,
+                    Response = editResponse.Response,
+                    ErrorMessage = editResponse.ErrorMessage,
+                    Plan = editResponse.Plan,
+                    AdditionalData = editResponse.AdditionalData,
+                    TokensUsed = GetTokensUsedFromEdit(editResponse),
+                    Cost = GetCostFromEdit(editResponse),
+                    ConversationId = editResponse.ConversationId,
+                    RunId = editResponse.RunId,
+                    Status = editResponse.Status
+                };
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                return new BackendResponse { Success = false, Status = "cancelled", ErrorMessage = "Request cancelled." };
+            }
+            catch (Exception ex)
+            {
+                DevelopmentLogger.LogError("BackendApiClient", ex, "Error calling backend API");
+                return new BackendResponse
+                {
+                    Success = false,
+                    ErrorMessage = "Error communicating with backend: " + ex.Message
+                };
+            }
+        }
+
+        public async Task<GeneralCommandBackendResponse> SendGeneralCommandAsync(string userPrompt, CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                if (!_hasApiKey)
+                {
+                    return new GeneralCommandBackendResponse
+                    {
+                        Success = false,
+                        ErrorMessage = "❌ No API key configured\n\nPlease set your API key using Ant's Login / Signup component\n"
+                    };
+                }
+
+                var content = new StringContent(JsonConvert.SerializeObject(new { UserPrompt = userPrompt ?? string.Empty }), Encoding.UTF8, "application/json");
+                HttpResponseMessage response = await _httpClient.PostAsync("/api/commands/general", content, cancellationToken);
+                string responseContent = await response.Content.ReadAsStringAsync();
+
+                if (response.IsSuccessStatusCode)
+                    return JsonConvert.DeserializeObject<GeneralCommandBackendResponse>(responseContent)!;
+
+                string errorMessage;
+                try
+                {
+                    errorMessage = JsonConvert.DeserializeObject<GeneralCommandBackendResponse>(responseContent)?.ErrorMessage ?? $"Backend API error: {response.StatusCode}";
+                }
+                catch
+                {
+                    errorMessage = $"Backend API error: {response.StatusCode} - {responseContent}";
+                }
+
+                return new GeneralCommandBackendResponse
+                {
+                    Success = false,
+                    ErrorMessage = errorMessage,
+                    IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
+                    IsRateLimited = response.StatusCode == (HttpStatusCode)429
+                };
+            }
+            catch (Exception ex)
+            {
+                DevelopmentLogger.LogError("BackendApiClient", ex, "Error calling backend API");
+                return new GeneralCommandBackendResponse
+                {
+                    Success = false,
+                    ErrorMessage = "Error communicating with backend: " + ex.Message
+                };
+            }
         }
 
         public async Task<bool> IsBackendAvailableAsync()
@@ -983,7 +1211,8 @@ namespace GH_Plugin.InlineChat.Services
                         AskForRating = commandResponse.AskForRating,
                         Status = commandResponse.Status,
                         AdditionalData = commandResponse.AdditionalData,
-                        ContextInfo = commandResponse.ContextInfo
+                        ContextInfo = commandResponse.ContextInfo,
+                        ParameterModifications = commandResponse.ParameterModifications
                     };
                 }
 
@@ -1012,7 +1241,7 @@ namespace GH_Plugin.InlineChat.Services
                     ErrorMessage = errorMessage,
                     Status = errorStatus,
                     IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
-                    IsRateLimited = response.StatusCode == HttpStatusCode.TooManyRequests
+                    IsRateLimited = response.StatusCode == (HttpStatusCode)429
                 };
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -1119,7 +1348,7 @@ namespace GH_Plugin.InlineChat.Services
                     Success = false,
                     ErrorMessage = errorMessage,
                     IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
-                    IsRateLimited = response.StatusCode == HttpStatusCode.TooManyRequests
+                    IsRateLimited = response.StatusCode == (HttpStatusCode)429
                 };
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -1591,21 +1820,21 @@ namespace GH_Plugin.InlineChat.Services
             }
         }
 
-        private static List<IterationHistoryEntryWire>? MapIterationHistory(IReadOnlyList<IterationHistoryEntry>? history)
+        private static List<IterationHistoryEntry>? MapIterationHistory(IReadOnlyList<IterationHistoryEntry>? history)
         {
             // An empty history becomes null, which matches the wire rule that no prior iteration
             // means a null list.
             if (history == null || history.Count == 0)
                 return null;
 
-            var mapped = new List<IterationHistoryEntryWire>(history.Count);
+            var mapped = new List<IterationHistoryEntry>(history.Count);
             foreach (IterationHistoryEntry entry in history)
             {
                 // Null entries are skipped, so the mapped list can be shorter than the input.
                 if (entry == null)
                     continue;
 
-                mapped.Add(new IterationHistoryEntryWire
+                mapped.Add(new IterationHistoryEntry
                 {
                     Iter = entry.Iter,
                     Status = entry.Status ?? string.Empty,
@@ -1662,7 +1891,7 @@ namespace GH_Plugin.InlineChat.Services
 
                     // 422 is the safety-check rejection. Its reason text is shown to the user and
                     // flagged separately from other failures.
-                    if (response.StatusCode == HttpStatusCode.UnprocessableEntity)
+                    if (response.StatusCode == (HttpStatusCode)422)
                     {
                         // This parse is not guarded. A 422 body that is not JSON throws and is
                         // reported as a generic upload error.
@@ -2006,7 +2235,7 @@ namespace GH_Plugin.InlineChat.Services
                     RawJson = responseContent,
                     ErrorMessage = errorMessage,
                     IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
-                    IsRateLimited = response.StatusCode == HttpStatusCode.TooManyRequests
+                    IsRateLimited = response.StatusCode == (HttpStatusCode)429
                 };
             }
             catch (TaskCanceledException)
@@ -2155,6 +2384,12 @@ namespace GH_Plugin.InlineChat.Services
             public string? RunId { get; set; }
         }
 
+        /// <summary>The script command's body: the ask body plus the script language.</summary>
+        private class ScriptCommandRequest : CommandRequest
+        {
+            public string? Language { get; set; }
+        }
+
         private class CommandResponse
         {
             public bool Success { get; set; }
@@ -2171,6 +2406,7 @@ namespace GH_Plugin.InlineChat.Services
             public string? Status { get; set; }
             public EditPausedStateResponse? PausedState { get; set; }
             public ContextInfoResponse? ContextInfo { get; set; }
+            public List<ParameterModificationData>? ParameterModifications { get; set; }
         }
 
         private class FeedbackCommandResponse
@@ -2215,6 +2451,8 @@ namespace GH_Plugin.InlineChat.Services
             public string? Plan { get; set; }
             public string? RunId { get; set; }
             public List<PendingPauseResponse>? PendingPauses { get; set; }
+            public List<string>? RequestedComponentGuids { get; set; }
+            public int RoundtripCount { get; set; }
         }
 
         private class PendingPauseResponse
@@ -2350,7 +2588,7 @@ namespace GH_Plugin.InlineChat.Services
             /// <summary>
             /// Prior iterations' status + summary + errors. Null when there is no prior iteration.
             /// </summary>
-            public List<IterationHistoryEntryWire>? IterationHistory { get; set; }
+            public List<IterationHistoryEntry>? IterationHistory { get; set; }
         }
 
         private class BuildIterateScriptWireRequest
@@ -2369,17 +2607,7 @@ namespace GH_Plugin.InlineChat.Services
             public string? ConversationId { get; set; }
             public string? UserMessageId { get; set; }
             public List<string>? SelectedPluginNames { get; set; }
-            public List<IterationHistoryEntryWire>? IterationHistory { get; set; }
-        }
-
-        /// <summary>Per-iteration status + summary entry on the iterate-* wire.</summary>
-        private class IterationHistoryEntryWire
-        {
-            public int Iter { get; set; }
-            public string? Status { get; set; }
-            public string? Summary { get; set; }
-            public string? OutputMessage { get; set; }
-            public List<string>? ErrorsRemaining { get; set; }
+            public List<IterationHistoryEntry>? IterationHistory { get; set; }
         }
 
         /// <summary>
@@ -2540,7 +2768,7 @@ namespace GH_Plugin.InlineChat.Services
                         Success = false,
                         ErrorMessage = $"Resume after sample failed: {(int)response.StatusCode} {response.StatusCode}",
                         IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
-                        IsRateLimited = response.StatusCode == HttpStatusCode.TooManyRequests,
+                        IsRateLimited = response.StatusCode == (HttpStatusCode)429,
                         IsSessionExpired = response.StatusCode == HttpStatusCode.Gone,
                         Status = response.StatusCode == HttpStatusCode.Gone ? "session_expired" : null
                     };
@@ -2667,5 +2895,15 @@ namespace GH_Plugin.InlineChat.Services
         }
 
         #endregion
+    }
+
+    /// <summary>Per-iteration status + summary entry on the iterate-* wire.</summary>
+    public class IterationHistoryEntry
+    {
+        public int Iter { get; set; }
+        public string? Status { get; set; }
+        public string? Summary { get; set; }
+        public string? OutputMessage { get; set; }
+        public List<string>? ErrorsRemaining { get; set; }
     }
 }

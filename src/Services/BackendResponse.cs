@@ -102,6 +102,10 @@ namespace GH_Plugin.InlineChat.Services {
         /// </summary>
         public System.Collections.Generic.Dictionary<string, object> AdditionalData { get; set; }
         public ContextInfoResponse ContextInfo { get; set; }
+        /// <summary>
+        /// Script parameter changes the coding agent asks for on the target script component.
+        /// </summary>
+        public List<ParameterModificationData> ParameterModifications { get; set; }
 
         // Tier 2 infinite-loop fields (migration 089). RhinoExecResponseBuilder
         // populates these on success/analyzer-failure paths; absent on legacy
@@ -389,6 +393,16 @@ namespace GH_Plugin.InlineChat.Services {
     }
 
     /// <summary>
+    /// One page of the conversation history list.
+    /// </summary>
+    public class ConversationListBackendResponse {
+        public bool Success { get; set; }
+        public List<ConversationListItemResponse> Conversations { get; set; }
+        public string ErrorMessage { get; set; }
+        public bool IsAuthenticationError { get; set; }
+    }
+
+    /// <summary>
     /// Conversation detail with all messages and attachments.
     /// </summary>
     public class ConversationDetailBackendResponse {
@@ -447,6 +461,46 @@ namespace GH_Plugin.InlineChat.Services {
         public List<ConversationFileResponse> Files { get; set; }
         public string ErrorMessage { get; set; }
         public bool IsAuthenticationError { get; set; }
+    }
+
+    /// <summary>
+    /// One file attached to a conversation.
+    /// </summary>
+    public class ConversationFileResponse {
+        public string Id { get; set; }
+        public string FileName { get; set; }
+        public long OriginalSizeBytes { get; set; }
+        public DateTime UploadedAt { get; set; }
+        public bool IsExpired { get; set; }
+    }
+
+    /// <summary>
+    /// Reply to a file upload; the conversation id is the one the backend created when the upload
+    /// started a conversation.
+    /// </summary>
+    public class FileUploadBackendResponse {
+        public bool Success { get; set; }
+        public string FileId { get; set; }
+        public string ConversationId { get; set; }
+        public string ErrorMessage { get; set; }
+        public bool IsAuthenticationError { get; set; }
+        public bool IsGuardianRejection { get; set; }
+    }
+
+    /// <summary>
+    /// The account's plan and this month's usage. A null or zero cap means no limit.
+    /// </summary>
+    public class UserAccountUsageResponse {
+        public bool Success { get; set; }
+        public string ErrorMessage { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Email { get; set; }
+        public string PlanName { get; set; }
+        public decimal EstimatedCostThisMonth { get; set; }
+        public decimal? MonthlyCostCap { get; set; }
+        public DateTime ResetDate { get; set; }
+        public bool CanUpgrade { get; set; }
     }
 
     /// <summary>

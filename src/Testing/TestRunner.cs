@@ -28,7 +28,9 @@ namespace GH_Plugin.InlineChat.Testing
             {"SourceMapper", typeof(SourceMapperTests)},
             {"CanvasMapper", typeof(CanvasMapperTests)},
             {"ConnectionMapper", typeof(ConnectionMapperTests)},
-            {"EditorMapper", typeof(EditorMapperTests)}
+            {"EditorMapper", typeof(EditorMapperTests)},
+            {"RightClickSchemaExtractor", typeof(RightClickSchemaExtractorTests)},
+            {"RightClickMenuApplier", typeof(RightClickMenuApplierTests)}
         };
 
         /// <summary>
@@ -570,9 +572,6 @@ namespace GH_Plugin.InlineChat.Testing
                 {
                     // Run specific test suite (case-insensitive lookup)
                     string normalizedFilter = commandFilter.ToLower();
-                    // The registry declared at the bottom of this class is created empty and
-                    // nothing shown adds to it. A filter then always takes the "unknown command"
-                    // branch, and an unfiltered run has no suites.
                     if (CommandPayloadTestSuites.ContainsKey(normalizedFilter))
                     {
                         suitesToRun.Add(new KeyValuePair<string, Type>(normalizedFilter, CommandPayloadTestSuites[normalizedFilter]));
@@ -780,7 +779,12 @@ namespace GH_Plugin.InlineChat.Testing
         }
 
         // Registry of command payload test suites
-        private static readonly Dictionary<string, Type> CommandPayloadTestSuites = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Type> CommandPayloadTestSuites = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+        {
+            {"ask", typeof(AskPayloadTests)},
+            {"explain", typeof(ExplainPayloadTests)},
+            {"script", typeof(ScriptPayloadTests)}
+        };
 
         /// <summary>
         /// Get available command payload test names

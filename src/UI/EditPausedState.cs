@@ -162,6 +162,17 @@ namespace GH_Plugin.InlineChat.UI
         /// Run ID for this operation (cloud run_id).
         /// </summary>
         public string RunId { get; set; }
+
+        /// <summary>
+        /// Component guids (or names) whose right-click schemas the backend asked for
+        /// (when PauseType == "extract_right_click_schemas").
+        /// </summary>
+        public List<string> RequestedComponentGuids { get; set; }
+
+        /// <summary>
+        /// Number of right-click extraction roundtrips already made for this run.
+        /// </summary>
+        public int RoundtripCount { get; set; }
     }
 
     /// <summary>

@@ -375,7 +375,7 @@ namespace GH_Plugin.InlineChat.Commands.Run
                             Answers = new Dictionary<string, InlineChatUiClarificationAnswer>(),
                             Skipped = true
                         }),
-                        parentDocument: document);
+                        document: document);
                     // The inline path returns at once; the task stays pending until the chat
                     // output calls one of the callbacks.
                     return tcs.Task;
@@ -401,7 +401,7 @@ namespace GH_Plugin.InlineChat.Commands.Run
                                 Answers = new Dictionary<string, InlineChatUiClarificationAnswer>(),
                                 Skipped = true
                             }),
-                            onClosed: () => tcs.TrySetResult(new ClarifyResult
+                            onCancel: () => tcs.TrySetResult(new ClarifyResult
                             {
                                 Answers = new Dictionary<string, InlineChatUiClarificationAnswer>(),
                                 Skipped = true

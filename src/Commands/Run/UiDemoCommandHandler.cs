@@ -9,6 +9,7 @@ using GH_Plugin.InlineChat.Commands.Utilities;
 using GH_Plugin.InlineChat.UI;
 using InlineChat.Logging;
 using PointF = System.Drawing.PointF;
+using PluginInfo = GH_Plugin.InlineChat.ChatWindow.PluginInfo;
 
 namespace GH_Plugin.InlineChat.Commands.Run
 {
@@ -327,7 +328,7 @@ namespace GH_Plugin.InlineChat.Commands.Run
                         "Clarification demo: skipped. (No backend call — this is a demo.)"));
                     form.OnCommandComplete(true, null);
                 },
-                sessionId: null);
+                document: null);
 
             // The demo completes right away; the clarification callbacks call OnCommandComplete a
             // second time when the user submits or skips.
@@ -514,7 +515,7 @@ namespace Demo
                 "  /run ui help                Show this help.",
                 "Run UI",
                 loc,
-                ownerCommand: OWNER_COMMAND);
+                currentCommand: OWNER_COMMAND);
         }
 
         // ------------------------------------------------------------------
@@ -524,7 +525,7 @@ namespace Demo
         private static void EmitText(GH_Canvas canvas, PointF? loc, string message)
         {
             DevelopmentLogger.LogInfo(CLASS_NAME, message);
-            CommandUtilities.CreatePanelWithMessage(canvas, message, "Run UI", loc, ownerCommand: OWNER_COMMAND);
+            CommandUtilities.CreatePanelWithMessage(canvas, message, "Run UI", loc, currentCommand: OWNER_COMMAND);
         }
 
         /// <summary>

@@ -18,4 +18,19 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Schema
         public List<AskComponent> Components { get; set; } = new List<AskComponent>();
         public List<AskGroup> Groups { get; set; } = new List<AskGroup>();
     }
+
+    public class AskComponent
+    {
+        public string Name { get; set; }
+        public string SimpleId { get; set; }
+        public List<string> IncomingEdges { get; set; } = new List<string>();
+    }
+
+    public class AskGroup
+    {
+        public string Name { get; set; }
+        public string SimpleId { get; set; }
+        public List<string> ChildNodeIds { get; set; } = new List<string>();
+        public List<string> ChildGroupIds { get; set; } = new List<string>();
+    }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using GH_Plugin.InlineChat.GraphNetwork.Core;
 using GH_Plugin.InlineChat.GraphNetwork.Utils;
+using GH_Plugin.InlineChat.SDK.Mappers;
+using Grasshopper.Kernel;
 using InlineChat.Logging;
 using Newtonsoft.Json;
 
@@ -428,6 +430,231 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Schema
         }
 
         /// <summary>
+        /// Explain covers the selection only, so with nothing selected the schema is empty. Order,
+        /// source/sink flags and the [neighbour] tags on edges are relative to the selection.
+        /// </summary>
+        public static ExplainSchema ExtractExplainSchema(DefinitionGraphNetwork network)
+        {
+            var schema = new ExplainSchema();
+            var nodes = ScopeNodes(network, allWhenNoneSelected: false);
+            var included = new HashSet<string>(nodes.Select(n => n.SimpleId), StringComparer.Ordinal);
+            var (hasIncoming, hasOutgoing) = WiresWithin(network, included);
+
+            foreach (var node in nodes)
+            {
+                schema.Components.Add(new ExplainComponent
+                {
+                    Name = node.Name,
+                    SimpleId = node.SimpleId,
+                    Description = !string.IsNullOrEmpty(node.Description) ? node.Description : null,
+                    ParentGroupId = node.ParentGroupId,
+                    ScriptCode = !string.IsNullOrEmpty(node.ScriptCode) ? node.ScriptCode : null,
+                    SourceContent = !string.IsNullOrEmpty(node.SourceContent) ? node.SourceContent : null,
+                    IsSource = !hasIncoming.Contains(node.SimpleId),
+                    IsSink = !hasOutgoing.Contains(node.SimpleId),
+                    IncomingEdges = (node.IncomingEdges ?? new List<string>()).Select(e => AnnotateBoundaryReferences(e, included)).ToList()
+                });
+            }
+
+            ComputeTopologicalOrderFromEdges(schema.Components, c => c.SimpleId, (c, o) => c.TopologicalOrder = o, network, "ExplainTopologicalSort");
+            schema.Components = schema.Components
+                .OrderBy(c => c.TopologicalOrder)
+                .ThenBy(c => c.SimpleId, StringComparer.Ordinal)
+                .ToList();
+
+            foreach (var sn in GroupsInScope(network, included))
+            {
+                schema.Groups.Add(new ExplainGroup
+                {
+                    Name = GroupLabel(sn),
+                    SimpleId = sn.SimpleId,
+                    ChildNodeIds = new List<string>(sn.ChildNodeIds),
+                    ChildGroupIds = new List<string>(sn.ChildGroupIds)
+                });
+            }
+
+            return schema;
+        }
+
+        /// <summary>
+        /// Lists the script components in scope: the selection, or the whole canvas when nothing
+        /// is selected. Edge references to anything not listed end in " [neighbour]".
+        /// </summary>
+        public static ScriptSchema ExtractScriptSchema(DefinitionGraphNetwork network)
+        {
+            var schema = new ScriptSchema();
+            var scripts = ScopeNodes(network, allWhenNoneSelected: true)
+                .Where(n => !string.IsNullOrEmpty(n.ScriptLanguage))
+                .ToList();
+            var included = new HashSet<string>(scripts.Select(n => n.SimpleId), StringComparer.Ordinal);
+
+            foreach (var node in scripts)
+            {
+                schema.Components.Add(new ScriptComponent
+                {
+                    InstanceGuid = node.InstanceGuid.ToString(),
+                    SimpleId = node.SimpleId,
+                    Name = node.Name,
+                    NickName = node.NickName,
+                    Language = node.ScriptLanguage,
+                    ScriptCode = node.ScriptCode,
+                    Inputs = node.InputParameters.Select(ToScriptParameter).ToList(),
+                    Outputs = node.OutputParameters.Select(ToScriptParameter).ToList(),
+                    IncomingEdges = (node.IncomingEdges ?? new List<string>()).Select(e => AnnotateBoundaryReferences(e, included)).ToList(),
+                    OutgoingEdges = (node.OutgoingEdges ?? new List<string>()).Select(e => AnnotateBoundaryReferences(e, included)).ToList(),
+                    HasErrors = node.HasErrors,
+                    ErrorMessages = new List<string>(node.ErrorMessages ?? new List<string>()),
+                    HasWarnings = node.HasWarnings,
+                    WarningMessages = new List<string>(node.WarningMessages ?? new List<string>())
+                });
+            }
+
+            return schema;
+        }
+
+        /// <summary>
+        /// The definition in edit form plus its script components, both over the selection or,
+        /// with nothing selected, the whole canvas.
+        /// </summary>
+        public static ScriptOrchestrateSchema ExtractScriptOrchestrateSchema(DefinitionGraphNetwork network)
+            => new ScriptOrchestrateSchema
+            {
+                Definition = ExtractEditSchema(network),
+                ScriptComponents = ExtractScriptSchema(network)
+            };
+
+        /// <summary>
+        /// Edit-form schema over the selection (with its boundary neighbours), or over the whole
+        /// canvas when nothing is selected. Ports are strings: the nick alone when unwired,
+        /// otherwise the wire string with [neighbour] tags.
+        /// </summary>
+        public static CompressedEditSchema ExtractEditSchema(DefinitionGraphNetwork network)
+        {
+            var schema = CompressedEditSchema.Create();
+            var nodes = ScopeNodes(network, allWhenNoneSelected: true);
+            var included = new HashSet<string>(nodes.Select(n => n.SimpleId), StringComparer.Ordinal);
+            var (hasIncoming, hasOutgoing) = WiresWithin(network, included);
+
+            foreach (var node in nodes)
+            {
+                schema.Components.Add(new CompressedEditComponent
+                {
+                    InstanceGuid = node.InstanceGuid.ToString(),
+                    SimpleId = node.SimpleId,
+                    Name = node.Name,
+                    Nickname = node.NickName,
+                    Description = !string.IsNullOrEmpty(node.Description) ? node.Description : null,
+                    Value = !string.IsNullOrEmpty(node.SourceContent) ? node.SourceContent : null,
+                    ScriptCode = !string.IsNullOrEmpty(node.ScriptCode) ? node.ScriptCode : null,
+                    ParentGroupId = !string.IsNullOrEmpty(node.ParentGroupId) ? node.ParentGroupId : null,
+                    IsSource = !hasIncoming.Contains(node.SimpleId) ? (bool?)true : null,
+                    IsSink = !hasOutgoing.Contains(node.SimpleId) ? (bool?)true : null,
+                    Inputs = (node.IncomingPorts ?? new List<CompressedPort>()).Select(p => PortWire(p.Nick, "<<", p.From, included)).ToList(),
+                    Outputs = (node.OutgoingPorts ?? new List<CompressedPort>()).Select(p => PortWire(p.Nick, ">>", p.To, included)).ToList(),
+                    Errors = node.ErrorMessages?.Count > 0 ? new List<string>(node.ErrorMessages) : null,
+                    Warnings = node.WarningMessages?.Count > 0 ? new List<string>(node.WarningMessages) : null,
+                    Position = new PositionData(node.Position)
+                });
+            }
+
+            ComputeTopologicalOrderFromEdges(schema.Components, c => c.SimpleId, (c, o) => c.TopologicalOrder = o, network, "EditTopologicalSort");
+            schema.Components = schema.Components
+                .OrderBy(c => c.TopologicalOrder)
+                .ThenBy(c => c.SimpleId, StringComparer.Ordinal)
+                .ToList();
+
+            foreach (var sn in GroupsInScope(network, included))
+            {
+                schema.Groups.Add(new CompressedEditGroup
+                {
+                    Name = GroupLabel(sn),
+                    SimpleId = sn.SimpleId,
+                    ChildNodeIds = new List<string>(sn.ChildNodeIds)
+                });
+            }
+
+            var selectedIds = new HashSet<Guid>(network.SelectedComponentIds ?? new List<Guid>());
+            if (selectedIds.Any())
+            {
+                var neighbors = ExtractNeighborComponents(network, selectedIds);
+                if (neighbors.Any()) schema.Neighbors = neighbors;
+            }
+
+            return schema;
+        }
+
+        /// <summary>
+        /// Compressed schema of every object in the document, as if all were selected.
+        /// </summary>
+        public static CompressedSchema ExtractFromGhDocument(GH_Document document)
+        {
+            var builder = new GraphNetworkBuilder(document, GraphNetworkBuildConfig.Minimal);
+            return ExtractSchema(builder.Build(string.Empty, DocumentMapper.GetAllObjects(document)));
+        }
+
+        // Selected nodes; all nodes when nothing is selected and the caller asks for it.
+        private static List<GraphNode> ScopeNodes(DefinitionGraphNetwork network, bool allWhenNoneSelected)
+        {
+            var selectedIds = new HashSet<Guid>(network.SelectedComponentIds ?? new List<Guid>());
+            if (selectedIds.Count == 0 && allWhenNoneSelected) return network.Nodes.Values.ToList();
+            return network.Nodes.Values.Where(n => selectedIds.Contains(n.InstanceGuid)).ToList();
+        }
+
+        // SimpleIds with an incoming / outgoing wire whose other end is also included.
+        private static (HashSet<string> HasIncoming, HashSet<string> HasOutgoing) WiresWithin(DefinitionGraphNetwork network, HashSet<string> included)
+        {
+            var hasIncoming = new HashSet<string>(StringComparer.Ordinal);
+            var hasOutgoing = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var edge in network.Edges)
+            {
+                if (edge.SourceComponentId == edge.TargetComponentId) continue;
+                if (!included.Contains(edge.SourceComponentId ?? string.Empty) || !included.Contains(edge.TargetComponentId ?? string.Empty)) continue;
+                hasOutgoing.Add(edge.SourceComponentId);
+                hasIncoming.Add(edge.TargetComponentId);
+            }
+            return (hasIncoming, hasOutgoing);
+        }
+
+        // Groups holding an included node, directly or through nested groups.
+        private static List<SuperNode> GroupsInScope(DefinitionGraphNetwork network, HashSet<string> included)
+        {
+            if (network.SuperNodes == null) return new List<SuperNode>();
+            var bySimpleId = new Dictionary<string, SuperNode>(StringComparer.Ordinal);
+            foreach (var sn in network.SuperNodes.Values)
+                if (sn.SimpleId != null && !bySimpleId.ContainsKey(sn.SimpleId)) bySimpleId[sn.SimpleId] = sn;
+
+            bool Holds(SuperNode sn, HashSet<string> seen) =>
+                seen.Add(sn.SimpleId ?? string.Empty)
+                && (sn.ChildNodeIds.Any(included.Contains)
+                    || sn.ChildGroupIds.Any(id => bySimpleId.TryGetValue(id, out var child) && Holds(child, seen)));
+
+            return network.SuperNodes.Values.Where(sn => Holds(sn, new HashSet<string>(StringComparer.Ordinal))).ToList();
+        }
+
+        // The user's label for a group, else its type name.
+        private static string GroupLabel(SuperNode sn) => !string.IsNullOrEmpty(sn.NickName) ? sn.NickName : sn.Name;
+
+        private static string PortWire(string nick, string marker, List<string> refs, HashSet<string> included)
+            => refs == null || refs.Count == 0
+                ? nick
+                : AnnotateBoundaryReferences(GraphNetworkBuilder.FormatEdge(nick, marker, refs), included);
+
+        private static ScriptParameterInfo ToScriptParameter(ParameterInfo p) => new ScriptParameterInfo
+        {
+            Name = p.Name,
+            NickName = p.NickName,
+            DataType = !string.IsNullOrEmpty(p.TypeHint) ? p.TypeHint
+                     : (!string.IsNullOrEmpty(p.RhinoDataType) ? p.RhinoDataType : p.GHDataType),
+            HasErrors = p.HasErrors,
+            ErrorMessages = new List<string>(p.ErrorMessages ?? new List<string>()),
+            HasWarnings = p.HasWarnings,
+            WarningMessages = new List<string>(p.WarningMessages ?? new List<string>()),
+            DataArchitecture = p.DataArchitecture,
+            TreeStructure = p.TreeStructure,
+            AccessType = p.AccessType
+        };
+
+        /// <summary>
         /// Ignoring nulls and defaults drops every optional field that is unset. Default handling
         /// also drops zero values, such as a TopologicalOrder of 0 and false booleans.
         /// </summary>
@@ -436,6 +663,21 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Schema
             {
                 NullValueHandling = NullValueHandling.Ignore,
                 DefaultValueHandling = DefaultValueHandling.Ignore,
+            });
+
+        /// <summary>
+        /// The explain, script and edit schemas drop null fields only, so zero orders and false
+        /// flags are still written.
+        /// </summary>
+        public static string ToJson(ExplainSchema schema) => SerializeWithoutNulls(schema);
+        public static string ToJson(ScriptSchema schema) => SerializeWithoutNulls(schema);
+        public static string ToJson(ScriptOrchestrateSchema schema) => SerializeWithoutNulls(schema);
+        public static string ToJson(CompressedEditSchema schema) => SerializeWithoutNulls(schema);
+
+        private static string SerializeWithoutNulls(object schema)
+            => JsonConvert.SerializeObject(schema, Formatting.Indented, new JsonSerializerSettings
+            {
+                NullValueHandling = NullValueHandling.Ignore
             });
 
         // Recognize the serializer's boundary markers and mark references outside

@@ -45,6 +45,10 @@ namespace InlineChat.Logging
         private static int _apiSeq;
         private static readonly Dictionary<string, DateTime> _pendingApiStarts = new Dictionary<string, DateTime>();
 
+        // Operation correlation (LogOperation/CompleteOperation).
+        private static int _opSeq;
+        private static readonly Dictionary<string, OperationLog> _pendingOperations = new Dictionary<string, OperationLog>();
+
         // Header flag for the standalone (non-session) general log.
         private static bool _pluginHeaderWritten = false;
 
@@ -221,6 +225,144 @@ namespace InlineChat.Logging
         {
             if (!IsDevelopmentLoggingEnabled) return;
             WriteLine("DEBUG", source, message, operationContext);
+        }
+
+        /// <summary>
+        /// Log a line tagged with the operation it belongs to, plus optional key/value data.
+        /// Lines are appended to the file as they are written.
+        /// </summary>
+        public static void LogImmediate(string category, string level, string operation, string message, Dictionary<string, object> data = null)
+        {
+            if (!IsDevelopmentLoggingEnabled) return;
+            // "WARNING" is written as "WARN" so it counts toward the session's warning total.
+            string tag = (level ?? "INFO").ToUpperInvariant();
+            if (tag == "WARNING") tag = "WARN";
+            WriteLine(tag, category, message, FormatData(operation, data));
+        }
+
+        public static void LogImmediateInfo(string category, string operation, string message, Dictionary<string, object> data = null)
+        {
+            LogImmediate(category, "INFO", operation, message, data);
+        }
+
+        public static void LogImmediateWarning(string category, string operation, string message, Dictionary<string, object> data = null)
+        {
+            LogImmediate(category, "WARN", operation, message, data);
+        }
+
+        public static void LogImmediateError(string category, string operation, string message, Dictionary<string, object> data = null)
+        {
+            LogImmediate(category, "ERROR", operation, message, data);
+        }
+
+        public static void LogImmediateDebug(string category, string operation, string message, Dictionary<string, object> data = null)
+        {
+            LogImmediate(category, "DEBUG", operation, message, data);
+        }
+
+        /// <summary>
+        /// Record the start of a named operation. Returns an id to pass to CompleteOperation,
+        /// which logs the status and duration.
+        /// </summary>
+        public static string LogOperation(string category, string operation, Dictionary<string, object> metadata = null)
+        {
+            if (!IsDevelopmentLoggingEnabled) return null;
+            var log = new OperationLog
+            {
+                OperationId = $"op#{Interlocked.Increment(ref _opSeq)}",
+                Name = category,
+                Description = operation,
+                StartTime = DateTime.Now,
+                Details = metadata ?? new Dictionary<string, object>()
+            };
+            lock (_lock)
+            {
+                _pendingOperations[log.OperationId] = log;
+            }
+            WriteLine("OP", log.OperationId, $"-> {category}: {operation}", FormatData(null, metadata));
+            return log.OperationId;
+        }
+
+        /// <summary>
+        /// Record the end of an operation started with LogOperation.
+        /// </summary>
+        public static void CompleteOperation(string operationId, string status, Dictionary<string, object> details = null, string error = null)
+        {
+            if (!IsDevelopmentLoggingEnabled || operationId == null) return;
+            OperationLog log;
+            lock (_lock)
+            {
+                if (_pendingOperations.TryGetValue(operationId, out log))
+                    _pendingOperations.Remove(operationId);
+            }
+
+            var sb = new StringBuilder($"<- {status}");
+            if (log != null)
+            {
+                log.EndTime = DateTime.Now;
+                log.DurationMs = (long)(log.EndTime.Value - log.StartTime).TotalMilliseconds;
+                log.Status = status;
+                log.Error = error;
+                sb.Append($" {log.Name} in {log.DurationMs}ms");
+            }
+            if (!string.IsNullOrEmpty(error))
+                sb.Append($" error={error}");
+            WriteLine("OP", operationId, sb.ToString(), FormatData(null, details));
+        }
+
+        /// <summary>
+        /// Log the size of a schema sent to the backend (components/groups form).
+        /// </summary>
+        public static void LogSchemaInfo(int componentsCount, int selectedComponentsCount, int groupsCount, int selectedGroupsCount,
+            int schemaSize, string schemaType, int nodesCount, int edgesCount, int errorComponents, int warningComponents,
+            long? schemaExtractionTimeMs, long? graphBuildTimeMs, Dictionary<string, int> componentTypes, object fullSchemaJson)
+        {
+            if (!IsDevelopmentLoggingEnabled) return;
+            var info = new SchemaInfo
+            {
+                TotalComponents = componentsCount,
+                SelectedComponents = selectedComponentsCount,
+                TotalGroups = groupsCount,
+                SchemaJsonLength = schemaSize,
+                ExtractionProfile = schemaType,
+                NodesCount = nodesCount,
+                EdgesCount = edgesCount,
+                ErrorComponents = errorComponents,
+                WarningComponents = warningComponents,
+                SchemaExtractionTimeMs = schemaExtractionTimeMs,
+                GraphBuildTimeMs = graphBuildTimeMs,
+                ComponentTypes = componentTypes ?? new Dictionary<string, int>(),
+                FullSchemaJson = fullSchemaJson
+            };
+            WriteLine("INFO", "Schema",
+                $"{info.ExtractionProfile}: components={info.TotalComponents} selected={info.SelectedComponents} groups={info.TotalGroups} selectedGroups={selectedGroupsCount} " +
+                $"nodes={info.NodesCount} edges={info.EdgesCount} errors={info.ErrorComponents} warnings={info.WarningComponents} size={info.SchemaJsonLength} " +
+                $"extract={info.SchemaExtractionTimeMs?.ToString() ?? "?"}ms", null);
+        }
+
+        /// <summary>
+        /// Log the size of a schema sent to the backend (graph-network form).
+        /// </summary>
+        public static void LogSchemaInfo(int totalNodes, int selectedNodes, int totalEdges, int relevantNodes, int schemaSize,
+            string schemaType, int nodesInSchema, int edgesInSchema, long processingTimeMs, string graphNetworkJson)
+        {
+            if (!IsDevelopmentLoggingEnabled) return;
+            WriteLine("INFO", "Schema",
+                $"{schemaType}: nodes={totalNodes} selected={selectedNodes} edges={totalEdges} relevant={relevantNodes} " +
+                $"inSchema={nodesInSchema}/{edgesInSchema} size={schemaSize} processing={processingTimeMs}ms", null);
+        }
+
+        /// <summary>
+        /// "operation | key=value, ..." for the context column of a log line.
+        /// </summary>
+        private static string FormatData(string operation, Dictionary<string, object> data)
+        {
+            var parts = new List<string>();
+            if (!string.IsNullOrEmpty(operation))
+                parts.Add(operation);
+            if (data != null && data.Count > 0)
+                parts.Add(string.Join(", ", data.Select(kv => $"{kv.Key}={kv.Value}")));
+            return parts.Count > 0 ? string.Join(" | ", parts) : null;
         }
 
         /// <summary>

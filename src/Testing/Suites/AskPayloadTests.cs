@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GH_Plugin.InlineChat.Commands;
-using GH_Plugin.InlineChat.Models;
 using GH_Plugin.InlineChat.Commands.Utilities;
 using GH_Plugin.InlineChat.GraphNetwork.Schema;
 
@@ -92,7 +91,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 }
 
                 // Execute the command
-                await askCommand.ExecuteAsync(fakeCanvas, userPrompt ?? "test user question");
+                await askCommand.ExecuteAsync(fakeCanvas, userPrompt ?? "test user question", null);
 
                 // Capture the payload
                 var capturedPayload = MockClient.GetLastPayloadJson();

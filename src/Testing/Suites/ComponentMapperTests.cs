@@ -1,7 +1,6 @@
 using System;
 using Grasshopper.Kernel;
 using GH_Plugin.InlineChat.SDK.Mappers;
-using GH_Plugin.InlineChat.Testing.Framework;
 
 namespace GH_Plugin.InlineChat.Testing.Suites
 {

@@ -1,6 +1,5 @@
 using Grasshopper.Kernel;
 using GH_Plugin.InlineChat.SDK.Mappers;
-using GH_Plugin.InlineChat.Testing.Framework;
 
 namespace GH_Plugin.InlineChat.Testing.Suites
 {

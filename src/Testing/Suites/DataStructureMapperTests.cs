@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using GH_Plugin.InlineChat.SDK.Mappers;
-using GH_Plugin.InlineChat.Testing.Framework;
 
 namespace GH_Plugin.InlineChat.Testing.Suites
 {

@@ -29,7 +29,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
             // The log is built up step by step, so even if an exception is thrown partway through,
             // the caller still gets the lines written before it.
             var log = new StringBuilder();
-            var editor = new DefinitionEditor();
+            var editor = new Tools.DefinitionEditor.DefinitionEditor();
 
             try
             {
@@ -111,7 +111,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 log.AppendLine("───────────────────────────────────");
                 // Prints the full serialized response after the summary so every per-operation
                 // field can be checked.
-                log.AppendLine(DefinitionEditor.ToJson(response));
+                log.AppendLine(Tools.DefinitionEditor.DefinitionEditor.ToJson(response));
 
                 DevelopmentLogger.LogInfo("DefinitionEditorTests", "RunVisualDemo",
                     $"Demo completed: {response.SuccessfulOperations}/{response.TotalOperations} operations succeeded");
@@ -249,12 +249,12 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                         Type = "addValueList",
                         OperationId = "valuelist_sizes",
                         Position = new PositionInfo { X = x, Y = y + 160 },
-                        Items = new System.Collections.Generic.Dictionary<string, string>
+                        Items = new System.Collections.Generic.List<ValueListEntry>
                         {
-                            { "Small", "10" },
-                            { "Medium", "25" },
-                            { "Large", "50" },
-                            { "Extra Large", "100" }
+                            new ValueListEntry { Name = "Small", Expression = "10" },
+                            new ValueListEntry { Name = "Medium", Expression = "25" },
+                            new ValueListEntry { Name = "Large", Expression = "50" },
+                            new ValueListEntry { Name = "Extra Large", Expression = "100" }
                         },
                         Properties = new ComponentProperties { Nickname = "Size Presets" }
                     },
@@ -506,7 +506,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 return "Error: No active document";
 
             var log = new StringBuilder();
-            var editor = new DefinitionEditor();
+            var editor = new Tools.DefinitionEditor.DefinitionEditor();
 
             try
             {
@@ -590,7 +590,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 return "Error: No active document";
 
             var log = new StringBuilder();
-            var editor = new DefinitionEditor();
+            var editor = new Tools.DefinitionEditor.DefinitionEditor();
 
             try
             {
@@ -611,7 +611,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 log.AppendLine($"  Failed: {response.FailedOperations}");
                 log.AppendLine();
                 log.AppendLine("Response JSON:");
-                log.AppendLine(DefinitionEditor.ToJson(response));
+                log.AppendLine(Tools.DefinitionEditor.DefinitionEditor.ToJson(response));
             }
             catch (Exception ex)
             {

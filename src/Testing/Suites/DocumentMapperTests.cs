@@ -2,7 +2,6 @@ using System;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using GH_Plugin.InlineChat.SDK.Mappers;
-using GH_Plugin.InlineChat.Testing.Framework;
 
 namespace GH_Plugin.InlineChat.Testing.Suites
 {

@@ -6,7 +6,6 @@ using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Special;
 using GH_Plugin.InlineChat.SDK.Mappers;
 using InlineChat.Logging;
-using InlineChat.Shared.Results;
 
 namespace GH_Plugin.InlineChat.Testing.Suites
 {

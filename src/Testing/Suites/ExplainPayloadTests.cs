@@ -7,7 +7,6 @@ using InlineChat.Logging;
 using GH_Plugin.InlineChat.Commands;
 using GH_Plugin.InlineChat.Commands.Utilities;
 using GH_Plugin.InlineChat.GraphNetwork.Schema;
-using GH_Plugin.InlineChat.Testing.Fixtures;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -107,7 +106,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 }
 
                 // Execute the actual /explain command
-                await explainCommand.ExecuteAsync(canvas, userPrompt ?? "");
+                await explainCommand.ExecuteAsync(canvas, userPrompt ?? "", null);
 
                 // Capture the payload that was generated
                 var capturedPayload = MockClient.GetLastPayloadJson();

@@ -1,7 +1,6 @@
 using System.Drawing;
 using Grasshopper.Kernel;
 using GH_Plugin.InlineChat.SDK.Mappers;
-using InlineChat.Shared.Results;
 
 namespace GH_Plugin.InlineChat.Testing.Suites
 {

@@ -60,10 +60,10 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 // resolve.
                 var slider1 = EditorMapper.CreateNumberSlider(
                     document, new PointF(baseX + 0, baseY + 0),
-                    min: 0m, max: 100m, value: 25m, decimals: 2);
+                    minimum: 0m, maximum: 100m, value: 25m, decimalPlaces: 2);
                 var slider2 = EditorMapper.CreateNumberSlider(
                     document, new PointF(baseX + 30, baseY + 200),
-                    min: 0m, max: 100m, value: 75m, decimals: 2);
+                    minimum: 0m, maximum: 100m, value: 75m, decimalPlaces: 2);
                 var addition = EditorMapper.AddComponentByName(document, "Addition",
                     new PointF(baseX + 80, baseY + 50)) as IGH_Component;
                 var panel = EditorMapper.CreatePanel(document,
@@ -72,7 +72,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 // with no connections.
                 var disconnectedSlider = EditorMapper.CreateNumberSlider(
                     document, new PointF(baseX + 50, baseY + 350),
-                    min: 0m, max: 1m, value: 0.5m, decimals: 2);
+                    minimum: 0m, maximum: 1m, value: 0.5m, decimalPlaces: 2);
 
                 // All five must exist before wiring, since the connections below index addition's
                 // inputs and outputs and read each pivot.

@@ -61,7 +61,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
 
                 if (DevelopmentLogger.IsDevelopmentLoggingEnabled)
                 {
-                    DevelopmentLogger.LogInfo(
+                    DevelopmentLogger.LogImmediateInfo(
                         category: "ScriptPayloadTest",
                         operation: "PayloadCaptured",
                         message: $"Captured payload from actual command ({actualPayload.Length} chars)");
@@ -118,7 +118,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 }
 
                 // Execute /script command with mocked backend
-                await scriptCommand.ExecuteAsync(canvas, userPrompt ?? "test script generation prompt");
+                await scriptCommand.ExecuteAsync(canvas, userPrompt ?? "test script generation prompt", null);
 
                 // Get captured payload from mock client
                 var capturedPayload = MockClient.GetLastPayloadJson();

@@ -301,6 +301,16 @@ namespace GH_Plugin.InlineChat.Tools.DefinitionEditor
         /// </summary>
         [JsonProperty("color")]
         public ColorInfo Color { get; set; } // Group background color (reuses Colour Swatch pattern)
+
+        // Right-click menu property (for setRightClickProperty)
+        [JsonProperty("propertyPath")]
+        public List<string> PropertyPath { get; set; } // Menu item path, e.g. ["Wire Display", "Faint"]
+
+        [JsonProperty("propertyKind")]
+        public string PropertyKind { get; set; } // "toggle" or "radio"
+
+        [JsonProperty("propertyValue")]
+        public object PropertyValue { get; set; } // bool for toggle, string for radio
     }
     
     /// <summary>

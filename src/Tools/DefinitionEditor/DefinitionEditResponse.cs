@@ -89,7 +89,7 @@ namespace GH_Plugin.InlineChat.Tools.DefinitionEditor
         /// Creates a successful operation result.
         /// </summary>
         public static OperationResult Succeeded(string operationId, string type, string message, 
-            Guid? createdGuid = null, PointF? position = null)
+            Guid? instanceGuid = null, PointF? createdAt = null)
         {
             var result = new OperationResult
             {
@@ -101,11 +101,11 @@ namespace GH_Plugin.InlineChat.Tools.DefinitionEditor
             
             // Optional outputs are left null rather than empty, so absent fields stay
             // distinguishable in JSON.
-            if (createdGuid.HasValue)
-                result.CreatedInstanceGuid = createdGuid.Value.ToString();
+            if (instanceGuid.HasValue)
+                result.CreatedInstanceGuid = instanceGuid.Value.ToString();
                 
-            if (position.HasValue)
-                result.Position = new PositionInfo { X = position.Value.X, Y = position.Value.Y };
+            if (createdAt.HasValue)
+                result.Position = new PositionInfo { X = createdAt.Value.X, Y = createdAt.Value.Y };
                 
             return result;
         }

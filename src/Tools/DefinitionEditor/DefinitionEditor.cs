@@ -631,7 +631,7 @@ namespace GH_Plugin.InlineChat.Tools.DefinitionEditor
 
             // The strip is applied only when it actually changes the code. Empty code or code
             // without the default line leaves the component untouched and not expired.
-            string current = ScriptMapper.ExtractScriptContent(comp).Code;
+            string current = ScriptMapper.ExtractScriptContent(comp).Content;
             if (string.IsNullOrEmpty(current)) return;
 
             string stripped = Commands.Utilities.ScriptUtilities

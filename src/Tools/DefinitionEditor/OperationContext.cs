@@ -4,7 +4,6 @@ using System.Linq;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
-using GH_Plugin.InlineChat.SDK.Utils;
 using GH_Plugin.InlineChat.SDK.Mappers;
 
 namespace GH_Plugin.InlineChat.Tools.DefinitionEditor

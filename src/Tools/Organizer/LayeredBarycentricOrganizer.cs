@@ -49,7 +49,7 @@ namespace GH_Plugin.InlineChat.Tools.Organizer
         ///   - GlobalNormalize  (預設)  → 跑完整流程
         ///   - OverlapResolution        → 跑到 overlap 解完後 return, 不做 GlobalNormalize
         ///   - BarycenterY              → 跑到 barycenter Y 計算
-        ///   - LayerColumn              → 只跑到 layering + X 分配
+        ///   - XAssignment              → 只跑到 layering + X 分配
         /// </summary>
         public OrganizeResult Organize(
             IReadOnlyList<Guid> createdGuids,
@@ -120,7 +120,7 @@ namespace GH_Plugin.InlineChat.Tools.Organizer
 
                 // Early returns still go through BuildResult, so partial phases produce valid
                 // pivot positions.
-                if (stopAfter == OrganizePhase.LayerColumn)
+                if (stopAfter == OrganizePhase.XAssignment)
                 {
                     return BuildResult(nodes);
                 }
