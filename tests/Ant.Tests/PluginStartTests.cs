@@ -1,0 +1,63 @@
+using System.Windows.Forms;
+using GH_Plugin.InlineChat;
+using GH_Plugin.InlineChat.Authentication;
+using Xunit;
+
+namespace Ant.Tests
+{
+    /// <summary>The host program loads Ant.dll; its toolbar components and canvas shortcuts open the plug-in's screens.</summary>
+    public class PluginStartTests
+    {
+        private static readonly PluginHost P = PluginHost.Instance;
+
+        [Fact]
+        public void Load_ListsComponentsWithDistinctGuids_AndCreatesManagers()
+        {
+            var names = P.Host.Toolbar.Select(t => t.Desc.Name).ToList();
+            Assert.Contains("Ant Chat (Double Shift)", names);
+            Assert.Contains("InLineCommand (Shift+/)", names);
+            Assert.Contains("Login / Signup", names);
+            Assert.Equal(P.Host.Toolbar.Count, P.Host.Toolbar.Select(t => t.Guid).Distinct().Count());
+            Assert.NotNull(InlineChatPlugin.ChatManager);
+            Assert.NotNull(InlineChatPlugin.InlinePanel);
+        }
+
+        [Fact]
+        public void ChatComponents_OpenTheChatWindow_AndRemoveThemselves()
+        {
+            foreach (var name in new[] { "Ant Chat (Double Shift)", "InLineCommand (Shift+/)" })
+            {
+                P.ClearDocument();
+                P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
+                P.Ui(() => P.Host.PlaceComponent(name));
+                PluginHost.WaitFor(() => P.Ui(() => InlineChatPlugin.ChatManager.IsActive), name + " opening the chat window");
+                PluginHost.WaitFor(() => P.Ui(() => P.Document.ObjectCount == 0), name + " removing itself");
+            }
+            P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
+        }
+
+        [Fact]
+        public void Shortcuts_DoubleShiftOpensChat_ShiftSlashOpensInlinePanel()
+        {
+            P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
+            P.Ui(() => P.Host.PressKey(Keys.ShiftKey | Keys.Shift));
+            Assert.False(P.Ui(() => InlineChatPlugin.ChatManager.IsActive));
+            P.Ui(() => P.Host.PressKey(Keys.ShiftKey | Keys.Shift));
+            PluginHost.WaitFor(() => P.Ui(() => InlineChatPlugin.ChatManager.IsActive), "double Shift");
+            P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
+
+            P.Ui(() => P.Host.PressKey(Keys.OemQuestion | Keys.Shift));
+            PluginHost.WaitFor(() => P.Ui(() => InlineChatPlugin.InlinePanel.IsActive), "Shift+/");
+            P.Ui(() => InlineChatPlugin.InlinePanel.HideChat());
+        }
+
+        [Fact]
+        public void LoginComponent_OpensTheLoginFlow()
+        {
+            P.ClearDocument();
+            P.Ui(() => P.Host.PlaceComponent("Login / Signup"));
+            PluginHost.WaitFor(() => AuthenticationManager.Instance.IsLoginFlowActive, "the login dialog");
+            PluginHost.WaitFor(() => P.Ui(() => P.Document.ObjectCount == 0), "the component removing itself");
+        }
+    }
+}
