@@ -46,6 +46,8 @@ namespace GH_Plugin.InlineChat
             RegisterCommand(new HelpCommand(_context));
             RegisterCommand(new ConfigCommand(_context));
             RegisterCommand(new TestBackendCommand(_context));
+            // The inline panel, help and tutorial teach /edit; it is the build command.
+            _commands["edit"] = _commands["build"];
 
             // Set command registry in context for nested command execution
             _context.CommandRegistry = _commands;
@@ -221,6 +223,7 @@ namespace GH_Plugin.InlineChat
                     }
 
                     await command.ExecuteAsync(canvas, arguments, chatLocation);
+                    Tutorial.TutorialManager.Instance.OnCommandExecuted("/" + commandName + " " + arguments, true);
                     return;
                 }
 

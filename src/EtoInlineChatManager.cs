@@ -1080,6 +1080,8 @@ namespace GH_Plugin.InlineChat
                     _inputArea.CaretIndex = 0;
                 }
             });
+
+            Tutorial.TutorialManager.Instance.OnInlineChatOpened();
         }
 
         public void HideChat()
@@ -1210,8 +1212,17 @@ namespace GH_Plugin.InlineChat
                 // Get document location from form position
                 var insertLocation = GetDocumentLocationFromFormPosition();
                 
-                // Execute command
-                _commandExecutor.ExecuteCommandAsync(commandText, _canvas, insertLocation);
+                // A running tutorial lets through only the command its step asks for, and shows
+                // what to type instead on its instruction panel.
+                if (Tutorial.TutorialManager.Instance.ValidateCommand(commandText, out var tutorialError))
+                {
+                    // Execute command
+                    _commandExecutor.ExecuteCommandAsync(commandText, _canvas, insertLocation);
+                }
+                else
+                {
+                    Tutorial.TutorialManager.Instance.ShowError(tutorialError);
+                }
             }
 
             // Close chat

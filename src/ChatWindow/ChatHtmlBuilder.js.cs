@@ -879,14 +879,14 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     captureBtn.style.padding = '4px 16px';
                     captureBtn.addEventListener('click', function() {
                         // Request/response over the structured channel: C# captures the live canvas
-                        // selection and resolves with { count, names, schema }. 15s timeout covers a
+                        // selection and resolves with { selectedCount, summary, graphData }. 15s timeout covers a
                         // large selection's graph-network build (well above the default 5s).
                         window.ant.request('captureSelection', { questionId: questionId }, 15000)
                             .then(function(result) {
-                                var count = (result && result.count) || 0;
+                                var count = (result && result.selectedCount) || 0;
                                 if (count > 0) {
-                                    formData[questionId] = result.schema;
-                                    statusDiv.textContent = count + ' component(s) captured: ' + result.names;
+                                    formData[questionId] = result.graphData;
+                                    statusDiv.textContent = count + ' component(s) captured: ' + result.summary;
                                     statusDiv.style.color = '';
                                 } else {
                                     statusDiv.textContent = 'No components selected on canvas. Please select components and try again.';

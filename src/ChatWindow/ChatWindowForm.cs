@@ -236,8 +236,9 @@ namespace GH_Plugin.InlineChat.ChatWindow
             _messagePanel.WebPluginToggled += (id, sel) => _composer.SetPluginSelected(id, sel);
 
             // Arrow-key history slots — JS requests current state; C# applies + returns
-            _messagePanel.HistoryPrevProvider = draft => _composer.HistoryRecallOlder(draft);
-            _messagePanel.HistoryNextProvider = () => _composer.HistoryRecallNewer();
+            // The page reads the reply as { text } and, going newer, { text, exited }.
+            _messagePanel.HistoryPrevProvider = draft => new { text = _composer.HistoryRecallOlder(draft) };
+            _messagePanel.HistoryNextProvider = () => { var r = _composer.HistoryRecallNewer(); return new { r.text, exited = r.atCurrentDraft }; };
 
             // Composer state changes (mirrored to DOM)
             _composer.ModeChanged += OnModeChanged;

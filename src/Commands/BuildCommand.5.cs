@@ -96,7 +96,7 @@ namespace GH_Plugin.InlineChat.Commands
                 // during a sub-task is only seen after the next backend response arrives.
                 if (Context.CancellationToken.IsCancellationRequested)
                 {
-                    await EndAsCancelledAsync();
+                    await CancelAsync();
                     return;
                 }
 
@@ -106,7 +106,7 @@ namespace GH_Plugin.InlineChat.Commands
                 switch (response.Status)
                 {
                     case "cancelled":
-                        await EndAsCancelledAsync();
+                        await CancelAsync();
                         return;
 
                     case "usage_limit_exceeded":

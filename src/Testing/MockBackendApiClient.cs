@@ -34,7 +34,8 @@ namespace GH_Plugin.InlineChat.Testing
         /// <summary>
         /// Mock implementation of SendAskCommandAsync that captures the request instead of sending HTTP.
         /// </summary>
-        public Task<BackendResponse> SendAskCommandAsync(string schemaInformation, string userPrompt, string systemInformation)
+        /// <remarks>Takes the real client's optional arguments (as AskCommand passes them) and ignores them.</remarks>
+        public Task<BackendResponse> SendAskCommandAsync(string schemaInformation, string userPrompt, string systemInformation, bool skipGuardian = false, string conversationId = null, IEnumerable<string> selectedPluginNames = null, string userMessageId = null, IEnumerable<string> attachedFileIds = null, bool databaseInitRequired = false, string componentsDatabase = null, string runId = null, IEnumerable<string> selectedSubPluginNames = null, System.Threading.CancellationToken cancellationToken = default)
         {
             // Parse schema if it's a JSON string
             object parsedSchema = schemaInformation;
@@ -70,13 +71,13 @@ namespace GH_Plugin.InlineChat.Testing
                 parsedSystemInfo = systemInformation;
             }
 
-            // Build the ask payload
+            // Build the ask payload, named as the real client's request fields
             var payload = new
             {
-                action = "ask",
-                schema = parsedSchema,
-                user_prompt = userPrompt ?? string.Empty,
-                system_infos = parsedSystemInfo
+                Command = "ask",
+                SchemaInformation = parsedSchema,
+                UserPrompt = userPrompt ?? string.Empty,
+                SystemInformation = parsedSystemInfo
             };
 
             return CaptureRequestAndReturnMockResponse("ask", payload);

@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Backend
 {
-    public sealed class BackendServer : IDisposable
+    public sealed partial class BackendServer : IDisposable
     {
         private const int OtpLifetimeSeconds = 600;
         private const int OtpAttempts = 5;
@@ -56,6 +56,23 @@ namespace Backend
 
         public string LastOtp { get; private set; }
 
+        private readonly List<LoggedRequest> _requestLog = new List<LoggedRequest>();
+
+        /// <summary>Every request served so far, in order (read-only copy, for tests to see what a client sent).</summary>
+        public IReadOnlyList<LoggedRequest> Requests { get { lock (_requestLog) return _requestLog.ToList(); } }
+
+        /// <summary>How long each Build request (/api/commands/build/*) takes to answer, as a language model would; zero unless a test sets it.</summary>
+        public TimeSpan BuildLatency { get; set; }
+
+        public sealed class LoggedRequest
+        {
+            public string Method { get; internal set; }
+            public string Path { get; internal set; }
+            public string Query { get; internal set; }
+            public string Body { get; internal set; }
+            public string ApiKey { get; internal set; }
+        }
+
         public string OtpFor(string email)
         {
             lock (_gate) return _otps.TryGetValue(email?.Trim() ?? "", out var o) ? o.Code : null;
@@ -65,6 +82,26 @@ namespace Backend
         public void SetPlan(string planName, decimal? monthlyCostCap, bool canUpgrade)
         {
             lock (_gate) { _planName = planName; _monthlyCostCap = monthlyCostCap; _canUpgrade = canUpgrade; }
+        }
+
+        /// <summary>
+        /// What the plug-in has reported about itself for an account (null for an unknown e-mail):
+        /// the uploaded library's component names, the telemetry events received, the last
+        /// environment report and the system information of the last ask.
+        /// </summary>
+        public JObject ClientReportsOf(string email)
+        {
+            lock (_gate)
+            {
+                if (!_accounts.TryGetValue(email?.Trim() ?? "", out var a)) return null;
+                return new JObject
+                {
+                    ["library"] = new JArray(a.Library.Components.Select(c => c.GetValue("Name", StringComparison.OrdinalIgnoreCase))),
+                    ["telemetryEvents"] = a.TelemetryEvents,
+                    ["environment"] = a.Environment?.DeepClone(),
+                    ["systemInformation"] = a.SystemInformation,
+                };
+            }
         }
 
         /// <summary>A free loopback port for a test to start the stand-in on.</summary>
@@ -117,6 +154,7 @@ namespace Backend
             public readonly List<(DateTime At, decimal Cost)> Ledger = new List<(DateTime, decimal)>();
             public JObject Environment;
             public int TelemetryEvents;
+            public string SystemInformation;
         }
 
         private sealed class PendingOtp
@@ -227,6 +265,9 @@ namespace Backend
                     try { req.Json = JToken.Parse(Encoding.UTF8.GetString(req.Body)); }
                     catch (JsonException ex) { reply = Fail(400, "Body is not JSON: " + ex.Message); goto send; }
                 }
+                lock (_requestLog) _requestLog.Add(new LoggedRequest { Method = req.Method, Path = req.Path, Query = ctx.Request.Url.Query, Body = Encoding.UTF8.GetString(req.Body), ApiKey = ctx.Request.Headers["X-API-KEY"] });
+                if (BuildLatency > TimeSpan.Zero && req.Method == "POST" && req.Path.StartsWith("/api/commands/build/", StringComparison.Ordinal))
+                    Thread.Sleep(BuildLatency);
                 lock (_gate) reply = Route(req);
             }
             catch (Exception ex)
@@ -273,6 +314,11 @@ namespace Backend
                 case "POST /api/commands/ask/resume":
                 case "POST /api/commands/edit/resume": return AskResume(r);
                 case "POST /api/commands/feedback": return Feedback(r);
+                case "POST /api/commands/explain": return Explain(r);
+                case "POST /api/commands/script/orchestrate": return RightClickPause(r) ?? ScriptOrchestrate(r);
+                case "POST /api/commands/script/orchestrate/resume": return ScriptOrchestrateResume(r);
+                case "POST /api/commands/script": return ScriptCode(r);
+                case "POST /api/commands/general": return General(r);
                 case "POST /api/telemetry/client-events": return Telemetry(r);
                 case "POST /api/commands/environment": r.Account.Environment = r.Json as JObject; return Json(new { success = true });
                 case "POST /api/commands/build/planner": return Planner(r);
@@ -774,6 +820,7 @@ namespace Backend
             run.ConversationId = conv.Id; run.UserMessageId = userMsg.Id; run.Prompt = prompt; run.Schema = schemaJson;
             Emit(run, "phase_started", new { phase = "planning" });
 
+            a.SystemInformation = r.Str("SystemInformation");
             string dbError = StoreLibrary(a, r);
             var schema = SchemaView.Parse(schemaJson);
             if (Answers.WantsValues(prompt, schema))

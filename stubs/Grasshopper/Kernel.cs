@@ -404,6 +404,18 @@ namespace Grasshopper.Kernel
         public bool Simplify { get; set; }
         public virtual bool Hidden { get; set; }
 
+        /// <summary>The parameter's context menu: its data-mapping toggles, each changing the parameter when clicked.</summary>
+        public virtual bool AppendMenuItems(System.Windows.Forms.ToolStripDropDown menu)
+        {
+            void Toggle(string text, bool on, Action click)
+                => menu.Items.Add(new System.Windows.Forms.ToolStripMenuItem(text, null, (s, e) => click()) { Checked = on });
+            Toggle("Flatten", DataMapping == GH_DataMapping.Flatten, () => DataMapping = DataMapping == GH_DataMapping.Flatten ? GH_DataMapping.None : GH_DataMapping.Flatten);
+            Toggle("Graft", DataMapping == GH_DataMapping.Graft, () => DataMapping = DataMapping == GH_DataMapping.Graft ? GH_DataMapping.None : GH_DataMapping.Graft);
+            Toggle("Simplify", Simplify, () => Simplify = !Simplify);
+            Toggle("Reverse", Reverse, () => Reverse = !Reverse);
+            return true;
+        }
+
         public GH_ParamKind Kind =>
             OwnerComponent == null ? GH_ParamKind.floating
             : OwnerComponent.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output;
@@ -652,6 +664,13 @@ namespace Grasshopper.Kernel
         {
             foreach (var p in Params.Output) p.ClearData();
             if (Locked) return;
+            // As Grasshopper does: a required input that is unwired and holds no data stops the solve with a warning.
+            var missing = Params.Input.FirstOrDefault(p => !p.Optional && p.Sources.Count == 0 && p.VolatileData.DataCount == 0);
+            if (missing != null)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {missing.NickName} failed to collect data");
+                return;
+            }
             SolveInstance(new GH_DataAccess());
         }
 

@@ -702,6 +702,8 @@ namespace Grasshopper.Kernel.Parameters
         public Param_ScriptVariable() : base("Variable", "x", "Script variable", "Maths", "Script", GH_ParamAccess.item)
         {
             TypeHints = new GH_TypeHintList(this);
+            // Script inputs may stay unwired: the script then gets null.
+            Optional = true;
         }
 
         public override Guid ComponentGuid => GH_StandardObjects.IdOf("Param_ScriptVariable");

@@ -1,6 +1,7 @@
 // Stand-in for the host library Grasshopper: the standard objects the catalog offers (the
 // special objects, parameters, script components and a set of plain components with named
-// inputs and outputs). A standard component here computes nothing: its outputs stay empty.
+// inputs and outputs; Merge and Entwine take added inputs, Expression keeps its formula). A
+// standard component here computes nothing: its outputs stay empty.
 using System.Security.Cryptography;
 using System.Text;
 using Grasshopper.Kernel.Parameters;
@@ -26,6 +27,46 @@ namespace Grasshopper.Kernel
         protected override void RegisterInputParams(GH_InputParamManager pManager) { }
         protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }
         protected override void SolveInstance(IGH_DataAccess DA) { }
+    }
+
+    /// <summary>
+    /// A plain component whose inputs can be added and removed (Merge, Entwine): a new input copies
+    /// the first one's kind and access, and the inputs are renumbered after each change.
+    /// </summary>
+    public class GH_VariableStandardComponent : GH_StandardComponent, IGH_VariableParameterComponent
+    {
+        readonly string _nickPattern, _namePattern;
+        readonly int _first;
+
+        internal GH_VariableStandardComponent(GH_StandardObjects.Spec spec, string nickPattern, string namePattern, int first)
+            : base(spec)
+        {
+            _nickPattern = nickPattern; _namePattern = namePattern; _first = first;
+        }
+
+        public bool CanInsertParameter(GH_ParameterSide side, int index) => side == GH_ParameterSide.Input;
+        public bool CanRemoveParameter(GH_ParameterSide side, int index) => side == GH_ParameterSide.Input && Params.Input.Count > 1;
+
+        public IGH_Param CreateParameter(GH_ParameterSide side, int index)
+        {
+            var template = Params.Input.FirstOrDefault();
+            var p = template != null ? (IGH_Param)Activator.CreateInstance(template.GetType()) : new Param_GenericObject();
+            p.Access = template?.Access ?? GH_ParamAccess.item;
+            p.Optional = true;
+            return p;
+        }
+
+        public bool DestroyParameter(GH_ParameterSide side, int index) => true;
+
+        public void VariableParameterMaintenance()
+        {
+            for (int i = 0; i < Params.Input.Count; i++)
+            {
+                Params.Input[i].NickName = string.Format(_nickPattern, i + _first);
+                Params.Input[i].Name = string.Format(_namePattern, i + _first);
+                Params.Input[i].Description = Params.Input[i].Name;
+            }
+        }
     }
 
     public static class GH_StandardObjects
@@ -144,6 +185,7 @@ namespace Grasshopper.Kernel
             new[] { "List Item", "Item", "Sets", "List", "L:List:Generic[]|i:Index:Integer|W:Wrap:Boolean", "i:Item:Generic", null },
             new[] { "List Length", "Lng", "Sets", "List", "L:List:Generic[]", "L:Length:Integer", null },
             new[] { "Merge", "Merge", "Sets", "Tree", "D1:Data 1:Generic{}|D2:Data 2:Generic{}", "R:Result:Generic{}", null },
+            new[] { "Entwine", "Entwine", "Sets", "Tree", "{0;0}:Branch {0;0}:Generic[]?|{0;1}:Branch {0;1}:Generic[]?|{0;2}:Branch {0;2}:Generic[]?", "R:Result:Generic{}", null },
             new[] { "Flatten Tree", "Flatten", "Sets", "Tree", "T:Tree:Generic{}", "T:Tree:Generic{}", null },
             new[] { "Custom Preview", "Preview", "Display", "Preview", "G:Geometry:Geometry|M:Material:Generic", "", null },
         };
@@ -165,6 +207,17 @@ namespace Grasshopper.Kernel
             () => new Param_Geometry(), () => new Param_GenericObject(),
         };
 
+        static GH_StandardComponent Create(Spec spec)
+        {
+            switch (spec.Name)
+            {
+                case "Merge": return new GH_VariableStandardComponent(spec, "D{0}", "Data {0}", 1);
+                case "Entwine": return new GH_VariableStandardComponent(spec, "{{0;{0}}}", "Branch {{0;{0}}}", 0);
+                case "Expression": return new MathComponents.ExpressionComponents.Component_Expression(spec);
+                default: return new GH_StandardComponent(spec);
+            }
+        }
+
         internal static void Register(GH_ComponentServer server)
         {
             server.AddLibrary(new GH_DefaultAssemblyInfo(typeof(GH_StandardObjects).Assembly, "Grasshopper", Versioning.Version.ToString(), "Grasshopper stand-in", LibraryId));
@@ -178,10 +231,38 @@ namespace Grasshopper.Kernel
                     Inputs = ParseParams(c[4]), Outputs = ParseParams(c[5]),
                     Guid = c[6] != null ? new Guid(c[6]) : IdOf("component:" + c[0]),
                 };
-                server.AddProxy(new GH_ObjectProxy(() => new GH_StandardComponent(spec), LibraryId));
+                server.AddProxy(new GH_ObjectProxy(() => Create(spec), LibraryId));
             }
             foreach (var factory in Parameters)
                 server.AddProxy(new GH_ObjectProxy(factory, LibraryId));
+        }
+    }
+}
+
+namespace MathComponents.ExpressionComponents
+{
+    using GH_IO.Serialization;
+    using Grasshopper.Kernel;
+
+    /// <summary>The Expression component: a plain component that also keeps (and archives) its formula text.</summary>
+    public class Component_Expression : GH_StandardComponent
+    {
+        internal Component_Expression(GH_StandardObjects.Spec spec) : base(spec) { }
+
+        public string Expression { get; set; } = "";
+
+        public override bool Write(GH_IWriter writer)
+        {
+            base.Write(writer);
+            writer.SetString("Expression", Expression ?? "");
+            return true;
+        }
+
+        public override bool Read(GH_IReader reader)
+        {
+            base.Read(reader);
+            if (reader.ItemExists("Expression")) Expression = reader.GetString("Expression");
+            return true;
         }
     }
 }

@@ -25,14 +25,16 @@ namespace GrasshopperHost
             Editor = new GH_DocumentEditor();
             Editor.Size = new Size(1200, 800);
             Editor.StartPosition = FormStartPosition.CenterScreen;
-            // Eto's Invoke/AsyncInvoke run on this (the WinForms UI) thread, as in Rhino.
-            if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            EtoHeadless.HeadlessPlatform.Initialize(SynchronizationContext.Current);
-
             // The plug-in marshals onto the canvas (BeginInvoke), which needs its native handle.
             _ = Editor.Handle;
             _ = Canvas.Handle;
+
+            // Eto's Invoke/AsyncInvoke and the plug-in's awaits run on this (the WinForms UI) thread, as in Rhino.
+            // Mono's WindowsFormsSynchronizationContext posts through one control made on the thread that built
+            // the process's first control, which need not be this one; so this thread's context posts to the editor.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new EditorContext(Editor));
+            EtoHeadless.HeadlessPlatform.Initialize(SynchronizationContext.Current);
 
             Instances.DocumentEditor = Editor;
             Editor.ScriptAccess_NewDocument();
@@ -122,6 +124,20 @@ namespace GrasshopperHost
                 strip.Items.Add(button);
             }
             Editor.Controls.Add(strip);
+        }
+
+        /// <summary>Runs posted and sent work on the thread of the given window (its message loop).</summary>
+        sealed class EditorContext : SynchronizationContext
+        {
+            readonly Control _window;
+
+            public EditorContext(Control window) => _window = window;
+
+            public override void Post(SendOrPostCallback d, object state) => _window.BeginInvoke(d, new[] { state });
+
+            public override void Send(SendOrPostCallback d, object state) => _window.Invoke(d, new[] { state });
+
+            public override SynchronizationContext CreateCopy() => new EditorContext(_window);
         }
 
         /// <summary>Usage: GrasshopperHost.exe [path to the plug-in assembly; default Ant.dll beside this program]</summary>

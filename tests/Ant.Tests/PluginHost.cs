@@ -26,16 +26,31 @@ namespace Ant.Tests
         public string Home { get; }
         public GH_Document Document => Host.Canvas.Document;
 
+        private static string s_home;
+        private static BackendServer s_backend;
+
+        /// <summary>
+        /// The plug-in reads HOME and dev-settings.json once per process, also from tests that run its
+        /// code without the host (e.g. HostDocumentTests); so the private HOME and the backend are set
+        /// up as the test assembly loads, before any test runs.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void PrepareEnvironment()
+        {
+            s_home = Path.Combine(Path.GetTempPath(), "ant-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(s_home, ".config", "Ant"));
+            Environment.SetEnvironmentVariable("HOME", s_home);
+
+            s_backend = new BackendServer(BackendServer.FindFreePort(), new[] { "admin@example.com" });
+            s_backend.Start();
+            File.WriteAllText(Path.Combine(s_home, ".config", "Ant", "dev-settings.json"),
+                new JObject { ["UseLocalBackend"] = true, ["BackendUrlLocal"] = s_backend.BaseUrl, ["BackendUrl"] = s_backend.BaseUrl }.ToString());
+        }
+
         private PluginHost()
         {
-            Home = Path.Combine(Path.GetTempPath(), "ant-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(Home, ".config", "Ant"));
-            Environment.SetEnvironmentVariable("HOME", Home);
-
-            Backend = new BackendServer(BackendServer.FindFreePort(), new[] { "admin@example.com" });
-            Backend.Start();
-            File.WriteAllText(Path.Combine(Home, ".config", "Ant", "dev-settings.json"),
-                new JObject { ["UseLocalBackend"] = true, ["BackendUrlLocal"] = Backend.BaseUrl, ["BackendUrl"] = Backend.BaseUrl }.ToString());
+            Home = s_home;
+            Backend = s_backend;
 
             var ready = new ManualResetEventSlim();
             Exception failure = null;
@@ -105,4 +120,11 @@ namespace Ant.Tests
 
         public void SignOut() => ApiKeyManager.RemoveApiKey();
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Marks the module initializer (the attribute is not in .NET Framework 4.8).</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
 }

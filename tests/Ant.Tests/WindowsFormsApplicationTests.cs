@@ -11,8 +11,12 @@ namespace Ant.Tests
         private static void Handler(fmNastaveni dlg, string name, EventArgs e) =>
             typeof(fmNastaveni).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dlg, new object[] { dlg, e });
 
+        // Mono's WinForms keeps one caret for the whole process and a modal loop disables every open
+        // form, so the dialog runs on the process's one UI thread, the host's, not beside it.
         [Fact]
-        public void Next_OpensResultsForAppendAndStartList_EmptyPathSwitchesOptionOff()
+        public void Next_OpensResultsForAppendAndStartList_EmptyPathSwitchesOptionOff() => PluginHost.Instance.Ui(Next);
+
+        private static void Next()
         {
             string dir = Path.Combine(Path.GetTempPath(), "wf_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);

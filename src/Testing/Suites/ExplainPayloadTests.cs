@@ -41,7 +41,9 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 }
 
                 // Execute the actual /explain command and capture the real payload
-                var actualPayload = ExecuteCommandAndCapturePayloadAsync("").Result;
+                // Run off the calling (UI) thread: the command awaits Task.Run, whose continuation
+                // would otherwise wait for the UI thread this call blocks.
+                var actualPayload = Task.Run(() => ExecuteCommandAndCapturePayloadAsync("")).Result;
 
                 if (string.IsNullOrWhiteSpace(actualPayload))
                 {

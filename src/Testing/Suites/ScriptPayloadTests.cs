@@ -50,7 +50,9 @@ namespace GH_Plugin.InlineChat.Testing.Suites
 
                 // Execute /script command and capture payload
                 // This is the proper way to test - execute the actual command
-                var actualPayload = ExecuteCommandAndCapturePayloadAsync("test script generation prompt").Result;
+                // Run off the calling (UI) thread: the command awaits work whose continuation would
+                // otherwise wait for the UI thread this call blocks.
+                var actualPayload = Task.Run(() => ExecuteCommandAndCapturePayloadAsync("test script generation prompt")).Result;
 
                 // Whitespace-only counts as no payload, which is reported as Error rather than
                 // Fail.
