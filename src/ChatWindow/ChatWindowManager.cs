@@ -362,7 +362,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     // No id yet: keep waiting for the next tick.
                     if (string.IsNullOrEmpty(id)) return;
 
-                    // The poller is created once, bound to the form that exists at that moment,
+                    // The poller is created once per form, bound to the form that exists at that moment,
                     // and reused for later runs. Only its mode flags and run id change per
                     // command.
                     if (_eventPoller == null)
@@ -1211,6 +1211,9 @@ namespace GH_Plugin.InlineChat.ChatWindow
                         _chatForm.ResponseRated -= OnResponseRated;
                         _chatForm.Dispose();
                         _chatForm = null;
+                        // The event poller renders to the form it was made with, so it goes with that form.
+                        _eventPoller?.Dispose();
+                        _eventPoller = null;
                     }
                 });
             }

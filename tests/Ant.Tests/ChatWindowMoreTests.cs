@@ -143,10 +143,11 @@ namespace Ant.Tests
             P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
             int from = Count(wv);
             P.Ui(() => InlineChatPlugin.ChatManager.ShowChat());
-            var health = Dispatched(wv, from, "setBackendHealth");
             JObject live;
             using (var http = new HttpClient())
                 live = JObject.Parse(http.GetStringAsync(P.Backend.BaseUrl + "/healthz/full").Result);
+            // A first poll has been seen to report "down" in a full run (a connection left from the error-path test's backend restart, likely); the next poll, 15 s on, reads it again.
+            var health = WaitDispatched(wv, from, "setBackendHealth", p => (string)p["status"] == (string)live["status"], 20000);
             Assert.Equal((string)live["status"], (string)health["status"]);
             Assert.Equal((string)live["llm"]["status"], (string)health["llm"]["status"]);
             Assert.Equal((string)live["llm"]["message"], (string)health["llm"]["message"]);

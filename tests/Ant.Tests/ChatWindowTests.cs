@@ -184,28 +184,39 @@ namespace Ant.Tests
             P.ClearDocument();
         }
 
-        [Fact(Skip = "Intermittent: the plan card sometimes never arrives from the run events (to mend next)")]
+        [Fact]
         public void BuildMode_BuildsFromThePrompt_AndUpdatesTheBuildCardFromRunEvents()
         {
-            P.ClearDocument();
-            var webView = FreshChat();
-            int scripts = Mark(webView), requests = Requests;
             // Each Build answer takes a while, as a language model's does, so the run outlives the event poller's first ticks.
             P.Backend.BuildLatency = TimeSpan.FromMilliseconds(1500);
             try
             {
-                Post(webView, "submitPrompt", new { text = "Add a Number Slider then a Circle", mode = "Build" });
-
-                var planner = WaitRequest(requests, "POST", "/api/commands/build/planner", "the planner request");
-                Assert.Contains("Add a Number Slider then a Circle", planner.Body);
-                WaitScript(webView, scripts, s => s.Contains("renderBuildPlan") && s.Contains("Add Circle"), "the plan drawn from the plan_outlined event", 30000);
-                WaitScript(webView, scripts, s => s.Contains("updateBuildStepState") && s.Contains("active"), "a step marked active from its dispatch event", 30000);
-                WaitScript(webView, scripts, s => s.Contains("finishBuildCard") && s.Contains("success\\\":true"), "the finished build card", 30000);
+                // Closing another document gives the chat a new window; each run's events reach the window of its time.
+                for (int run = 0; run < 2; run++)
+                {
+                    P.Ui(() => Grasshopper.Instances.DocumentServer.RemoveDocument(Grasshopper.Instances.DocumentServer.AddNewDocument()));
+                    PluginHost.WaitFor(() => Form == null, "the chat window disposed with the document");
+                    BuildWithLiveCard();
+                }
             }
             finally { P.Backend.BuildLatency = TimeSpan.Zero; }
+            P.ClearDocument();
+        }
+
+        private static void BuildWithLiveCard()
+        {
+            P.ClearDocument();
+            var webView = FreshChat();
+            int scripts = Mark(webView), requests = Requests;
+            Post(webView, "submitPrompt", new { text = "Add a Number Slider then a Circle", mode = "Build" });
+
+            var planner = WaitRequest(requests, "POST", "/api/commands/build/planner", "the planner request");
+            Assert.Contains("Add a Number Slider then a Circle", planner.Body);
+            WaitScript(webView, scripts, s => s.Contains("renderBuildPlan") && s.Contains("Add Circle"), "the plan drawn from the plan_outlined event", 30000);
+            WaitScript(webView, scripts, s => s.Contains("updateBuildStepState") && s.Contains("active"), "a step marked active from its dispatch event", 30000);
+            WaitScript(webView, scripts, s => s.Contains("finishBuildCard") && s.Contains("success\\\":true"), "the finished build card", 30000);
             Assert.Contains(P.Backend.Requests.Skip(requests), r => r.Path.EndsWith("/events"));
             Assert.True(P.Ui(() => P.Document.Objects.Any(o => o.Name == "Circle")));
-            P.ClearDocument();
         }
 
         [Fact]

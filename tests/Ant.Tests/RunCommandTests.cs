@@ -6,6 +6,7 @@ using GH_Plugin.InlineChat.Authentication;
 using GH_Plugin.InlineChat.ChatWindow;
 using GH_Plugin.InlineChat.Configuration;
 using GH_Plugin.InlineChat.SDK.Mappers;
+using GH_Plugin.InlineChat.UI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Newtonsoft.Json.Linq;
@@ -301,17 +302,43 @@ namespace Ant.Tests
                 DevSend("/run ui messages");
                 PluginHost.WaitFor(() => Messages().Skip(before).Select(m => m.Role).Distinct().Count() >= 4, "one message of every kind");
 
-                string file = Path.Combine(P.Home, "clarify.json");
-                File.WriteAllText(file, new JObject
-                {
-                    ["context"] = "Which shape?",
-                    ["questions"] = new JArray { new JObject { ["id"] = "shape", ["text"] = "Pick a shape", ["type"] = "choice",
-                        ["options"] = new JArray { new JObject { ["value"] = "circle", ["label"] = "Circle" }, new JObject { ["value"] = "square", ["label"] = "Square" } } } }
-                }.ToString());
-                DevSend("/run clarify --file " + file);
+                DevSend("/run clarify --file " + ClarifyFile());
                 PluginHost.WaitFor(() => P.Ui(() => Private(Private(ChatForm, "_messagePanel"), "_clarificationOnSubmit") != null), "the questions shown in the chat");
                 Post("clarificationSubmit", new JObject { ["shape"] = new JObject { ["questionId"] = "shape", ["selectedOption"] = "square" } });
                 WaitForMessage(before, "\"shape\"", "\"selectedOption\": \"square\"");
+            });
+        }
+
+        private static string ClarifyFile()
+        {
+            string file = Path.Combine(P.Home, "clarify.json");
+            File.WriteAllText(file, new JObject
+            {
+                ["context"] = "Which shape?",
+                ["questions"] = new JArray { new JObject { ["id"] = "shape", ["text"] = "Pick a shape", ["type"] = "choice",
+                    ["options"] = new JArray { new JObject { ["value"] = "circle", ["label"] = "Circle" }, new JObject { ["value"] = "square", ["label"] = "Square" } } } }
+            }.ToString());
+            return file;
+        }
+
+        [Fact]
+        public void InlinePanelClarify_AsksInTheStandaloneDialog()
+        {
+            P.ClearDocument();
+            AsDeveloper(() =>
+            {
+                Run("/run clarify --file " + ClarifyFile());
+                ClarificationDialog dialog = null;
+                PluginHost.WaitFor(() => (dialog = P.Ui(() => Application.Instance.Windows.OfType<ClarificationDialog>().FirstOrDefault(d => d.Visible))) != null, "the clarification dialog");
+                P.Ui(() =>
+                {
+                    var submit = dialog.Children.OfType<Button>().Single(b => b.Text == "Submit");
+                    Assert.False(submit.Enabled);                       // nothing chosen yet
+                    dialog.Children.OfType<RadioButton>().Single(b => b.Text == "Square").Checked = true;
+                    HeadlessPlatform.RaiseEvent(submit, "OnClick", EventArgs.Empty);
+                });
+                WaitForPanel("Status:               submitted", "\"selectedOption\": \"square\"");
+                Assert.False(P.Ui(() => dialog.Visible));
             });
         }
 

@@ -156,6 +156,10 @@ namespace Ant.Tests
             P.ClearDocument();
             P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
             var current = EnvironmentInfoProvider.GetSnapshot();
+            // A report still on its way from an earlier opening would overwrite the older entry set below.
+            P.SignIn("env0@example.com");
+            EnvironmentReporter.ReportIfChanged();
+            PluginHost.WaitFor(() => AntStateStore.GetSection<EnvironmentSnapshot>("environment").Matches(current), "an earlier report to land");
             var older = EnvironmentInfoProvider.GetSnapshot();
             older.AntVersion = "0.0.0";
             AntStateStore.SetSection("environment", older);
