@@ -65,20 +65,11 @@ namespace GH_Plugin.InlineChat
         {
             try
             {
-                var canvasScreenPoint = _canvas.PointToScreen(System.Drawing.Point.Empty);
-                var canvasSize = _canvas.ClientSize;
-
-                // Canvas coordinates are in device pixels and Eto locations in logical units, as
-                // in PositionWidget.
-                float dpiScale = GetDpiScaling();
-                int scaledCanvasWidth = (int)(canvasSize.Width / dpiScale);
-                int scaledCanvasHeight = (int)(canvasSize.Height / dpiScale);
-                int scaledCanvasLeft = (int)(canvasScreenPoint.X / dpiScale);
-                int scaledCanvasTop = (int)(canvasScreenPoint.Y / dpiScale);
+                var canvasBounds = GetScaledCanvasBounds();
 
                 // With a 1000x600 canvas at (0, 0) and a 400x44 form the form goes to (300, 278).
-                int x = scaledCanvasLeft + (scaledCanvasWidth - _chatForm.Width) / 2;
-                int y = scaledCanvasTop + (scaledCanvasHeight - _chatForm.Height) / 2;
+                int x = canvasBounds.X + (canvasBounds.Width - _chatForm.Width) / 2;
+                int y = canvasBounds.Y + (canvasBounds.Height - _chatForm.Height) / 2;
 
                 _chatForm.Location = new Point(x, y);
             }
@@ -86,6 +77,23 @@ namespace GH_Plugin.InlineChat
             {
                 DevelopmentLogger.LogWarning("EtoInlineChatManager", $"Could not center form: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// The canvas's rectangle on screen in Eto units. Canvas coordinates are in device pixels
+        /// and Eto locations are in logical units, so both are divided by the DPI scale. For
+        /// example, at 144 DPI the scale is 1.5 and a 1200 px wide canvas becomes 800 units.
+        /// </summary>
+        private Rectangle GetScaledCanvasBounds()
+        {
+            var canvasScreenPoint = _canvas.PointToScreen(System.Drawing.Point.Empty);
+            var canvasSize = _canvas.ClientSize;
+            float dpiScale = GetDpiScaling();
+            return new Rectangle(
+                (int)(canvasScreenPoint.X / dpiScale),
+                (int)(canvasScreenPoint.Y / dpiScale),
+                (int)(canvasSize.Width / dpiScale),
+                (int)(canvasSize.Height / dpiScale));
         }
 
         /// <summary>

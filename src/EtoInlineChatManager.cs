@@ -559,19 +559,12 @@ namespace GH_Plugin.InlineChat
 
             try
             {
-                // Get canvas screen position
-                var canvasScreenPoint = _canvas.PointToScreen(System.Drawing.Point.Empty);
-                var canvasSize = _canvas.ClientSize;
-
-                // Account for DPI scaling
-                float dpiScale = GetDpiScaling();
-                // Canvas coordinates are in device pixels and Eto locations are in logical units,
-                // so both are divided by the DPI scale. For example, at 144 DPI the scale is 1.5
-                // and a 1200 px wide canvas becomes 800 units.
-                int scaledCanvasWidth = (int)(canvasSize.Width / dpiScale);
-                int scaledCanvasHeight = (int)(canvasSize.Height / dpiScale);
-                int scaledCanvasLeft = (int)(canvasScreenPoint.X / dpiScale);
-                int scaledCanvasTop = (int)(canvasScreenPoint.Y / dpiScale);
+                // Canvas screen position, DPI-scaled to Eto units
+                var canvasBounds = GetScaledCanvasBounds();
+                int scaledCanvasWidth = canvasBounds.Width;
+                int scaledCanvasHeight = canvasBounds.Height;
+                int scaledCanvasLeft = canvasBounds.X;
+                int scaledCanvasTop = canvasBounds.Y;
 
                 int widgetX, widgetY;
 
@@ -632,13 +625,11 @@ namespace GH_Plugin.InlineChat
         {
             try
             {
-                var canvasScreenPoint = _canvas.PointToScreen(System.Drawing.Point.Empty);
-                var canvasSize = _canvas.ClientSize;
-                float dpiScale = GetDpiScaling();
-                int scaledCanvasWidth = (int)(canvasSize.Width / dpiScale);
-                int scaledCanvasHeight = (int)(canvasSize.Height / dpiScale);
-                int scaledCanvasLeft = (int)(canvasScreenPoint.X / dpiScale);
-                int scaledCanvasTop = (int)(canvasScreenPoint.Y / dpiScale);
+                var canvasBounds = GetScaledCanvasBounds();
+                int scaledCanvasWidth = canvasBounds.Width;
+                int scaledCanvasHeight = canvasBounds.Height;
+                int scaledCanvasLeft = canvasBounds.X;
+                int scaledCanvasTop = canvasBounds.Y;
 
                 var widgetLocation = _widgetForm.Location;
 

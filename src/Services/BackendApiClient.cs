@@ -169,6 +169,23 @@ namespace GH_Plugin.InlineChat.Services
         }
 
         /// <summary>
+        /// Maps the user's clarification answers to the resume wire shape. A null answers map
+        /// becomes an empty dictionary, so skipped or answerless resumes still send an object.
+        /// </summary>
+        private static Dictionary<string, ResumeEditAnswer> MapResumeAnswers(Dictionary<string, UI.ClarificationAnswer>? answers)
+        {
+            return answers?.ToDictionary(
+                kvp => kvp.Key,
+                kvp => new ResumeEditAnswer
+                {
+                    QuestionId = kvp.Value.QuestionId,
+                    TextValue = kvp.Value.TextValue,
+                    SelectedOption = kvp.Value.SelectedOption,
+                    SelectedComponentsSchema = kvp.Value.SelectedComponentsSchema
+                }) ?? new Dictionary<string, ResumeEditAnswer>();
+        }
+
+        /// <summary>
         /// Builds the clarification-resume payload. Clarification entries carry Answers,
         /// parameter_data_sample entries carry SampleResults. The backend matches each entry against
         /// its own stored record by (PendingToolCallId, PauseType).
@@ -839,15 +856,7 @@ namespace GH_Plugin.InlineChat.Services
 
         public async Task<BackendResponse> ResumeScriptOrchestrateAsync(UI.EditPausedState pausedState, Dictionary<string, UI.ClarificationAnswer> answers, bool skipped, string? additionalSchemaInformation = null, CancellationToken cancellationToken = default)
         {
-            Dictionary<string, ResumeEditAnswer> mappedAnswers = answers?.ToDictionary(
-                kvp => kvp.Key,
-                kvp => new ResumeEditAnswer
-                {
-                    QuestionId = kvp.Value.QuestionId,
-                    TextValue = kvp.Value.TextValue,
-                    SelectedOption = kvp.Value.SelectedOption,
-                    SelectedComponentsSchema = kvp.Value.SelectedComponentsSchema
-                }) ?? new Dictionary<string, ResumeEditAnswer>();
+            Dictionary<string, ResumeEditAnswer> mappedAnswers = MapResumeAnswers(answers);
 
             var request = new ResumeEditRequest
             {
@@ -1580,17 +1589,7 @@ namespace GH_Plugin.InlineChat.Services
 
         public async Task<BackendResponse> ResumeBuildAfterClarificationAsync(UI.EditPausedState pausedState, Dictionary<string, UI.ClarificationAnswer> answers, bool skipped, string? additionalSchemaInformation = null, CancellationToken cancellationToken = default)
         {
-            // A null answers map becomes an empty dictionary, so skipped or answerless resumes
-            // still send an object.
-            Dictionary<string, ResumeEditAnswer> mappedAnswers = answers?.ToDictionary(
-                kvp => kvp.Key,
-                kvp => new ResumeEditAnswer
-                {
-                    QuestionId = kvp.Value.QuestionId,
-                    TextValue = kvp.Value.TextValue,
-                    SelectedOption = kvp.Value.SelectedOption,
-                    SelectedComponentsSchema = kvp.Value.SelectedComponentsSchema
-                }) ?? new Dictionary<string, ResumeEditAnswer>();
+            Dictionary<string, ResumeEditAnswer> mappedAnswers = MapResumeAnswers(answers);
 
             List<PendingPauseResolutionRequest> resolutions = BuildResolutionList(pausedState, mappedAnswers, skipped, additionalSchemaInformation);
             var request = new BuildResumeWireRequest
@@ -1605,15 +1604,7 @@ namespace GH_Plugin.InlineChat.Services
 
         public async Task<BackendResponse> ResumeAskAfterClarificationAsync(UI.EditPausedState pausedState, Dictionary<string, UI.ClarificationAnswer> answers, bool skipped, string? additionalSchemaInformation = null, CancellationToken cancellationToken = default)
         {
-            Dictionary<string, ResumeEditAnswer> mappedAnswers = answers?.ToDictionary(
-                kvp => kvp.Key,
-                kvp => new ResumeEditAnswer
-                {
-                    QuestionId = kvp.Value.QuestionId,
-                    TextValue = kvp.Value.TextValue,
-                    SelectedOption = kvp.Value.SelectedOption,
-                    SelectedComponentsSchema = kvp.Value.SelectedComponentsSchema
-                }) ?? new Dictionary<string, ResumeEditAnswer>();
+            Dictionary<string, ResumeEditAnswer> mappedAnswers = MapResumeAnswers(answers);
 
             var request = new ResumeEditRequest
             {

@@ -804,21 +804,35 @@ namespace Backend
             catch (Exception ex) { return "Could not read ComponentsDatabase: " + ex.Message; }
         }
 
-        private Reply Ask(Request r)
+        /// <summary>
+        /// Starts a run for the request's prompt: refused (the reply returned) past the plan's limit
+        /// or with an incomplete profile; otherwise the user's message is filed in its conversation
+        /// and the planning phase is emitted, and null is returned.
+        /// </summary>
+        private Reply OpenRun(Request r, string mode, string runId, out Run run, out Conversation conv)
         {
             var a = r.Account;
+            run = null; conv = null;
             string limit = LimitReached(a);
             if (limit != null) return new Reply(429, new { success = false, status = "usage_limit_exceeded", errorMessage = limit });
             if (MissingFields(a).Count > 0) return ProfileIncomplete(a);
 
             string prompt = r.Str("UserPrompt") ?? "";
-            string schemaJson = r.Str("SchemaInformation") ?? "";
-            var run = NewRun(a, "ask", r.Str("RunId"));
-            var conv = ConversationFor(a, r.Str("ConversationId"), prompt);
+            run = NewRun(a, mode, runId);
+            conv = ConversationFor(a, r.Str("ConversationId"), prompt);
             var files = (r.Tok("AttachedFileIds") as JArray)?.Select(t => t.ToString()).ToList();
-            var userMsg = AddMessage(conv, "user", prompt, "ask", r.Str("UserMessageId"), files, run.Id);
-            run.ConversationId = conv.Id; run.UserMessageId = userMsg.Id; run.Prompt = prompt; run.Schema = schemaJson;
+            var userMsg = AddMessage(conv, "user", prompt, mode, r.Str("UserMessageId"), files, run.Id);
+            run.ConversationId = conv.Id; run.UserMessageId = userMsg.Id; run.Prompt = prompt; run.Schema = r.Str("SchemaInformation") ?? "";
             Emit(run, "phase_started", new { phase = "planning" });
+            return null;
+        }
+
+        private Reply Ask(Request r)
+        {
+            var a = r.Account;
+            var refused = OpenRun(r, "ask", r.Str("RunId"), out var run, out var conv);
+            if (refused != null) return refused;
+            string prompt = run.Prompt, schemaJson = run.Schema;
 
             a.SystemInformation = r.Str("SystemInformation");
             string dbError = StoreLibrary(a, r);
@@ -910,18 +924,9 @@ namespace Backend
         private Reply Planner(Request r)
         {
             var a = r.Account;
-            string limit = LimitReached(a);
-            if (limit != null) return new Reply(429, new { success = false, status = "usage_limit_exceeded", errorMessage = limit });
-            if (MissingFields(a).Count > 0) return ProfileIncomplete(a);
-
-            string prompt = r.Str("UserPrompt") ?? "";
-            string schemaJson = r.Str("SchemaInformation") ?? "";
-            var run = NewRun(a, "build", null);
-            var conv = ConversationFor(a, r.Str("ConversationId"), prompt);
-            var files = (r.Tok("AttachedFileIds") as JArray)?.Select(t => t.ToString()).ToList();
-            var userMsg = AddMessage(conv, "user", prompt, "build", r.Str("UserMessageId"), files, run.Id);
-            run.ConversationId = conv.Id; run.UserMessageId = userMsg.Id; run.Prompt = prompt; run.Schema = schemaJson;
-            Emit(run, "phase_started", new { phase = "planning" });
+            var refused = OpenRun(r, "build", null, out var run, out var conv);
+            if (refused != null) return refused;
+            string prompt = run.Prompt, schemaJson = run.Schema;
 
             string dbError = StoreLibrary(a, r);
             var data = Charge(a, prompt.Length + schemaJson.Length, 0);
