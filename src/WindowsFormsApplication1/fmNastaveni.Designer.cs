@@ -236,7 +236,6 @@ namespace WindowsFormsApplication1
             // 
             // cbPokracuj
             // 
-            this.cbPokracuj.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.cbPokracuj.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
             this.cbPokracuj.Location = new System.Drawing.Point(125, 568);
             this.cbPokracuj.Name = "cbPokracuj";

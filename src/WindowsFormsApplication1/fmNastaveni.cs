@@ -178,6 +178,8 @@ namespace WindowsFormsApplication1
         private void cbPokracuj_Click(object sender, EventArgs e)
         {
             Platne = true;
+            // Closes only after Platne is set: Mono runs FormClosing as soon as DialogResult is set.
+            DialogResult = DialogResult.OK;
         }
 
         private void chZero_CheckedChanged(object sender, EventArgs e)

@@ -28,11 +28,8 @@ namespace Ant.Tests
             {
                 dlg.JsouVysledky = true; dlg.Vysledky = results;
                 dlg.JeStartovka = true; dlg.Startovka = start;
-                Handler(dlg, "cbPokracuj_Click", EventArgs.Empty);
-                var closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
-                Handler(dlg, "fmNastaveni_FormClosing", closing);
-
-                Assert.False(closing.Cancel);
+                dlg.Shown += (s, e) => ((Button)dlg.AcceptButton).PerformClick();
+                Assert.Equal(DialogResult.OK, dlg.ShowDialog());
                 Assert.Equal("1;Novak", dlg.FStart.ReadLine());
                 dlg.FVystup.WriteLine("new line");
                 dlg.FVystup.Dispose(); dlg.FVystup = null;
