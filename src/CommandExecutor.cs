@@ -68,8 +68,6 @@ namespace GH_Plugin.InlineChat
         public void SetChatOutput(IChatOutput chatOutput)
         {
             _context.ChatOutput = chatOutput;
-            // Also set the active chat output for the static methods
-            CommandUtilities.ActiveChatOutput = chatOutput;
         }
 
         /// <summary>
@@ -186,6 +184,8 @@ namespace GH_Plugin.InlineChat
         private async Task ExecuteResolvedCommandAsync(string commandName, string arguments, GH_Canvas canvas, System.Drawing.PointF? chatLocation)
         {
             _context.CurrentCommand = commandName;
+            // The static methods answer to this executor's output: its chat, or canvas panels.
+            CommandUtilities.ActiveChatOutput = _context.ChatOutput;
 
             // Create a cancellation token for this command execution
             _currentCts?.Dispose();
@@ -222,8 +222,9 @@ namespace GH_Plugin.InlineChat
                         return;
                     }
 
+                    CommandUtilities.CommandFailed = false;
                     await command.ExecuteAsync(canvas, arguments, chatLocation);
-                    Tutorial.TutorialManager.Instance.OnCommandExecuted("/" + commandName + " " + arguments, true);
+                    Tutorial.TutorialManager.Instance.OnCommandExecuted("/" + commandName + " " + arguments, !CommandUtilities.CommandFailed);
                     return;
                 }
 

@@ -75,12 +75,12 @@ namespace GH_Plugin.InlineChat
         }
 
         /// <summary>
-        /// Does nothing if there is no chat manager or no active canvas. The panel is opened later
+        /// Does nothing if there is no inline panel or no active canvas. The panel is opened later
         /// on the canvas's UI thread, not synchronously.
         /// </summary>
         private void TriggerInlineChat()
         {
-            var chatManager = InlineChatPlugin.ChatManager;
+            var chatManager = InlineChatPlugin.InlinePanel;
             if (chatManager != null)
             {
                 try

@@ -91,6 +91,12 @@ namespace GH_Plugin.InlineChat
                     InlinePanel.ShowChat();
                 }
             }
+
+            // Escape ends a running tutorial, as its instruction panel tells.
+            if (e.KeyCode == Keys.Escape && Tutorial.TutorialManager.Instance.CurrentStep != Tutorial.TutorialStep.NotStarted)
+            {
+                Tutorial.TutorialManager.Instance.ExitTutorial();
+            }
         }
 
         private static void OnCanvasKeyUp(object sender, KeyEventArgs e)

@@ -83,6 +83,7 @@ namespace GH_Plugin.InlineChat.Commands
 
         protected void LogCommandEnd(string status = "completed")
         {
+            Utilities.CommandUtilities.CommandFailed |= status != "completed" && status != "complete" && status != "success";
             DevelopmentLogger.EndCommandSession(status);
         }
 

@@ -37,7 +37,7 @@ namespace GH_Plugin.InlineChat.Commands
                 string displayMessage = 
                     "Testing Backend Connection (Developer Mode)...\n\n";
                     
-                displayMessage += $"Backend URL: {Context.BackendConfig.BackendUrl}\n";
+                displayMessage += $"Backend URL: {Configuration.DevelopmentSettings.Instance.GetEffectiveBackendUrl()}\n";
                 displayMessage += $"Timeout: {Context.BackendConfig.TimeoutSeconds} seconds\n\n";
                 
                 // Create display panel

@@ -34,7 +34,7 @@ namespace Ant.Tests
         }
 
         /// <summary>Opens the chat signed in, on a new chat with no command running.</summary>
-        private static WebView FreshChat(string email = User)
+        internal static WebView FreshChat(string email = User)
         {
             P.SignIn(email);
             var webView = OpenChat();
@@ -66,7 +66,7 @@ namespace Ant.Tests
         /// Sends a prompt from the composer and waits for the chat's reply (the first assistant
         /// message, or the first message holding <paramref name="expect"/>) and the end of the command.
         /// </summary>
-        private static string Send(WebView webView, string text, string mode, string expect = null)
+        internal static string Send(WebView webView, string text, string mode, string expect = null)
         {
             int from = Mark(webView);
             Post(webView, "submitPrompt", new { text, mode });

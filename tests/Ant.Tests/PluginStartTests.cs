@@ -23,17 +23,17 @@ namespace Ant.Tests
         }
 
         [Fact]
-        public void ChatComponents_OpenTheChatWindow_AndRemoveThemselves()
+        public void ChatComponents_OpenTheChatWindowOrInlinePanel_AndRemoveThemselves()
         {
             foreach (var name in new[] { "Ant Chat (Double Shift)", "InLineCommand (Shift+/)" })
             {
                 P.ClearDocument();
                 P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
                 P.Ui(() => P.Host.PlaceComponent(name));
-                PluginHost.WaitFor(() => P.Ui(() => InlineChatPlugin.ChatManager.IsActive), name + " opening the chat window");
+                PluginHost.WaitFor(() => P.Ui(() => name.StartsWith("In") ? InlineChatPlugin.InlinePanel.IsActive : InlineChatPlugin.ChatManager.IsActive), name + " opening its screen");
                 PluginHost.WaitFor(() => P.Ui(() => P.Document.ObjectCount == 0), name + " removing itself");
             }
-            P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
+            P.Ui(() => InlineChatPlugin.InlinePanel.HideChat());
         }
 
         [Fact]

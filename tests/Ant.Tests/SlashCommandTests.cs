@@ -2,7 +2,6 @@ using System.Reflection;
 using Eto.Forms;
 using EtoHeadless;
 using GH_Plugin.InlineChat;
-using GH_Plugin.InlineChat.Commands.Utilities;
 using GH_Plugin.InlineChat.SDK.Mappers;
 using GH_Plugin.InlineChat.Tools.DefinitionEditor;
 using Grasshopper.Kernel;
@@ -29,12 +28,9 @@ namespace Ant.Tests
 
         internal static TextArea Input => PanelField<TextArea>("_inputArea");
 
-        /// <summary>Opens the panel with Shift+/ on the canvas (the output goes to canvas panels: no chat window is the output).</summary>
+        /// <summary>Opens the panel with Shift+/ on the canvas.</summary>
         internal static void OpenPanel()
         {
-            // A command run from the chat window leaves that window as the output of every later
-            // command; the panel's jobs start from a canvas where no chat window is the output.
-            CommandUtilities.ActiveChatOutput = null;
             P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
             P.Ui(() => InlineChatPlugin.InlinePanel.HideChat());
             P.Ui(() => P.Host.PressKey(WinKeys.OemQuestion | WinKeys.Shift));
@@ -213,6 +209,7 @@ namespace Ant.Tests
         [Fact]
         public void Feedback_IsSentToTheBackend_AndThanked()
         {
+            ChatWindowTests.Send(ChatWindowTests.FreshChat(), "Hello", "Ask");   // after a chat prompt the panel still answers on the canvas
             P.SignIn();
             P.ClearDocument();
 
@@ -226,10 +223,13 @@ namespace Ant.Tests
         public void Test_ReportsTheConfiguredBackendAsAvailable()
         {
             P.ClearDocument();
+            var settings = GH_Plugin.InlineChat.Configuration.DevelopmentSettings.Instance;
+            settings.BackendUrl = "http://127.0.0.1:1";     // not the one the dev settings select
 
             Run("/test");
 
             WaitForPanel("=== Backend Connection Test ===", "Backend URL: " + P.Backend.BaseUrl, "Backend is AVAILABLE");
+            settings.BackendUrl = P.Backend.BaseUrl;
         }
 
         [Fact]

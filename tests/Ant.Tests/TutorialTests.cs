@@ -39,6 +39,16 @@ namespace Ant.Tests
                 Assert.Contains("please type:\n\n/edit Create a hexagon", P.Ui(() => InstructionPanel().UserText));
                 Assert.Equal(sent, P.Backend.Requests.Count(r => r.Path == backendPath));
             }
+            else
+            {
+                // With the backend down the command fails: the tutorial stays on its step.
+                var settings = GH_Plugin.InlineChat.Configuration.DevelopmentSettings.Instance;
+                settings.BackendUrlLocal = "http://127.0.0.1:" + Backend.BackendServer.FindFreePort();
+                var step = Submit(commands[0]);
+                SlashCommandTests.WaitForPanel("Backend service is not available");
+                settings.BackendUrlLocal = P.Backend.BaseUrl;
+                Assert.Equal(step, P.Ui(() => TutorialManager.Instance.CurrentStep));
+            }
 
             foreach (var command in commands)
             {
@@ -52,7 +62,7 @@ namespace Ant.Tests
             Assert.Contains("Tutorial Complete!", P.Ui(() => InstructionPanel().UserText));
             Assert.True(P.Ui(() => P.Document.Objects.Any(o => o.NickName == madeAtEnd || ScriptMapper.ExtractScriptContent(o).Content.Contains(madeAtEnd))), madeAtEnd + " on the canvas");
 
-            P.Ui(() => TutorialManager.Instance.ExitTutorial());
+            P.Ui(() => P.Host.PressKey(Keys.Escape));      // as its panel says
             Assert.Null(P.Ui(() => InstructionPanel()));
             Assert.Equal(TutorialStep.NotStarted, TutorialManager.Instance.CurrentStep);
         }

@@ -28,6 +28,12 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
         public static IChatOutput ActiveChatOutput { get; set; } = null;
 
         /// <summary>
+        /// Set when the running command answers with an error or ends with a failed status; the
+        /// executor clears it before each command and hands the outcome to the tutorial.
+        /// </summary>
+        public static bool CommandFailed { get; set; }
+
+        /// <summary>
         /// Shows the "Conversation getting long" notice
         /// when the backend reports that older messages were dropped from the
         /// provided context. Keys off <see cref="ContextInfoResponse.WindowedMessages"/>.
@@ -58,6 +64,7 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
         /// </summary>
         public static GH_Panel CreatePanelWithMessage(GH_Canvas canvas, string message, string title = null, PointF? chatLocation = null, string currentCommand = null)
         {
+            CommandFailed |= title == "Error" || title == "Limit reached";
             try
             {
                 if (ActiveChatOutput != null)
@@ -175,6 +182,7 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
         /// </summary>
         public static GH_Panel UpdatePanelMessage(GH_Panel panel, GH_Canvas canvas, string message, string title = null, string currentCommand = null, PointF? originalLocation = null)
         {
+            CommandFailed |= title == "Error" || title == "Limit reached";
 
             // If chat output is active, update the last assistant message
             if (ActiveChatOutput != null)
