@@ -27,6 +27,13 @@ namespace GH_Plugin.InlineChat.Authentication
         private GrasshopperUserInfo _userInfo;
         private string _firstName;
         private string _lastName;
+        private bool _requiresFullProfile;
+        private string _country;
+        private AccountTypeKind _accountType;
+        private string _vatId;
+        private bool _acceptTerms;
+        private string _termsUrl;
+        private string _privacyUrl;
 
         // UI Components
         private DynamicLayout _contentLayout;
@@ -36,6 +43,10 @@ namespace GH_Plugin.InlineChat.Authentication
         private TextBox _otpTextBox;
         private TextBox _firstNameTextBox;
         private TextBox _lastNameTextBox;
+        private DropDown _countryDropDown;
+        private DropDown _accountTypeDropDown;
+        private TextBox _vatIdTextBox;
+        private CheckBox _acceptTermsCheckBox;
         private Button _primaryButton;
         private Button _secondaryButton;
         private Label _errorLabel;
@@ -57,7 +68,7 @@ namespace GH_Plugin.InlineChat.Authentication
         // Form dimensions
         private const int FORM_WIDTH = 400;
         private const int FORM_MIN_HEIGHT = 250;
-        private const int FORM_MAX_HEIGHT = 450;
+        private const int FORM_MAX_HEIGHT = 560;
         private const int DRAG_HANDLE_HEIGHT = 16;
 
         // Callback protection - ensure callback only called once
@@ -405,7 +416,8 @@ namespace GH_Plugin.InlineChat.Authentication
 
         /// <summary>
         /// Reached before any code is sent, for both new accounts and existing accounts with an
-        /// incomplete profile. The names collected here travel later with the verify request.
+        /// incomplete profile. The names collected here, and the full profile when the server asks
+        /// for it, travel later with the verify request.
         /// </summary>
         private void BuildProfileUI()
         {
@@ -430,7 +442,9 @@ namespace GH_Plugin.InlineChat.Authentication
             // Message
             _messageLabel = new Label
             {
-                Text = _isNewUser
+                Text = _requiresFullProfile
+                    ? "Please complete your account details to continue using Ant."
+                    : _isNewUser
                     ? "Please enter your name to create your account. We'll then send a verification code to your email."
                     : "Please enter your name to complete your profile.",
                 Wrap = WrapMode.Word,
@@ -471,6 +485,52 @@ namespace GH_Plugin.InlineChat.Authentication
             };
             lastNameLayout.Add(_lastNameTextBox);
             _contentLayout.Add(lastNameLayout);
+
+            // The full profile (RequiresFullProfile): country, account type with a VAT ID for a
+            // business, and the terms.
+            if (_requiresFullProfile)
+            {
+                var countryLayout = new DynamicLayout();
+                countryLayout.Spacing = new Size(0, 4);
+                var countryLabel = new Label { Text = "Country" };
+                if (PlatformHelper.IsWindows) countryLabel.TextColor = Colors.Black; // Windows only
+                countryLayout.Add(countryLabel);
+                _countryDropDown = new DropDown { Width = 350 };
+                foreach (var country in CountryList.All)
+                    _countryDropDown.Items.Add(country.Name, country.Code);
+                countryLayout.Add(_countryDropDown);
+                _contentLayout.Add(countryLayout);
+
+                var accountLayout = new DynamicLayout();
+                accountLayout.Spacing = new Size(10, 4);
+                var accountTypeLabel = new Label { Text = "Account Type" };
+                var vatIdLabel = new Label { Text = "VAT ID" };
+                if (PlatformHelper.IsWindows) accountTypeLabel.TextColor = vatIdLabel.TextColor = Colors.Black; // Windows only
+                _accountTypeDropDown = new DropDown { Width = 150 };
+                _accountTypeDropDown.Items.Add("Personal", "personal");
+                _accountTypeDropDown.Items.Add("Business", "business");
+                _accountTypeDropDown.SelectedKey = "personal";
+                _vatIdTextBox = new TextBox { PlaceholderText = "e.g. DE123456789", Width = 190 };
+                // The VAT ID is shown for a business only.
+                vatIdLabel.Visible = _vatIdTextBox.Visible = false;
+                _accountTypeDropDown.SelectedIndexChanged += (s, e) =>
+                    vatIdLabel.Visible = _vatIdTextBox.Visible = _accountTypeDropDown.SelectedKey == "business";
+                accountLayout.AddRow(accountTypeLabel, vatIdLabel);
+                accountLayout.AddRow(_accountTypeDropDown, _vatIdTextBox);
+                _contentLayout.Add(accountLayout);
+
+                _acceptTermsCheckBox = new CheckBox { Text = "I agree to the" };
+                var termsLink = new LinkButton { Text = "Terms & Conditions" };
+                termsLink.Click += (s, e) => { if (!string.IsNullOrEmpty(_termsUrl)) Application.Instance.Open(_termsUrl); };
+                var privacyLink = new LinkButton { Text = "Privacy Policy" };
+                privacyLink.Click += (s, e) => { if (!string.IsNullOrEmpty(_privacyUrl)) Application.Instance.Open(_privacyUrl); };
+                _contentLayout.Add(new StackLayout
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 4,
+                    Items = { _acceptTermsCheckBox, termsLink, new Label { Text = "and" }, privacyLink }
+                });
+            }
 
             // Error label
             _errorLabel = new Label
@@ -644,14 +704,14 @@ namespace GH_Plugin.InlineChat.Authentication
             {
                 LoginDialogState.Email => 280,
                 LoginDialogState.Otp => 320,
-                LoginDialogState.ProfileCompletion => 380,
+                LoginDialogState.ProfileCompletion => _requiresFullProfile ? 540 : 380,
                 LoginDialogState.AlreadyConfigured => FORM_MIN_HEIGHT,
                 LoginDialogState.Success => FORM_MIN_HEIGHT,
                 _ => FORM_MIN_HEIGHT
             };
 
-            // Heights are capped at FORM_MAX_HEIGHT. For example, a state set to 500 would get a
-            // 450-pixel-tall form.
+            // Heights are capped at FORM_MAX_HEIGHT. For example, a state set to 600 would get a
+            // 560-pixel-tall form.
             Size = new Size(FORM_WIDTH, Math.Min(height, FORM_MAX_HEIGHT));
         }
 
@@ -691,12 +751,15 @@ namespace GH_Plugin.InlineChat.Authentication
                 return;
             }
 
-            // A missing account and an incomplete profile both go to the name step first. The code
-            // is only sent after the names are given, so the setup request can carry them.
+            // A missing account and an incomplete profile both go to the profile step first. The
+            // code is only sent after the profile is given, so the setup request can carry it.
             if (!checkResponse.AccountExists || checkResponse.RequiresProfileCompletion)
             {
                 // New user or incomplete profile - go to profile completion first
                 _isNewUser = !checkResponse.AccountExists;
+                _requiresFullProfile = checkResponse.RequiresFullProfile;
+                _termsUrl = checkResponse.TermsUrl;
+                _privacyUrl = checkResponse.PrivacyUrl;
                 SetLoading(false);
                 _currentState = LoginDialogState.ProfileCompletion;
                 BuildStateUI();
@@ -761,19 +824,32 @@ namespace GH_Plugin.InlineChat.Authentication
                 LastName = _lastName
             };
 
+            // Country, account type, VAT ID and terms are sent only when the server asked for the
+            // full profile.
+            if (_requiresFullProfile)
+            {
+                request.CountryCode = _country;
+                request.AccountType = _accountType;
+                request.VatId = _vatId;
+                request.AcceptTerms = _acceptTerms;
+            }
+
             var response = await _apiClient.SetupAsync(request);
 
             SetLoading(false);
 
             if (response.Success)
             {
-                // A successful verify can still send the user back to the name step. The Otp state
-                // is then left without calling CompleteSetup.
+                // A successful verify can still send the user back to the profile step, with the
+                // full profile forced on. The Otp state is then left without calling CompleteSetup.
+                // Terms and privacy links are replaced only by non-empty ones.
                 if (response.RequiresProfileCompletion)
                 {
-                    // New user needs to complete profile (shouldn't happen here, but handle it)
                     _isNewUser = response.IsNewUser;
                     _userInfo = response.User;
+                    _requiresFullProfile = true;
+                    if (!string.IsNullOrEmpty(response.ProfileStatus?.TermsUrl)) _termsUrl = response.ProfileStatus.TermsUrl;
+                    if (!string.IsNullOrEmpty(response.ProfileStatus?.PrivacyUrl)) _privacyUrl = response.ProfileStatus.PrivacyUrl;
                     _currentState = LoginDialogState.ProfileCompletion;
                     BuildStateUI();
                 }
@@ -836,7 +912,27 @@ namespace GH_Plugin.InlineChat.Authentication
                 return;
             }
 
-            // Stored only after both names pass validation, so a half-filled form never reaches
+            if (_requiresFullProfile)
+            {
+                if (string.IsNullOrWhiteSpace(_countryDropDown?.SelectedKey))
+                {
+                    ShowError("Please select your country.");
+                    return;
+                }
+
+                if (_acceptTermsCheckBox?.Checked != true)
+                {
+                    ShowError("Please accept the Terms & Conditions and Privacy Policy.");
+                    return;
+                }
+
+                _country = _countryDropDown.SelectedKey;
+                _accountType = _accountTypeDropDown.SelectedKey == "business" ? AccountTypeKind.Business : AccountTypeKind.Personal;
+                _vatId = _vatIdTextBox.Text?.Trim();
+                _acceptTerms = true;
+            }
+
+            // Stored only after every field passes validation, so a half-filled form never reaches
             // the setup request.
             _firstName = firstName;
             _lastName = lastName;
@@ -854,8 +950,8 @@ namespace GH_Plugin.InlineChat.Authentication
         }
 
         /// <summary>
-        /// Going back discards the names and the new-user flag. A different email gets its own
-        /// account check, with no names carried over from the previous address.
+        /// Going back discards the names and the new-user and full-profile flags. A different email
+        /// gets its own account check, with no names carried over from the previous address.
         /// </summary>
         private void OnBackToEmailClick(object sender, EventArgs e)
         {
@@ -863,6 +959,7 @@ namespace GH_Plugin.InlineChat.Authentication
             _firstName = null;
             _lastName = null;
             _isNewUser = false;
+            _requiresFullProfile = false;
             _currentState = LoginDialogState.Email;
             BuildStateUI();
         }

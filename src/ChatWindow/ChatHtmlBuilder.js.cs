@@ -2095,7 +2095,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             var err = el('div', 'auth-error'); err.id = 'auth-error'; inner.appendChild(err);
             inner.appendChild(primaryBtn('Verify', function() { window.ant.post('authSubmitOtp', { otp: getOtp(boxes) }); }));
 
-            startCountdown((p && p.expiresInSeconds) || 0);
+            startCountdown((p && p.otpExpiresInSeconds) || 0);
             setTimeout(function() { try { boxes[0].focus(); } catch (e) {} }, 0);
         }
         function getOtp(boxes) {
@@ -2156,7 +2156,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         function renderProfile(inner, p) {
             // When requireProfile is set the form collects the full required profile
             // (country / account type / VAT / terms). Otherwise it's the legacy name-only form.
-            var requireProfile = !!(p && p.requireProfile);
+            var requireProfile = !!(p && p.requiresFullProfile);
             var accountMode = !!(p && p.accountMode); // command-time (already authenticated) vs login-time
 
             inner.appendChild(el('div', 'auth-title',

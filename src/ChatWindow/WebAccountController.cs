@@ -199,7 +199,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             // earlier status message is reset.
             var dto = new
             {
-                variant = "ProfileCompletion",
+                state = "ProfileCompletion",
                 ready = true,
                 showBack = true,
                 error = "",
@@ -210,7 +210,8 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 vatId = _status?.VatId ?? "",
                 termsUrl = _status?.TermsUrl ?? "",
                 privacyUrl = _status?.PrivacyUrl ?? "",
-                countries = CountryList.All.Select(c => new { code = c.Code, label = c.Name })
+                requiresFullProfile = true,
+                countries = CountryList.All.Select(c => new { code = c.Code, name = c.Name })
             };
             _panel.SetAuthState(JsonConvert.SerializeObject(dto));
         }

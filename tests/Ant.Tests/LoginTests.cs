@@ -18,27 +18,36 @@ namespace Ant.Tests
         private static readonly PluginHost P = PluginHost.Instance;
 
         [Fact]
-        public void ToolbarDialog_SignsIn_AndTheNextAskSendsTheKey()
+        public void ToolbarDialog_SignsUp_AndTheNextAskSendsTheKey()
         {
-            const string email = "dialog@example.com";
-            P.SignIn(email);   // an existing account with a complete profile
+            const string email = "new-in-dialog@example.com";
             P.SignOut();
 
             var dialog = OpenDialog();
-            Set(dialog, "_emailTextBox", "new-in-dialog@example.com");
-            Click(dialog, "_primaryButton");
-            PluginHost.WaitFor(() => State(dialog) == LoginDialogState.ProfileCompletion, "the new account's profile step");
+            for (int i = 0; i < 2; i++)   // the second time after "Change email"
+            {
+                if (i == 1) Handler(dialog, "OnBackToEmailClick");
+                Set(dialog, "_emailTextBox", email);
+                Click(dialog, "_primaryButton");
+                PluginHost.WaitFor(() => State(dialog) == LoginDialogState.ProfileCompletion, "the new account's profile step");
+            }
             Assert.True(P.Ui(() => Field<bool>(dialog, "_isNewUser")));
-            Handler(dialog, "OnBackToEmailClick");   // "Change email"
-
-            Set(dialog, "_emailTextBox", email);
+            Set(dialog, "_firstNameTextBox", "Ada");
+            Set(dialog, "_lastNameTextBox", "Lovelace");
+            Set(dialog, "_vatIdTextBox", "CZ12345678");
+            P.Ui(() =>
+            {
+                Field<DropDown>(dialog, "_countryDropDown").SelectedKey = "CZ";
+                Field<DropDown>(dialog, "_accountTypeDropDown").SelectedKey = "business";
+                Field<CheckBox>(dialog, "_acceptTermsCheckBox").Checked = true;
+            });
             Click(dialog, "_primaryButton");
             PluginHost.WaitFor(() => State(dialog) == LoginDialogState.Otp, "the code step");
             // The countdown starts from the code's lifetime and counts down.
             PluginHost.WaitFor(() => P.Ui(() => Field<Label>(dialog, "_countdownLabel").Text) == "Code expires in 9:59", "the countdown");
 
             Click(dialog, "_secondaryButton");   // Resend: only the new code counts
-            PluginHost.WaitFor(() => P.Backend.Requests.Count(r => r.Path == "/api/auth/request-otp" && r.Body.Contains(email)) == 3, "the resent code");
+            PluginHost.WaitFor(() => P.Backend.Requests.Count(r => r.Path == "/api/auth/request-otp" && r.Body.Contains(email)) == 2, "the resent code");
             PluginHost.WaitFor(() => State(dialog) == LoginDialogState.Otp && P.Ui(() => Field<Button>(dialog, "_primaryButton").Enabled), "the code step again");
             Set(dialog, "_otpTextBox", P.Backend.OtpFor(email));
             Click(dialog, "_primaryButton");
@@ -65,6 +74,7 @@ namespace Ant.Tests
             Post(wv, "authSubmitEmail", new { email });
             var profile = WaitDispatch(wv, n, "setAuthState", s => (string)s["state"] == "ProfileCompletion", "the new account's profile step");
             Assert.True((bool)profile["isNewUser"] && (bool)profile["requiresFullProfile"]);
+            AssertPageReads(wv, "state", "requiresFullProfile", "countries", "otpExpiresInSeconds");
             Post(wv, "authCompleteProfile", new { firstName = "Ada", lastName = "Lovelace", country = "CZ", accountType = "personal", vatId = "", acceptTerms = true });
             var otp = WaitDispatch(wv, n, "setAuthState", s => (string)s["state"] == "Otp", "the code step");
             Assert.Equal(600, (int)otp["otpExpiresInSeconds"]);
@@ -119,8 +129,9 @@ namespace Ant.Tests
                 P.Backend.CurrentTermsVersion = "2";   // the accepted terms are now out of date
                 int n = Dispatched(wv).Count;
                 Post(wv, "submitPrompt", new { text = "/ask what is on the canvas?", mode = "ask" });
-                var form = WaitDispatch(wv, n, "setAuthState", s => (string)s["variant"] == "ProfileCompletion", "the profile completion view");
+                var form = WaitDispatch(wv, n, "setAuthState", s => (string)s["state"] == "ProfileCompletion", "the profile completion view");
                 Assert.Equal("CZ", (string)form["country"]);
+                Assert.True((bool)form["requiresFullProfile"] && form["countries"][0]["name"] != null);
 
                 Post(wv, "authCompleteProfile", new { firstName = "Test", lastName = "User", country = "CZ", accountType = "personal", vatId = "", acceptTerms = true });
                 PluginHost.WaitFor(() => P.Ui(() => HeadlessPlatform.ScriptsOf(wv).Any(x => x.Contains("your profile is complete"))), "the profile completed message");
@@ -216,6 +227,13 @@ namespace Ant.Tests
             Post(wv, "authBack");
             PluginHost.WaitFor(() => !AuthenticationManager.Instance.IsLoginFlowActive, "the chat view");
             P.Ui(() => InlineChatPlugin.ChatManager.HideChat());
+        }
+
+        /// <summary>The page's own script (chat.js, next to the page) reads each name off the pushed state.</summary>
+        private static void AssertPageReads(WebView wv, params string[] names)
+        {
+            var js = File.ReadAllText(Path.Combine(Path.GetDirectoryName(P.Ui(() => wv.Url.LocalPath)), "chat.js"));
+            Assert.All(names, name => Assert.Contains("(p && p." + name + ")", js));
         }
 
         private static WebView OpenChat()
