@@ -530,11 +530,12 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 {
                     detail = await client.GetConversationDetailAsync(conversationId);
 
-                    // On a failed load the current conversation is left untouched; only an error
-                    // message is appended.
+                    // On a failed load the current conversation is left untouched; as in the catch
+                    // below, the busy state ShowLoading set is cleared and an error message appended.
                     if (!detail.Success || detail.Messages == null)
                     {
                         HideLoading();
+                        Application.Instance?.AsyncInvoke(() => { _session.IsProcessing = false; _messagePanel.SetComposerProcessing(false); });
                         AddMessage(new ChatMessage(MessageRole.Error, detail.ErrorMessage ?? "Failed to load conversation."));
                         return;
                     }

@@ -312,7 +312,11 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 _session.CurrentRunId = _commandExecutor.RunId;
 
                 StopRunIdWatcher();
-                _eventPoller?.Stop();
+                // The run's remaining events (all of them when it ended before polling began) are
+                // fetched and rendered once before polling stops.
+                if (_chatForm != null && !string.IsNullOrEmpty(_commandExecutor.RunId))
+                    StartEventPoller(_commandExecutor.RunId);
+                _eventPoller?.FetchRemainingAndStop();
 
                 RefreshUsageAsync();
 
@@ -362,16 +366,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     // No id yet: keep waiting for the next tick.
                     if (string.IsNullOrEmpty(id)) return;
 
-                    // The poller is created once per form, bound to the form that exists at that moment,
-                    // and reused for later runs. Only its mode flags and run id change per
-                    // command.
-                    if (_eventPoller == null)
-                        _eventPoller = new CommandEventPoller(new BackendApiClient(), _chatForm);
-                    // Mode flags are set from the current command before Start. Build runs enable
-                    // build mode; ask runs receive tool events only.
-                    _eventPoller.IsBuildMode = string.Equals(_commandExecutor.CurrentCommand, "build", StringComparison.OrdinalIgnoreCase);
-                    _eventPoller.ToolEventsOnly = string.Equals(_commandExecutor.CurrentCommand, "ask", StringComparison.OrdinalIgnoreCase);
-                    _eventPoller.Start(id);
+                    StartEventPoller(id);
                     // One-shot: once polling has started for this run id, the watcher's job is
                     // done.
                     StopRunIdWatcher();
@@ -383,6 +378,20 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 }
             };
             _runIdWatcher.Start();
+        }
+
+        private void StartEventPoller(string id)
+        {
+            // The poller is created once per form, bound to the form that exists at that moment,
+            // and reused for later runs. Only its mode flags and run id change per
+            // command.
+            if (_eventPoller == null)
+                _eventPoller = new CommandEventPoller(new BackendApiClient(), _chatForm);
+            // Mode flags are set from the current command before Start. Build runs enable
+            // build mode; ask runs receive tool events only.
+            _eventPoller.IsBuildMode = string.Equals(_commandExecutor.CurrentCommand, "build", StringComparison.OrdinalIgnoreCase);
+            _eventPoller.ToolEventsOnly = string.Equals(_commandExecutor.CurrentCommand, "ask", StringComparison.OrdinalIgnoreCase);
+            _eventPoller.Start(id);
         }
 
         private void StopRunIdWatcher()

@@ -125,10 +125,30 @@ namespace GH_Plugin.InlineChat.Services
         }
 
         /// <summary>
-        /// async void because it is an event handler; every exception is caught inside, since
-        /// nothing could observe one.
+        /// Fetches and renders the run's remaining events once, then stops. Called as the command
+        /// ends: the events written last, and all of a run shorter than the first tick, come
+        /// after the last tick.
         /// </summary>
-        private async void OnTimerElapsed(object sender, EventArgs e)
+        public async void FetchRemainingAndStop()
+        {
+            var runId = _runId;
+            // Stop drops the timer and any tick still awaiting a fetch that may predate those
+            // events; the one fetch below then continues from the same cursor.
+            Stop();
+            _runId = runId;
+            _cts = new CancellationTokenSource();
+            await PollAsync();
+            // Queued after the render, as for a terminal status; a newer run's polling is left alone.
+            Eto.Forms.Application.Instance?.AsyncInvoke(() => { if (_runId == runId) Stop(); });
+        }
+
+        private async void OnTimerElapsed(object sender, EventArgs e) => await PollAsync();
+
+        /// <summary>
+        /// One fetch and render. Every exception is caught inside, since the timer's async void
+        /// handler could not observe one.
+        /// </summary>
+        private async Task PollAsync()
         {
             if (_isFetching) return; // skip overlapping fetch
             if (string.IsNullOrEmpty(_runId) || _cts == null) return;

@@ -187,13 +187,14 @@ namespace Ant.Tests
         [Fact]
         public void BuildMode_BuildsFromThePrompt_AndUpdatesTheBuildCardFromRunEvents()
         {
-            // Each Build answer takes a while, as a language model's does, so the run outlives the event poller's first ticks.
-            P.Backend.BuildLatency = TimeSpan.FromMilliseconds(1500);
             try
             {
                 // Closing another document gives the chat a new window; each run's events reach the window of its time.
                 for (int run = 0; run < 2; run++)
                 {
+                    // The first run's Build answers take a while, as a language model's do, so it outlives the event
+                    // poller's first ticks; the second's come at once, so it ends before any tick.
+                    P.Backend.BuildLatency = TimeSpan.FromMilliseconds(1500 * (1 - run));
                     P.Ui(() => Grasshopper.Instances.DocumentServer.RemoveDocument(Grasshopper.Instances.DocumentServer.AddNewDocument()));
                     PluginHost.WaitFor(() => Form == null, "the chat window disposed with the document");
                     BuildWithLiveCard();
@@ -214,7 +215,11 @@ namespace Ant.Tests
             Assert.Contains("Add a Number Slider then a Circle", planner.Body);
             WaitScript(webView, scripts, s => s.Contains("renderBuildPlan") && s.Contains("Add Circle"), "the plan drawn from the plan_outlined event", 30000);
             WaitScript(webView, scripts, s => s.Contains("updateBuildStepState") && s.Contains("active"), "a step marked active from its dispatch event", 30000);
-            WaitScript(webView, scripts, s => s.Contains("finishBuildCard") && s.Contains("success\\\":true"), "the finished build card", 30000);
+            int done = 0;
+            foreach (var i in new[] { 0, 1 })
+                done = HeadlessPlatform.ScriptsOf(webView).ToList().IndexOf(WaitScript(webView, scripts, s => s.Contains("updateBuildStepState")
+                    && s.Contains($"index\\\":{i},\\\"state\\\":\\\"done"), $"step {i + 1} done", 30000));
+            WaitScript(webView, done, s => s.Contains("finishBuildCard") && s.Contains("success\\\":true"), "the card finished after its steps", 30000);
             Assert.Contains(P.Backend.Requests.Skip(requests), r => r.Path.EndsWith("/events"));
             Assert.True(P.Ui(() => P.Document.Objects.Any(o => o.Name == "Circle")));
         }
@@ -307,6 +312,12 @@ namespace Ant.Tests
             Post(webView, "deleteConversation", new { id });
             WaitRequest(requests, "DELETE", "/api/conversations/" + id, "the delete");
             Assert.DoesNotContain(id, WaitScript(webView, scripts, s => s.Contains("setHistory"), "the reloaded list"));
+
+            // A pick the backend no longer has fails and leaves the chat free for the next prompt.
+            scripts = Mark(webView);
+            Post(webView, "selectConversation", new { id });
+            WaitScript(webView, scripts, s => s.Contains("Conversation not found"), "the failed pick");
+            Send(webView, "Still there?", "Ask");
         }
 
         private static string WaitChips(WebView webView, int from, string name)
