@@ -193,8 +193,9 @@ namespace GH_Plugin.InlineChat.Testing
                 }
 
                 // Full dbinfo pipeline: componentGuid -> proxy -> GetComponentInfoByProxy
-                // (the exact same call the chat build path makes for its {guid:info} database).
-                var actualJson = BuildAndSerialize(selection);
+                // (the exact same call the chat build path makes for its {guid:info} database),
+                // with the machine's assembly paths reduced to file names.
+                var actualJson = ResponseNormalizer.NormalizeAssemblyLocations(BuildAndSerialize(selection));
 
                 if (mode == Mode.Generate)
                     return WriteBaseline(scenarioId, suite.SuiteName, actualJson, projectRoot);

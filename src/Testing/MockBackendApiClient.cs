@@ -37,39 +37,8 @@ namespace GH_Plugin.InlineChat.Testing
         /// <remarks>Takes the real client's optional arguments (as AskCommand passes them) and ignores them.</remarks>
         public Task<BackendResponse> SendAskCommandAsync(string schemaInformation, string userPrompt, string systemInformation, bool skipGuardian = false, string conversationId = null, IEnumerable<string> selectedPluginNames = null, string userMessageId = null, IEnumerable<string> attachedFileIds = null, bool databaseInitRequired = false, string componentsDatabase = null, string runId = null, IEnumerable<string> selectedSubPluginNames = null, System.Threading.CancellationToken cancellationToken = default)
         {
-            // Parse schema if it's a JSON string
-            object parsedSchema = schemaInformation;
-            // Falling back to the raw string means non-JSON schema text still ends up in the
-            // payload as a quoted string instead of failing the request.
-            try
-            {
-                if (!string.IsNullOrWhiteSpace(schemaInformation))
-                {
-                    // Deserializing lets a JSON schema be embedded as a nested object, so the
-                    // serialized payload does not carry it as an escaped string.
-                    parsedSchema = JsonConvert.DeserializeObject(schemaInformation);
-                }
-            }
-            catch
-            {
-                parsedSchema = schemaInformation;
-            }
-
-            // Parse system info if it's a JSON string
-            object parsedSystemInfo = systemInformation;
-            try
-            {
-                // Null, empty or whitespace input is kept as given, so a null schema serializes as
-                // JSON null.
-                if (!string.IsNullOrWhiteSpace(systemInformation))
-                {
-                    parsedSystemInfo = JsonConvert.DeserializeObject(systemInformation);
-                }
-            }
-            catch
-            {
-                parsedSystemInfo = systemInformation;
-            }
+            object parsedSchema = ParseJsonOrKeep(schemaInformation);
+            object parsedSystemInfo = ParseJsonOrKeep(systemInformation);
 
             // Build the ask payload, named as the real client's request fields
             var payload = new
@@ -81,6 +50,57 @@ namespace GH_Plugin.InlineChat.Testing
             };
 
             return CaptureRequestAndReturnMockResponse("ask", payload);
+        }
+
+        /// <summary>
+        /// Mock implementation of SendExplainCommandAsync that captures the request instead of sending HTTP.
+        /// </summary>
+        public Task<BackendResponse> SendExplainCommandAsync(string schemaInformation, string userPrompt, bool skipGuardian = false, System.Threading.CancellationToken cancellationToken = default)
+        {
+            var payload = new
+            {
+                Command = "explain",
+                SchemaInformation = ParseJsonOrKeep(schemaInformation),
+                UserPrompt = userPrompt ?? string.Empty
+            };
+
+            return CaptureRequestAndReturnMockResponse("explain", payload);
+        }
+
+        /// <summary>
+        /// Mock implementation of SendScriptOrchestrateAsync that captures the request instead of sending HTTP.
+        /// </summary>
+        /// <remarks>As for ask, the database and conversation arguments are not captured.</remarks>
+        public Task<BackendResponse> SendScriptOrchestrateAsync(string userPrompt, string schemaInformation, bool databaseInitRequired, string componentsDatabase, string conversationId = null, System.Threading.CancellationToken cancellationToken = default)
+        {
+            var payload = new
+            {
+                Command = "script",
+                UserPrompt = userPrompt ?? string.Empty,
+                SchemaInformation = ParseJsonOrKeep(schemaInformation)
+            };
+
+            return CaptureRequestAndReturnMockResponse("script/orchestrate", payload);
+        }
+
+        /// <summary>
+        /// Parses JSON text so the payload embeds it as a nested object rather than an escaped
+        /// string. Non-JSON text is kept as a quoted string instead of failing the request, and
+        /// null, empty or whitespace input is kept as given (a null serializes as JSON null).
+        /// </summary>
+        private static object ParseJsonOrKeep(string text)
+        {
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(text))
+                {
+                    return JsonConvert.DeserializeObject(text);
+                }
+            }
+            catch
+            {
+            }
+            return text;
         }
 
         /// <summary>

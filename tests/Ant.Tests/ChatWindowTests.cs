@@ -380,9 +380,10 @@ namespace Ant.Tests
         public void PluginPicker_ListsInstalledPlugins_AndSendsTheSelectedOnes()
         {
             // Another plug-in is installed; the chat window built after a document is closed reads the catalog again.
+            var beam = new Grasshopper.Kernel.GH_ObjectProxy(() => new KarambaBeam(), Guid.NewGuid());
             P.Ui(() =>
             {
-                Grasshopper.Instances.ComponentServer.AddProxy(new Grasshopper.Kernel.GH_ObjectProxy(() => new KarambaBeam(), Guid.NewGuid()));
+                Grasshopper.Instances.ComponentServer.AddProxy(beam);
                 var extra = Grasshopper.Instances.DocumentServer.AddNewDocument();
                 Grasshopper.Instances.DocumentServer.RemoveDocument(extra);
             });
@@ -405,6 +406,8 @@ namespace Ant.Tests
             scripts = Mark(webView);
             Post(webView, "removePlugin", new { id = "karamba3d" });
             WaitScript(webView, scripts, s => s.Contains("setSelectedPlugins") && s.Contains("selected\\\":[]"), "the plugin removed");
+            // Uninstalled again: /unittest --payload compares the installed libraries with its baseline.
+            P.Ui(() => Grasshopper.Instances.ComponentServer.ObjectProxies.Remove(beam));
         }
 
         [Fact]
