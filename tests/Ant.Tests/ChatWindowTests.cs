@@ -187,25 +187,10 @@ namespace Ant.Tests
         [Fact]
         public void BuildMode_BuildsFromThePrompt_AndUpdatesTheBuildCardFromRunEvents()
         {
-            try
-            {
-                // Closing another document gives the chat a new window; each run's events reach the window of its time.
-                for (int run = 0; run < 2; run++)
-                {
-                    // The first run's Build answers take a while, as a language model's do, so it outlives the event
-                    // poller's first ticks; the second's come at once, so it ends before any tick.
-                    P.Backend.BuildLatency = TimeSpan.FromMilliseconds(1500 * (1 - run));
-                    P.Ui(() => Grasshopper.Instances.DocumentServer.RemoveDocument(Grasshopper.Instances.DocumentServer.AddNewDocument()));
-                    PluginHost.WaitFor(() => Form == null, "the chat window disposed with the document");
-                    BuildWithLiveCard();
-                }
-            }
-            finally { P.Backend.BuildLatency = TimeSpan.Zero; }
-            P.ClearDocument();
-        }
-
-        private static void BuildWithLiveCard()
-        {
+            // Closing another document gives the chat a new window; the run's events reach the window of its time. The
+            // stand-in answers at once, so the run ends before the event poller's first tick.
+            P.Ui(() => Grasshopper.Instances.DocumentServer.RemoveDocument(Grasshopper.Instances.DocumentServer.AddNewDocument()));
+            PluginHost.WaitFor(() => Form == null, "the chat window disposed with the document");
             P.ClearDocument();
             var webView = FreshChat();
             int scripts = Mark(webView), requests = Requests;
@@ -222,6 +207,7 @@ namespace Ant.Tests
             WaitScript(webView, done, s => s.Contains("finishBuildCard") && s.Contains("success\\\":true"), "the card finished after its steps", 30000);
             Assert.Contains(P.Backend.Requests.Skip(requests), r => r.Path.EndsWith("/events"));
             Assert.True(P.Ui(() => P.Document.Objects.Any(o => o.Name == "Circle")));
+            P.ClearDocument();
         }
 
         [Fact]

@@ -31,8 +31,8 @@ namespace Ant.Tests
 
         /// <summary>
         /// The plug-in reads HOME and dev-settings.json once per process, also from tests that run its
-        /// code without the host (e.g. HostDocumentTests); so the private HOME and the backend are set
-        /// up as the test assembly loads, before any test runs.
+        /// code without the host; so the private HOME and the backend are set up as the test assembly
+        /// loads, before any test runs.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void PrepareEnvironment()

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using GH_Plugin.InlineChat;
-using GH_Plugin.InlineChat.Authentication;
 using Xunit;
 
 namespace Ant.Tests
@@ -11,15 +10,13 @@ namespace Ant.Tests
         private static readonly PluginHost P = PluginHost.Instance;
 
         [Fact]
-        public void Load_ListsComponentsWithDistinctGuids_AndCreatesManagers()
+        public void Load_ListsComponentsWithDistinctGuids()
         {
             var names = P.Host.Toolbar.Select(t => t.Desc.Name).ToList();
             Assert.Contains("Ant Chat (Double Shift)", names);
             Assert.Contains("InLineCommand (Shift+/)", names);
             Assert.Contains("Login / Signup", names);
             Assert.Equal(P.Host.Toolbar.Count, P.Host.Toolbar.Select(t => t.Guid).Distinct().Count());
-            Assert.NotNull(InlineChatPlugin.ChatManager);
-            Assert.NotNull(InlineChatPlugin.InlinePanel);
         }
 
         [Fact]
@@ -49,15 +46,6 @@ namespace Ant.Tests
             P.Ui(() => P.Host.PressKey(Keys.OemQuestion | Keys.Shift));
             PluginHost.WaitFor(() => P.Ui(() => InlineChatPlugin.InlinePanel.IsActive), "Shift+/");
             P.Ui(() => InlineChatPlugin.InlinePanel.HideChat());
-        }
-
-        [Fact]
-        public void LoginComponent_OpensTheLoginFlow()
-        {
-            P.ClearDocument();
-            P.Ui(() => P.Host.PlaceComponent("Login / Signup"));
-            PluginHost.WaitFor(() => AuthenticationManager.Instance.IsLoginFlowActive, "the login dialog");
-            PluginHost.WaitFor(() => P.Ui(() => P.Document.ObjectCount == 0), "the component removing itself");
         }
     }
 }

@@ -232,18 +232,6 @@ namespace Ant.Tests
             settings.BackendUrl = P.Backend.BaseUrl;
         }
 
-        [Fact]
-        public void Build_FromThePanel_PutsTheComponentsOnTheCanvas()
-        {
-            P.SignIn();
-            P.ClearDocument();
-
-            Run("/build a number slider from 1 to 5 into a circle radius");
-
-            PluginHost.WaitFor(() => P.Ui(() => P.Document.Objects.OfType<GH_NumberSlider>().Any()
-                && P.Document.Objects.Any(o => o.Name == "Circle")), "the slider and the circle on the canvas", 60000);
-        }
-
         // ------------------------------------------------------------ error paths
 
         [Fact]

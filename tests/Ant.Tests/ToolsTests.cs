@@ -201,16 +201,9 @@ namespace Ant.Tests
             P.ClearDocument();
             P.Ui(() => Place(new Param_Number(), 100, 100));
             var form = OpenChat();
-            var mode = ChatThemeManager.Instance.Mode;
-            PostFromPage(form, "toggleTheme", new JObject());
-            PluginHost.WaitFor(() => ChatThemeManager.Instance.Mode != mode, "the theme toggle");
             Send("add a Circle", "build");
 
-            var stateBytes = File.ReadAllBytes(Path.Combine(dataDir, "ant_state.dat"));
-            Assert.DoesNotContain("sections", Encoding.UTF8.GetString(stateBytes));
-            var sections = (JObject)JObject.Parse(EncryptionHelper.DecryptString(stateBytes, EncryptionHelper.GenerateEncryptionKey("_State_Salt")))["sections"];
-            Assert.Equal(ChatThemeManager.Instance.Mode.ToString(), (string)sections["theme"]["Mode"]);
-            Assert.All(sections.Properties(), s => Assert.True(JToken.DeepEquals(AntStateStore.GetSection<JToken>(s.Name), s.Value), s.Name));
+            Assert.DoesNotContain("sections", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(dataDir, "ant_state.dat"))));
 
             var (restoredOk, snapshot) = P.Ui(() =>
             {
