@@ -54,8 +54,6 @@ namespace Backend
         /// <summary>The terms version a profile must have accepted to count as complete.</summary>
         public string CurrentTermsVersion { get; set; } = "1";
 
-        public string LastOtp { get; private set; }
-
         private readonly List<LoggedRequest> _requestLog = new List<LoggedRequest>();
 
         /// <summary>Every request served so far, in order (read-only copy, for tests to see what a client sent).</summary>
@@ -68,7 +66,6 @@ namespace Backend
         {
             public string Method { get; internal set; }
             public string Path { get; internal set; }
-            public string Query { get; internal set; }
             public string Body { get; internal set; }
             public string ApiKey { get; internal set; }
         }
@@ -176,7 +173,7 @@ namespace Backend
 
         private sealed class Message
         {
-            public string Id, Role, Content, Mode, RunId;
+            public string Id, Role, Content, Mode;
             public DateTime CreatedAt = DateTime.UtcNow;
             public List<string> AttachmentFileIds = new List<string>();
         }
@@ -186,7 +183,6 @@ namespace Backend
             public string Id, FileName;
             public long Size;
             public DateTime UploadedAt = DateTime.UtcNow;
-            public byte[] Bytes;
         }
 
         private sealed class Run
@@ -265,7 +261,7 @@ namespace Backend
                     try { req.Json = JToken.Parse(Encoding.UTF8.GetString(req.Body)); }
                     catch (JsonException ex) { reply = Fail(400, "Body is not JSON: " + ex.Message); goto send; }
                 }
-                lock (_requestLog) _requestLog.Add(new LoggedRequest { Method = req.Method, Path = req.Path, Query = ctx.Request.Url.Query, Body = Encoding.UTF8.GetString(req.Body), ApiKey = ctx.Request.Headers["X-API-KEY"] });
+                lock (_requestLog) _requestLog.Add(new LoggedRequest { Method = req.Method, Path = req.Path, Body = Encoding.UTF8.GetString(req.Body), ApiKey = ctx.Request.Headers["X-API-KEY"] });
                 if (BuildLatency > TimeSpan.Zero && req.Method == "POST" && req.Path.StartsWith("/api/commands/build/", StringComparison.Ordinal))
                     Thread.Sleep(BuildLatency);
                 lock (_gate) reply = Route(req);
@@ -444,7 +440,6 @@ namespace Backend
             _random.GetBytes(b);
             string code = (BitConverter.ToUInt32(b, 0) % 1000000).ToString("D6", CultureInfo.InvariantCulture);
             _otps[email] = new PendingOtp { Code = code, Expires = DateTime.UtcNow.AddSeconds(OtpLifetimeSeconds), Remaining = OtpAttempts };
-            LastOtp = code;
             Say($"one-time code for {email}: {code} (valid {OtpLifetimeSeconds / 60} minutes)");
             return Json(new { success = true, message = $"A code was sent to {email}.", expiresInSeconds = OtpLifetimeSeconds, remainingAttempts = OtpAttempts });
         }
@@ -633,9 +628,9 @@ namespace Backend
             return c;
         }
 
-        private static Message AddMessage(Conversation c, string role, string content, string mode, string id = null, IEnumerable<string> files = null, string runId = null)
+        private static Message AddMessage(Conversation c, string role, string content, string mode, string id = null, IEnumerable<string> files = null)
         {
-            var msg = new Message { Id = string.IsNullOrEmpty(id) ? NewId() : id, Role = role, Content = content, Mode = mode, RunId = runId };
+            var msg = new Message { Id = string.IsNullOrEmpty(id) ? NewId() : id, Role = role, Content = content, Mode = mode };
             if (files != null) msg.AttachmentFileIds.AddRange(files);
             c.Messages.Add(msg);
             c.LastMessageAt = msg.CreatedAt;
@@ -710,7 +705,7 @@ namespace Backend
             if (keep > 0 && run != null)
             {
                 var kept = run.Summaries.Take(keep).Select((s, i) => $"- Step {i + 1}: {s}");
-                AddMessage(c, "assistant", "Kept " + keep + " build step(s):\n" + string.Join("\n", kept), "build", runId: run.Id);
+                AddMessage(c, "assistant", "Kept " + keep + " build step(s):\n" + string.Join("\n", kept), "build");
             }
             return Json(new { success = true, removedMessages = dropped.Count, keptSteps = keep });
         }
@@ -732,7 +727,7 @@ namespace Backend
                 return new Reply(422, new { reason = $"Files of type '{(ext.Length == 0 ? "(none)" : ext)}' are not accepted (accepted: {string.Join(" ", UploadExtensions)})." });
 
             var c = ConversationFor(r.Account, conversationId, name);
-            var stored = new StoredFile { Id = NewId(), FileName = name, Size = file.Data.Length, Bytes = file.Data };
+            var stored = new StoredFile { Id = NewId(), FileName = name, Size = file.Data.Length };
             c.Files.Add(stored);
             return Json(new { fileId = stored.Id, conversationId = c.Id, fileName = name, sizeBytes = stored.Size });
         }
@@ -821,7 +816,7 @@ namespace Backend
             run = NewRun(a, mode, runId);
             conv = ConversationFor(a, r.Str("ConversationId"), prompt);
             var files = (r.Tok("AttachedFileIds") as JArray)?.Select(t => t.ToString()).ToList();
-            var userMsg = AddMessage(conv, "user", prompt, mode, r.Str("UserMessageId"), files, run.Id);
+            var userMsg = AddMessage(conv, "user", prompt, mode, r.Str("UserMessageId"), files);
             run.ConversationId = conv.Id; run.UserMessageId = userMsg.Id; run.Prompt = prompt; run.Schema = r.Str("SchemaInformation") ?? "";
             Emit(run, "phase_started", new { phase = "planning" });
             return null;
@@ -866,7 +861,7 @@ namespace Backend
 
         private Reply CompleteAsk(Run run, Conversation conv, string answer, int inputChars, string dbError, bool forAsk)
         {
-            AddMessage(conv, "assistant", answer, "ask", runId: run.Id);
+            AddMessage(conv, "assistant", answer, "ask");
             run.Status = "complete";
             run.Phase = "validating";
             run.PendingToolCallId = null;
@@ -1031,7 +1026,7 @@ namespace Backend
             string summary = string.Join(" ", run.Summaries.Where(s => s.Length > 0));
             string final = text ?? $"Built “{Backend.Planner.Shorten(run.Prompt, 80)}” in {run.Plan.Count} step(s):\n" +
                 string.Join("\n", run.Plan.Select((s, i) => $"- {s.Label}: {(i < run.Summaries.Count ? run.Summaries[i] : "not run")}"));
-            AddMessage(conv, "assistant", final, "build", runId: run.Id);
+            AddMessage(conv, "assistant", final, "build");
             run.Status = "complete";
             run.Phase = "validating";
             Emit(run, "complete", new { steps = run.Plan.Count });

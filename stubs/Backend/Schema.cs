@@ -24,7 +24,6 @@ namespace Backend
         public string Value;
         public string Code;
         public int Order;
-        public bool Source;
         public bool Sink;
         public List<string> Errors = new List<string>();
         public List<string> Warnings = new List<string>();
@@ -92,7 +91,6 @@ namespace Backend
                 Value = (string)o["val"],
                 Code = (string)o["code"],
                 Order = o["order"]?.Type == JTokenType.Integer ? (int)o["order"] : 0,
-                Source = o["src"]?.Type == JTokenType.Boolean && (bool)o["src"],
                 Sink = o["sink"]?.Type == JTokenType.Boolean && (bool)o["sink"],
             };
             c.Errors = ReadMessages(o["err"]);

@@ -5,7 +5,7 @@
 // code share one UI thread as in Rhino. Without one (plain xunit, whose contexts are not UI threads)
 // the platform runs its own UI thread: AsyncInvoke queues to it in order, and Invoke runs inline
 // there or is sent to it and waited for, so all UI work stays on one thread. Tests can run their own
-// UI steps there with Application.Instance.Invoke(...) and wait with HeadlessPlatform.WaitForIdle().
+// UI steps there with Application.Instance.Invoke(...).
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
@@ -18,7 +18,6 @@ namespace EtoHeadless
         readonly SynchronizationContext _context;
         readonly Thread _uiThread;
         readonly BlockingCollection<Action> _queue;
-        int _pending;
 
         internal HeadlessDispatcher(SynchronizationContext context)
         {
@@ -51,7 +50,6 @@ namespace EtoHeadless
                 _context.Post(_ => Run(action), null);
                 return;
             }
-            Interlocked.Increment(ref _pending);
             _queue.Add(action);
         }
 
@@ -95,34 +93,14 @@ namespace EtoHeadless
             while (running())
             {
                 if (_queue.TryTake(out var action, 10))
-                    Execute(action);
+                    Run(action);
             }
-        }
-
-        internal bool WaitForIdle(int timeoutMs)
-        {
-            if (_queue == null || IsUiThread)
-                return true;
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (Volatile.Read(ref _pending) > 0)
-            {
-                if (DateTime.UtcNow > until)
-                    return false;
-                Thread.Sleep(5);
-            }
-            return true;
         }
 
         void Loop()
         {
             foreach (var action in _queue.GetConsumingEnumerable())
-                Execute(action);
-        }
-
-        void Execute(Action action)
-        {
-            try { Run(action); }
-            finally { Interlocked.Decrement(ref _pending); }
+                Run(action);
         }
 
         static void Run(Action action)

@@ -69,9 +69,6 @@ namespace EtoHeadless
             => (Application.Instance?.Platform as HeadlessPlatform)?.Dispatcher
                ?? throw new InvalidOperationException("HeadlessPlatform.Initialize() has not been called.");
 
-        /// <summary>Waits until the UI queue is empty (own UI thread only). False on timeout.</summary>
-        public static bool WaitForIdle(int timeoutMs = 10000) => CurrentDispatcher.WaitForIdle(timeoutMs);
-
         /// <summary>
         /// The page navigates to <paramref name="url"/> (e.g. an <c>antbridge://</c> message): raises
         /// DocumentLoading on the UI thread and returns whether the code cancelled the navigation.

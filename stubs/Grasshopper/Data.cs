@@ -14,9 +14,7 @@ namespace Grasshopper.Kernel.Data
     {
         readonly int[] _indices;
 
-        public GH_Path() : this(0) { }
         public GH_Path(params int[] indices) { _indices = indices == null || indices.Length == 0 ? new[] { 0 } : (int[])indices.Clone(); }
-        public GH_Path(GH_Path other) : this(other._indices) { }
 
         public GH_Path AppendElement(int index) => new GH_Path(_indices.Concat(new[] { index }).ToArray());
 
@@ -147,13 +145,6 @@ namespace Grasshopper.Kernel.Types
         public abstract string TypeName { get; }
         public virtual object ScriptVariable() => m_value;
 
-        public virtual bool CastFrom(object source)
-        {
-            if (source is GH_Goo<T> goo) source = goo.Value;
-            if (source is T t) { m_value = t; return true; }
-            return false;
-        }
-
         public override string ToString() => m_value == null ? "<null>" : Convert.ToString(m_value, CultureInfo.InvariantCulture);
     }
 
@@ -162,7 +153,7 @@ namespace Grasshopper.Kernel.Types
         public GH_Number() { }
         public GH_Number(double value) : base(value) { }
         public override string TypeName => "Number";
-        public override bool CastFrom(object source)
+        public bool CastFrom(object source)
         {
             if (source is IGH_Goo g) source = g.ScriptVariable();
             switch (source)
@@ -190,13 +181,6 @@ namespace Grasshopper.Kernel.Types
         public GH_String() { m_value = ""; }
         public GH_String(string value) : base(value) { }
         public override string TypeName => "Text";
-        public override bool CastFrom(object source)
-        {
-            if (source is IGH_Goo g) { m_value = g.ToString(); return true; }
-            if (source == null) return false;
-            m_value = Convert.ToString(source, CultureInfo.InvariantCulture);
-            return true;
-        }
         public override string ToString() => m_value ?? "";
     }
 
@@ -237,7 +221,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Plane : GH_Goo<Plane>
     {
         public GH_Plane() { m_value = Plane.WorldXY; }
-        public GH_Plane(Plane value) : base(value) { }
         public override string TypeName => "Plane";
         public override string ToString() => "O(" + m_value.Origin + ") Z(" + m_value.ZAxis + ")";
     }
@@ -245,7 +228,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Interval : GH_Goo<Interval>
     {
         public GH_Interval() { }
-        public GH_Interval(Interval value) : base(value) { }
         public override string TypeName => "Domain";
         public override string ToString() => GH_Point.Fmt(m_value.T0) + " To " + GH_Point.Fmt(m_value.T1);
     }
@@ -253,7 +235,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Line : GH_Goo<Line>
     {
         public GH_Line() { }
-        public GH_Line(Line value) : base(value) { }
         public override string TypeName => "Line";
         public override string ToString() => "Line (L:" + GH_Point.Fmt(m_value.Length) + ")";
     }
@@ -261,7 +242,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Circle : GH_Goo<Circle>
     {
         public GH_Circle() { }
-        public GH_Circle(Circle value) : base(value) { }
         public override string TypeName => "Circle";
         public override string ToString() => "Circle (R:" + GH_Point.Fmt(m_value.Radius) + ")";
     }
@@ -269,7 +249,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Curve : GH_Goo<Curve>
     {
         public GH_Curve() { }
-        public GH_Curve(Curve value) : base(value) { }
         public override string TypeName => "Curve";
         public override string ToString() => m_value == null ? "Null Curve" : "Curve";
     }
@@ -277,8 +256,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Surface : GH_Goo<Brep>
     {
         public GH_Surface() { }
-        public GH_Surface(Brep value) : base(value) { }
-        public GH_Surface(Surface value) : base(value?.ToBrep()) { }
         public override string TypeName => "Surface";
         public override string ToString() => m_value == null ? "Null Surface" : "Untrimmed Surface";
     }
@@ -286,7 +263,6 @@ namespace Grasshopper.Kernel.Types
     public class GH_Brep : GH_Goo<Brep>
     {
         public GH_Brep() { }
-        public GH_Brep(Brep value) : base(value) { }
         public override string TypeName => "Brep";
         public override string ToString() => m_value == null ? "Null Brep" : (m_value.IsSolid ? "Closed Brep" : "Open Brep");
     }
@@ -294,16 +270,8 @@ namespace Grasshopper.Kernel.Types
     public class GH_Mesh : GH_Goo<Mesh>
     {
         public GH_Mesh() { }
-        public GH_Mesh(Mesh value) : base(value) { }
         public override string TypeName => "Mesh";
         public override string ToString() => m_value == null ? "Null Mesh" : $"Mesh (V:{m_value.Vertices.Count} F:{m_value.Faces.Count})";
-    }
-
-    public class GH_ObjectWrapper : GH_Goo<object>
-    {
-        public GH_ObjectWrapper() { }
-        public GH_ObjectWrapper(object value) : base(value) { }
-        public override string TypeName => m_value == null ? "Null" : m_value.GetType().Name;
     }
 
     /// <summary>Text form of plain goo for the stand-in's archive (numbers, integers, text, booleans, colours, points, vectors).</summary>

@@ -16,7 +16,6 @@ namespace GH_IO.Serialization
 
     public interface GH_IWriter
     {
-        string Name { get; }
         void SetString(string name, string value);
         void SetInt32(string name, int value);
         void SetDouble(string name, double value);
@@ -32,8 +31,6 @@ namespace GH_IO.Serialization
 
     public interface GH_IReader
     {
-        string Name { get; }
-        int Index { get; }
         bool ItemExists(string name);
         string GetString(string name);
         int GetInt32(string name);
@@ -194,26 +191,13 @@ namespace GH_IO.Serialization
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
             return Deserialize_Binary(File.ReadAllBytes(path));
         }
-
-        public bool WriteToFile(string path, bool overwrite, bool createBackup)
-        {
-            if (File.Exists(path))
-            {
-                if (!overwrite) return false;
-                if (createBackup) File.Copy(path, path + "_bak", true);
-            }
-            File.WriteAllBytes(path, Serialize_Binary());
-            return true;
-        }
     }
 }
 
 namespace GH_IO.Types
 {
+    /// <summary>Kept so the namespace, which the plug-in names in a using directive, exists.</summary>
     public struct GH_Version
     {
-        public int major, minor, revision;
-        public GH_Version(int major, int minor, int revision) { this.major = major; this.minor = minor; this.revision = revision; }
-        public override string ToString() => major + "." + minor + "." + revision;
     }
 }

@@ -42,16 +42,10 @@ namespace Grasshopper.GUI.Canvas
 
         /// <summary>Control coordinates to canvas coordinates.</summary>
         public PointF UnprojectPoint(PointF point) => new PointF((point.X - Tx.X) / Zoom, (point.Y - Tx.Y) / Zoom);
-
-        /// <summary>Canvas coordinates to control coordinates.</summary>
-        public PointF ProjectPoint(PointF point) => new PointF(point.X * Zoom + Tx.X, point.Y * Zoom + Tx.Y);
     }
 
     public class GH_CanvasDocumentChangedEventArgs : EventArgs
     {
-        public GH_CanvasDocumentChangedEventArgs(GH_Document oldDocument, GH_Document newDocument) { OldDocument = oldDocument; NewDocument = newDocument; }
-        public GH_Document OldDocument { get; }
-        public GH_Document NewDocument { get; }
     }
 
     public class GH_Canvas : Control
@@ -71,14 +65,11 @@ namespace Grasshopper.GUI.Canvas
             set
             {
                 if (_document == value) return;
-                var old = _document;
                 _document = value;
-                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs(old, value));
+                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs());
                 Invalidate();
             }
         }
-
-        public bool IsDocument => _document != null;
 
         public event EventHandler<GH_CanvasDocumentChangedEventArgs> DocumentChanged;
     }
@@ -86,9 +77,9 @@ namespace Grasshopper.GUI.Canvas
 
 namespace Grasshopper.GUI.Script
 {
-    /// <summary>Marks a script editor; the stand-in has no script editor window.</summary>
+    /// <summary>Marks a script editor; the stand-in has no script editor window. Kept so the namespace,
+    /// which the plug-in names in a using directive, exists.</summary>
     public interface IGH_ScriptEditor
     {
-        string Text { get; set; }
     }
 }

@@ -65,7 +65,6 @@ namespace Grasshopper.Kernel
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_ParameterSide { Input, Output }
     public enum GH_DataMapping { None, Flatten, Graft }
-    public enum GH_ParamKind { unknown, floating, input, output }
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
     public enum GH_ObjectType { CompiledObject, UserObject, ClusterObject }
     public enum GH_ProcessStep { PreProcess, Process, PostProcess }
@@ -89,8 +88,6 @@ namespace Grasshopper.Kernel
 
     public class GH_SolutionEventArgs : EventArgs
     {
-        public GH_SolutionEventArgs(GH_Document document) { Document = document; }
-        public GH_Document Document { get; }
     }
 
     // ---------------------------------------------------------------- interfaces
@@ -119,15 +116,12 @@ namespace Grasshopper.Kernel
         void AddedToDocument(GH_Document document);
         void RemovedFromDocument(GH_Document document);
         void NewInstanceGuid();
-        void NewInstanceGuid(Guid uuid);
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
     {
         bool Locked { get; set; }
-        GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
-        void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
         void ClearRuntimeMessages();
         void CollectData();
         void ComputeData();
@@ -152,7 +146,6 @@ namespace Grasshopper.Kernel
         void RemoveSource(IGH_Param source);
         void RemoveAllSources();
         GH_ParamAccess Access { get; set; }
-        GH_ParamKind Kind { get; }
         Type Type { get; }
         string TypeName { get; }
         bool Optional { get; set; }
@@ -177,7 +170,6 @@ namespace Grasshopper.Kernel
         RectangleF Bounds { get; set; }
         bool Selected { get; set; }
         IGH_DocumentObject DocObject { get; }
-        IGH_Attributes Parent { get; set; }
         IGH_Attributes GetTopLevel { get; }
         PointF InputGrip { get; }
         PointF OutputGrip { get; }
@@ -205,7 +197,6 @@ namespace Grasshopper.Kernel
 
     public class GH_InstanceDescription : IGH_InstanceDescription
     {
-        public GH_InstanceDescription() { }
         public GH_InstanceDescription(string name, string nickname, string description, string category, string subCategory)
         {
             Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subCategory;
@@ -231,9 +222,6 @@ namespace Grasshopper.Kernel
         {
             Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subCategory;
         }
-
-        protected GH_DocumentObject(IGH_InstanceDescription tag)
-            : this(tag?.Name, tag?.NickName, tag?.Description, tag?.Category, tag?.SubCategory) { }
 
         public Guid InstanceGuid => _instanceGuid;
         public virtual string Name { get; set; }
@@ -277,8 +265,6 @@ namespace Grasshopper.Kernel
         }
 
         public virtual GH_Document OnPingDocument() => m_document;
-
-        public virtual void OnObjectChanged(string change) { }
 
         /// <summary>The stand-in's layout size of the object on the canvas.</summary>
         internal virtual SizeF LayoutSize => new SizeF(50f, 20f);
@@ -331,12 +317,7 @@ namespace Grasshopper.Kernel
         protected GH_ActiveObject(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory) { }
 
-        protected GH_ActiveObject(IGH_InstanceDescription tag) : base(tag) { }
-
         public virtual bool Locked { get; set; }
-
-        public GH_RuntimeMessageLevel RuntimeMessageLevel =>
-            _messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : _messages.Max(m => m.Key);
 
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) =>
             _messages.Where(m => m.Key == level).Select(m => m.Value).ToList();
@@ -386,9 +367,6 @@ namespace Grasshopper.Kernel
             Access = access;
         }
 
-        protected GH_Param(IGH_InstanceDescription tag) : base(tag) { }
-        protected GH_Param(IGH_InstanceDescription tag, GH_ParamAccess access) : base(tag) { Access = access; }
-
         /// <summary>The component that owns this parameter, if it is a component input or output.</summary>
         internal IGH_Component OwnerComponent { get; set; }
         IGH_Component IGH_ParamLinks.OwnerComponent { get => OwnerComponent; set => OwnerComponent = value; }
@@ -415,10 +393,6 @@ namespace Grasshopper.Kernel
             Toggle("Reverse", Reverse, () => Reverse = !Reverse);
             return true;
         }
-
-        public GH_ParamKind Kind =>
-            OwnerComponent == null ? GH_ParamKind.floating
-            : OwnerComponent.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output;
 
         public Type Type => typeof(T);
 
@@ -542,20 +516,7 @@ namespace Grasshopper.Kernel
         protected GH_PersistentParam(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory, GH_ParamAccess.item) { }
 
-        protected GH_PersistentParam(IGH_InstanceDescription tag) : base(tag) { }
-
         public GH_Structure<T> PersistentData => _persistent;
-
-        public void SetPersistentData(params object[] values)
-        {
-            _persistent.Clear();
-            foreach (var v in values)
-            {
-                var goo = GH_Convert.ToGoo(v);
-                if (goo is T t) _persistent.Append(t);
-                else if (goo != null && ConvertGoo(goo) is T c) _persistent.Append(c);
-            }
-        }
 
         protected override void CollectOwnData()
         {
@@ -588,11 +549,8 @@ namespace Grasshopper.Kernel
 
         public GH_ComponentParamServer(IGH_Component owner) { _owner = owner; }
 
-        public IGH_Component Owner => _owner;
         public List<IGH_Param> Input { get; } = new List<IGH_Param>();
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
-
-        public IGH_Param this[int index] => index < Input.Count ? Input[index] : Output[index - Input.Count];
 
         public bool RegisterInputParam(IGH_Param param) => RegisterInputParam(param, Input.Count);
         public bool RegisterOutputParam(IGH_Param param) => RegisterOutputParam(param, Output.Count);
@@ -748,8 +706,6 @@ namespace Grasshopper.Kernel
         {
             readonly GH_Component _owner;
             internal GH_InputParamManager(GH_Component owner) { _owner = owner; }
-            public int ParamCount => _owner.Params.Input.Count;
-            public IGH_Param this[int index] => _owner.Params.Input[index];
 
             public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
             {
@@ -763,8 +719,6 @@ namespace Grasshopper.Kernel
         {
             readonly GH_Component _owner;
             internal GH_OutputParamManager(GH_Component owner) { _owner = owner; }
-            public int ParamCount => _owner.Params.Output.Count;
-            public IGH_Param this[int index] => _owner.Params.Output[index];
 
             public int AddParameter(IGH_Param param, string name, string nickname, string description, GH_ParamAccess access)
             {
@@ -792,7 +746,7 @@ namespace Grasshopper.Kernel
 
         public GH_Document()
         {
-            UndoServer = new GH_UndoServer(this);
+            UndoServer = new GH_UndoServer();
         }
 
         public static bool EnableSolutions
@@ -869,8 +823,6 @@ namespace Grasshopper.Kernel
             return null;
         }
 
-        public IGH_Component FindComponent(Guid id) => FindObject(id, true) as IGH_Component;
-
         public List<IGH_DocumentObject> SelectedObjects() =>
             _objects.Where(o => o.Attributes != null && o.Attributes.Selected).ToList();
 
@@ -908,13 +860,13 @@ namespace Grasshopper.Kernel
         {
             if (!EnableSolutions) return;
             SolutionState = GH_ProcessStep.PreProcess;
-            SolutionStart?.Invoke(this, new GH_SolutionEventArgs(this));
+            SolutionStart?.Invoke(this, new GH_SolutionEventArgs());
             SolutionState = GH_ProcessStep.Process;
             var done = new HashSet<IGH_ActiveObject>();
             foreach (var obj in ActiveObjects())
                 Solve(obj, done, new HashSet<IGH_ActiveObject>());
             SolutionState = GH_ProcessStep.PostProcess;
-            SolutionEnd?.Invoke(this, new GH_SolutionEventArgs(this));
+            SolutionEnd?.Invoke(this, new GH_SolutionEventArgs());
         }
 
         void Solve(IGH_ActiveObject obj, HashSet<IGH_ActiveObject> done, HashSet<IGH_ActiveObject> visiting)
@@ -1185,7 +1137,6 @@ namespace Grasshopper.Kernel
         }
 
         public List<IGH_ObjectProxy> ObjectProxies => _proxies;
-        public List<GH_AssemblyInfo> Libraries => _libraries;
 
         public void AddProxy(IGH_ObjectProxy proxy)
         {
@@ -1264,37 +1215,9 @@ namespace Grasshopper.Kernel
         public GH_AssemblyInfo FindAssembly(Guid id) => _libraries.FirstOrDefault(l => l.Id == id);
     }
 
-    /// <summary>Conversions between plain values and goo, and data tree archiving, used by the stand-in's own objects.</summary>
+    /// <summary>Data tree archiving, used by the stand-in's own objects.</summary>
     public static class GH_Convert
     {
-        public static IGH_Goo ToGoo(object value)
-        {
-            switch (value)
-            {
-                case null: return null;
-                case IGH_Goo goo: return goo;
-                case double d: return new GH_Number(d);
-                case float f: return new GH_Number(f);
-                case decimal m: return new GH_Number((double)m);
-                case int i: return new GH_Integer(i);
-                case long l: return new GH_Integer((int)l);
-                case bool b: return new GH_Boolean(b);
-                case string s: return new GH_String(s);
-                case Color c: return new GH_Colour(c);
-                case Rhino.Geometry.Point3d p: return new GH_Point(p);
-                case Rhino.Geometry.Vector3d v: return new GH_Vector(v);
-                case Rhino.Geometry.Plane pl: return new GH_Plane(pl);
-                case Rhino.Geometry.Interval iv: return new GH_Interval(iv);
-                case Rhino.Geometry.Line ln: return new GH_Line(ln);
-                case Rhino.Geometry.Circle ci: return new GH_Circle(ci);
-                case Rhino.Geometry.Curve cv: return new GH_Curve(cv);
-                case Rhino.Geometry.Brep br: return new GH_Brep(br);
-                case Rhino.Geometry.Surface sf: return new GH_Surface(sf);
-                case Rhino.Geometry.Mesh me: return new GH_Mesh(me);
-                default: return new GH_ObjectWrapper(value);
-            }
-        }
-
         internal static void WriteStructure<T>(GH_IWriter writer, GH_Structure<T> data) where T : class, IGH_Goo
         {
             writer.SetInt32("PathCount", data.PathCount);

@@ -11,7 +11,6 @@ namespace Rhino
     {
         public static Version Version => new Version(8, 0, 0, 0);
         public static DateTime BuildDate => new DateTime(2024, 1, 1);
-        public static void WriteLine(string message) => Console.WriteLine(message);
     }
 
     public class RhinoDoc
@@ -26,7 +25,6 @@ namespace Rhino
         }
 
         public ViewTable Views { get; } = new ViewTable();
-        public string Name { get; set; } = "Untitled";
     }
 }
 
@@ -46,7 +44,6 @@ namespace Rhino.Display
         public Size Size { get; set; } = new Size(640, 480);
 
         public Bitmap CaptureToBitmap() => new Bitmap(Size.Width, Size.Height);
-        public Bitmap CaptureToBitmap(Size size) => new Bitmap(size.Width, size.Height);
     }
 }
 

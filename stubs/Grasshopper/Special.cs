@@ -709,7 +709,6 @@ namespace Grasshopper.Kernel.Parameters
         public override Guid ComponentGuid => GH_StandardObjects.IdOf("Param_ScriptVariable");
         public bool AllowTreeAccess { get; set; } = true;
         public GH_TypeHintList TypeHints { get; }
-        public string TypeHintName => _converter?.Name;
 
         internal void SetConverter(GH_TypeHint hint) => _converter = hint;
 
@@ -738,7 +737,6 @@ namespace Grasshopper.Kernel.Graphs
     public interface IGH_Graph
     {
         string Name { get; }
-        Guid GraphTypeID { get; }
         void PrepareForUse();
         double ValueAt(double t);
     }
@@ -746,12 +744,9 @@ namespace Grasshopper.Kernel.Graphs
     /// <summary>A graph on the unit square, mapped to the container's domain.</summary>
     public abstract class GH_AbstractGraph : IGH_Graph
     {
-        bool _prepared;
         protected GH_AbstractGraph(string name) { Name = name; }
         public string Name { get; }
-        public Guid GraphTypeID => GH_StandardObjects.IdOf(GetType().Name);
-        public bool IsPrepared => _prepared;
-        public void PrepareForUse() => _prepared = true;
+        public void PrepareForUse() { }
         public double ValueAt(double t) => Evaluate(Math.Max(0, Math.Min(1, t)));
         protected abstract double Evaluate(double t);
         public override string ToString() => Name;
@@ -792,8 +787,6 @@ namespace Grasshopper.GUI.Gradient
 {
     public class GH_Grip
     {
-        public GH_Grip() { }
-        public GH_Grip(double parameter, Color colour) : this(parameter, colour, colour) { }
         public GH_Grip(double parameter, Color left, Color right) { Parameter = parameter; ColourLeft = left; ColourRight = right; }
 
         public double Parameter { get; set; }

@@ -93,17 +93,6 @@ namespace GrasshopperHost
 
         void RaiseKey(MethodInfo method, KeyEventArgs e) => method.Invoke(Canvas, new object[] { e });
 
-        /// <summary>Runs the window's pending UI work (messages, BeginInvoke and Eto AsyncInvoke) for a while.</summary>
-        public void DoEvents(int milliseconds = 200)
-        {
-            var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            do
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            } while (DateTime.UtcNow < until);
-        }
-
         /// <summary>Adds the toolbar to the window: one button per component, which places it.</summary>
         void BuildToolbar()
         {
