@@ -851,7 +851,7 @@ namespace GH_Plugin.InlineChat.Services
                 ConversationId = conversationId
             };
 
-            return await PostScriptOrchestrateAsync("script/orchestrate", request, cancellationToken);
+            return await SendGenericCommandAsync("script/orchestrate", request, cancellationToken, ReadScriptOrchestrateReply);
         }
 
         public async Task<BackendResponse> ResumeScriptOrchestrateAsync(UI.EditPausedState pausedState, Dictionary<string, UI.ClarificationAnswer> answers, bool skipped, string? additionalSchemaInformation = null, CancellationToken cancellationToken = default)
@@ -864,7 +864,7 @@ namespace GH_Plugin.InlineChat.Services
                 PendingPauseResolutions = BuildResolutionList(pausedState!, mappedAnswers, skipped, additionalSchemaInformation)
             };
 
-            return await PostScriptOrchestrateAsync("script/orchestrate/resume", request, cancellationToken);
+            return await SendGenericCommandAsync("script/orchestrate/resume", request, cancellationToken, ReadScriptOrchestrateReply);
         }
 
         /// <summary>
@@ -887,142 +887,59 @@ namespace GH_Plugin.InlineChat.Services
                 }
             };
 
-            return await PostScriptOrchestrateAsync("script/orchestrate/resume", request, cancellationToken);
+            return await SendGenericCommandAsync("script/orchestrate/resume", request, cancellationToken, ReadScriptOrchestrateReply);
         }
 
         /// <summary>
-        /// Posts a script-orchestrate request or resume. The reply has the edit shape: the plan, the
-        /// definition operations in Response, and the intent fields in AdditionalData.
+        /// Reads a script-orchestrate reply (request or resume). The reply has the edit shape: the
+        /// plan, the definition operations in Response, and the intent fields in AdditionalData.
         /// </summary>
-        private async Task<BackendResponse> PostScriptOrchestrateAsync(string endpoint, object request, CancellationToken cancellationToken = default)
+        private BackendResponse ReadScriptOrchestrateReply(string responseContent)
         {
-            try
+            EditCommandResponse editResponse = JsonConvert.DeserializeObject<EditCommandResponse>(responseContent)!;
+            if (editResponse.PausedState != null)
             {
-                if (!_hasApiKey)
-                {
-                    return new BackendResponse
-                    {
-                        Success = false,
-                        ErrorMessage = "❌ No API key configured\n\nPlease set your API key using Ant's Login / Signup component\n"
-                    };
-                }
-
-                var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
-                HttpResponseMessage response = await _httpClient.PostAsync("/api/commands/" + endpoint, content, cancellationToken);
-                string responseContent = await response.Content.ReadAsStringAsync();
-
-                if (!response.IsSuccessStatusCode)
-                {
-                    string errorMessage;
-                    try
-                    {
-                        errorMessage = JsonConvert.DeserializeObject<EditCommandResponse>(responseContent)?.ErrorMessage ?? $"Backend API error: {response.StatusCode}";
-                    }
-                    catch
-                    {
-                        errorMessage = $"Backend API error: {response.StatusCode} - {responseContent}";
-                    }
-
-                    return new BackendResponse
-                    {
-                        Success = false,
-                        ErrorMessage = errorMessage,
-                        IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
-                        IsRateLimited = response.StatusCode == (HttpStatusCode)429
-                    };
-                }
-
-                EditCommandResponse editResponse = JsonConvert.DeserializeObject<EditCommandResponse>(responseContent)!;
-                if (editResponse.PausedState != null)
-                {
-                    return new BackendResponse
-                    {
-                        Success = true,
-                        IsPaused = true,
-                        PausedState = ConvertEditPausedState(editResponse.PausedState),
-                        ConversationId = editResponse.ConversationId,
-                        RunId = editResponse.RunId ?? editResponse.PausedState.RunId,
-                        Status = editResponse.Status
-                    };
-                }
-
                 return new BackendResponse
                 {
-                    Success = editResponse.Success,
-                    Content = editResponse.Response,
-                    Response = editResponse.Response,
-                    ErrorMessage = editResponse.ErrorMessage,
-                    Plan = editResponse.Plan,
-                    AdditionalData = editResponse.AdditionalData,
-                    TokensUsed = GetTokensUsedFromEdit(editResponse),
-                    Cost = GetCostFromEdit(editResponse),
+                    Success = true,
+                    IsPaused = true,
+                    PausedState = ConvertEditPausedState(editResponse.PausedState),
                     ConversationId = editResponse.ConversationId,
-                    RunId = editResponse.RunId,
+                    RunId = editResponse.RunId ?? editResponse.PausedState.RunId,
                     Status = editResponse.Status
                 };
             }
-            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+
+            return new BackendResponse
             {
-                return new BackendResponse { Success = false, Status = "cancelled", ErrorMessage = "Request cancelled." };
-            }
-            catch (Exception ex)
-            {
-                DevelopmentLogger.LogError("BackendApiClient", ex, "Error calling backend API");
-                return new BackendResponse
-                {
-                    Success = false,
-                    ErrorMessage = "Error communicating with backend: " + ex.Message
-                };
-            }
+                Success = editResponse.Success,
+                Content = editResponse.Response,
+                Response = editResponse.Response,
+                ErrorMessage = editResponse.ErrorMessage,
+                Plan = editResponse.Plan,
+                AdditionalData = editResponse.AdditionalData,
+                TokensUsed = GetTokensUsedFromEdit(editResponse),
+                Cost = GetCostFromEdit(editResponse),
+                ConversationId = editResponse.ConversationId,
+                RunId = editResponse.RunId,
+                Status = editResponse.Status
+            };
         }
 
         public async Task<GeneralCommandBackendResponse> SendGeneralCommandAsync(string userPrompt, CancellationToken cancellationToken = default)
         {
-            try
+            // The reply has a shape of its own, kept as the skeleton reads it; a failure from the
+            // skeleton (error status, no API key, no connection) is copied into that shape.
+            GeneralCommandBackendResponse? reply = null;
+            BackendResponse posted = await SendGenericCommandAsync("general", new { UserPrompt = userPrompt ?? string.Empty }, cancellationToken,
+                responseContent => { reply = JsonConvert.DeserializeObject<GeneralCommandBackendResponse>(responseContent)!; return new BackendResponse(); });
+            return reply ?? new GeneralCommandBackendResponse
             {
-                if (!_hasApiKey)
-                {
-                    return new GeneralCommandBackendResponse
-                    {
-                        Success = false,
-                        ErrorMessage = "❌ No API key configured\n\nPlease set your API key using Ant's Login / Signup component\n"
-                    };
-                }
-
-                var content = new StringContent(JsonConvert.SerializeObject(new { UserPrompt = userPrompt ?? string.Empty }), Encoding.UTF8, "application/json");
-                HttpResponseMessage response = await _httpClient.PostAsync("/api/commands/general", content, cancellationToken);
-                string responseContent = await response.Content.ReadAsStringAsync();
-
-                if (response.IsSuccessStatusCode)
-                    return JsonConvert.DeserializeObject<GeneralCommandBackendResponse>(responseContent)!;
-
-                string errorMessage;
-                try
-                {
-                    errorMessage = JsonConvert.DeserializeObject<GeneralCommandBackendResponse>(responseContent)?.ErrorMessage ?? $"Backend API error: {response.StatusCode}";
-                }
-                catch
-                {
-                    errorMessage = $"Backend API error: {response.StatusCode} - {responseContent}";
-                }
-
-                return new GeneralCommandBackendResponse
-                {
-                    Success = false,
-                    ErrorMessage = errorMessage,
-                    IsAuthenticationError = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden,
-                    IsRateLimited = response.StatusCode == (HttpStatusCode)429
-                };
-            }
-            catch (Exception ex)
-            {
-                DevelopmentLogger.LogError("BackendApiClient", ex, "Error calling backend API");
-                return new GeneralCommandBackendResponse
-                {
-                    Success = false,
-                    ErrorMessage = "Error communicating with backend: " + ex.Message
-                };
-            }
+                Success = false,
+                ErrorMessage = posted.ErrorMessage,
+                IsAuthenticationError = posted.IsAuthenticationError,
+                IsRateLimited = posted.IsRateLimited
+            };
         }
 
         public async Task<bool> IsBackendAvailableAsync()
@@ -1279,7 +1196,9 @@ namespace GH_Plugin.InlineChat.Services
             }
         }
 
-        private async Task<BackendResponse> SendGenericCommandAsync(string endpoint, object request, CancellationToken cancellationToken = default)
+        /// <param name="readReply">Reads a success body of a shape of its own; without it the feedback
+        /// and generic command shapes are read.</param>
+        private async Task<BackendResponse> SendGenericCommandAsync(string endpoint, object request, CancellationToken cancellationToken = default, Func<string, BackendResponse>? readReply = null)
         {
             string? correlationId = null;
             try
@@ -1304,6 +1223,13 @@ namespace GH_Plugin.InlineChat.Services
 
                 if (response.IsSuccessStatusCode)
                 {
+                    if (readReply != null)
+                    {
+                        BackendResponse reply = readReply(responseContent);
+                        DevelopmentLogger.CompleteApiCall(correlationId, true, (int)response.StatusCode, apiDurationMs, null, json.Length, responseContent.Length);
+                        return reply;
+                    }
+
                     // Feedback is tried first in its own response shape. A body that does not
                     // match falls through to the generic shape below and is not treated as an
                     // error.
