@@ -157,11 +157,10 @@ namespace GH_Plugin.InlineChat.Commands
                         // The prompt is stored on the paused state so the clarification flow can
                         // resume with the same request text.
                         pausedState.OriginalUserPrompt = originalUserPrompt;
-                        // The loop exits after handing off; touchedComponentIds goes with it so
-                        // components edited before the pause are still tracked when the run
-                        // resumes.
+                        // The loop exits after handing off; the resumed run goes on in a new loop,
+                        // which starts its own touchedComponentIds.
                         await ShowBuildClarificationAsync(canvas, document, pausedState,
-                            originalUserPrompt, displayNames, touchedComponentIds);
+                            originalUserPrompt, displayNames);
                         return;
                     }
 

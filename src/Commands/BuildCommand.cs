@@ -800,8 +800,7 @@ namespace GH_Plugin.InlineChat.Commands
             GH_Document document,
             EditPausedState pausedState,
             string originalUserPrompt,
-            IReadOnlyList<string> displayNames,
-            HashSet<Guid> allTouchedGuids)
+            IReadOnlyList<string> displayNames)
         {
             // Hand off to the chat UI and let the caller await the user's reply
             // through a TaskCompletionSource. Cancel and skip paths resume the

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GH_Plugin.InlineChat.GraphNetwork.Core;
 using GH_Plugin.InlineChat.GraphNetwork.Utils;
-using GH_Plugin.InlineChat.SDK.Mappers;
-using Grasshopper.Kernel;
 using InlineChat.Logging;
 using Newtonsoft.Json;
 
@@ -581,15 +579,6 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Schema
             }
 
             return schema;
-        }
-
-        /// <summary>
-        /// Compressed schema of every object in the document, as if all were selected.
-        /// </summary>
-        public static CompressedSchema ExtractFromGhDocument(GH_Document document)
-        {
-            var builder = new GraphNetworkBuilder(document, GraphNetworkBuildConfig.Minimal);
-            return ExtractSchema(builder.Build(string.Empty, DocumentMapper.GetAllObjects(document)));
         }
 
         // Selected nodes; all nodes when nothing is selected and the caller asks for it.
