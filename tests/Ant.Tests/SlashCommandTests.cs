@@ -139,7 +139,7 @@ namespace Ant.Tests
             P.SignIn();
             P.ClearDocument();
             AddSliderIntoCircle();
-            Select(o => true);
+            Select(o => false);                                   // nothing selected: the whole definition is sent
             string dir = Path.Combine(P.Home, "ask-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             P.Ui(() => { P.Document.FilePath = Path.Combine(dir, "rings.gh"); });
@@ -148,12 +148,13 @@ namespace Ant.Tests
             {
                 Run("/ask what feeds the circle? --save");
 
-                var answer = WaitForPanel("=== AI Explanation ===", "what feeds the circle?", "Circle", "Saved to:");
+                var answer = WaitForPanel("=== AI Explanation ===", "what feeds the circle?", "Number Slider", "Circle", "Saved to:");
                 var saved = Directory.GetFiles(dir, "rings_ask_*.md").Single();
                 Assert.Contains("Circle", File.ReadAllText(saved));
                 Assert.Contains(saved, answer.UserText);
                 var sent = JObject.Parse(P.Backend.Requests.Last(r => r.Path == "/api/commands/ask").Body);
                 Assert.Equal("what feeds the circle?", (string)sent["UserPrompt"]);   // the flag is not sent
+                Assert.Equal(new[] { "Number Slider", "Circle" }, JObject.Parse((string)sent["SchemaInformation"])["components"].Select(c => (string)c["name"]));
             }
             finally { P.Ui(() => { P.Document.FilePath = null; }); }
         }

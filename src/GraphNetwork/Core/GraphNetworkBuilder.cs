@@ -35,8 +35,9 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Core
         }
 
         /// <summary>
-        /// Null or empty selectedObjects leaves SelectedComponentIds empty. A selected group
-        /// brings its members (and its nested groups' members) into the selection.
+        /// Null or empty selectedObjects scopes SelectedComponentIds to every node, none marked
+        /// selected. A selected group brings its members (and its nested groups' members) into the
+        /// selection.
         /// </summary>
         public DefinitionGraphNetwork Build(string userPrompt = "", List<IGH_DocumentObject> selectedObjects = null)
         {
@@ -71,7 +72,11 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Core
             if (_config.BuildSuperNodes)
                 BuildSuperNodes(groups, network, simpleIds, counters);
 
-            if (selectedObjects != null)
+            if (selectedObjects == null || selectedObjects.Count == 0)
+            {
+                network.SelectedComponentIds = nodeObjects.Select(o => o.InstanceGuid).ToList();
+            }
+            else
             {
                 var selected = new HashSet<Guid>();
                 foreach (var obj in selectedObjects)

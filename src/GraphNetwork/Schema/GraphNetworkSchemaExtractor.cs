@@ -592,12 +592,14 @@ namespace GH_Plugin.InlineChat.GraphNetwork.Schema
             return ExtractSchema(builder.Build(string.Empty, DocumentMapper.GetAllObjects(document)));
         }
 
-        // Selected nodes; all nodes when nothing is selected and the caller asks for it.
+        // Nodes in scope; all nodes when the scope is empty and the caller asks for it. Otherwise
+        // only the nodes marked selected: the builder scopes an empty selection to every node
+        // without marking them.
         private static List<GraphNode> ScopeNodes(DefinitionGraphNetwork network, bool allWhenNoneSelected)
         {
             var selectedIds = new HashSet<Guid>(network.SelectedComponentIds ?? new List<Guid>());
             if (selectedIds.Count == 0 && allWhenNoneSelected) return network.Nodes.Values.ToList();
-            return network.Nodes.Values.Where(n => selectedIds.Contains(n.InstanceGuid)).ToList();
+            return network.Nodes.Values.Where(n => selectedIds.Contains(n.InstanceGuid) && (allWhenNoneSelected || n.IsSelected)).ToList();
         }
 
         // SimpleIds with an incoming / outgoing wire whose other end is also included.
