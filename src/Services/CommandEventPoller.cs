@@ -48,6 +48,8 @@ namespace GH_Plugin.InlineChat.Services
         /// only for newer events.
         /// </summary>
         private int _lastSeq;
+        /// <summary>The run that <see cref="_lastSeq"/> belongs to; Stop clears _runId but not this.</summary>
+        private string _cursorRunId;
         /// <summary>
         /// Set while a fetch is awaited; ticks that fire in the meantime are skipped rather than
         /// queued.
@@ -94,8 +96,10 @@ namespace GH_Plugin.InlineChat.Services
             Stop();
 
             _runId = runId;
-            // A new run starts from sequence zero, so the first poll returns its full history.
-            _lastSeq = 0;
+            // A new run starts from sequence zero, so the first poll returns its full history; the
+            // same run started again (after a terminal status stopped it) goes on from its cursor.
+            if (!string.Equals(_cursorRunId, runId, StringComparison.Ordinal)) _lastSeq = 0;
+            _cursorRunId = runId;
             _cts = new CancellationTokenSource();
 
             _timer = new UITimer { Interval = PollIntervalSeconds };
