@@ -33,6 +33,9 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
         /// </summary>
         public static bool CommandFailed { get; set; }
 
+        /// <summary>An "Error" or "Limit reached" panel answers a failed command.</summary>
+        private static void NoteFailureTitle(string title) => CommandFailed |= title == "Error" || title == "Limit reached";
+
         /// <summary>
         /// Shows the "Conversation getting long" notice
         /// when the backend reports that older messages were dropped from the
@@ -64,7 +67,7 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
         /// </summary>
         public static GH_Panel CreatePanelWithMessage(GH_Canvas canvas, string message, string title = null, PointF? chatLocation = null, string currentCommand = null)
         {
-            CommandFailed |= title == "Error" || title == "Limit reached";
+            NoteFailureTitle(title);
             try
             {
                 if (ActiveChatOutput != null)
@@ -182,7 +185,7 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
         /// </summary>
         public static GH_Panel UpdatePanelMessage(GH_Panel panel, GH_Canvas canvas, string message, string title = null, string currentCommand = null, PointF? originalLocation = null)
         {
-            CommandFailed |= title == "Error" || title == "Limit reached";
+            NoteFailureTitle(title);
 
             // If chat output is active, update the last assistant message
             if (ActiveChatOutput != null)
