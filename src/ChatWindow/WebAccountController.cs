@@ -201,7 +201,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             {
                 state = "ProfileCompletion",
                 ready = true,
-                showBack = true,
+                accountMode = true,
                 error = "",
                 firstName = _status?.FirstName ?? "",
                 lastName = _status?.LastName ?? "",

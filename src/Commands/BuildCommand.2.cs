@@ -38,10 +38,20 @@ namespace GH_Plugin.InlineChat.Commands
             {
                 // A null result from the mapper is treated as an empty selection.
                 var selectedObjects = DocumentMapper.GetSelectedObjects(document)?.ToList() ?? new List<IGH_DocumentObject>();
-                // With nothing selected the builder scopes the schema to the whole definition.
-                var schemaBuilder = new GraphNetworkBuilder(document, GraphNetworkBuildConfig.Minimal);
-                var selectedNetwork = schemaBuilder.Build("", selectedObjects);
-                var schema = GraphNetworkSchemaExtractor.ExtractSchema(selectedNetwork);
+                CompressedSchema schema;
+
+                // With nothing selected the builder is skipped and an empty schema is sent
+                // instead.
+                if (selectedObjects.Count > 0)
+                {
+                    var schemaBuilder = new GraphNetworkBuilder(document, GraphNetworkBuildConfig.Minimal);
+                    var selectedNetwork = schemaBuilder.Build("", selectedObjects);
+                    schema = GraphNetworkSchemaExtractor.ExtractSchema(selectedNetwork);
+                }
+                else
+                {
+                    schema = CompressedSchema.Create();
+                }
 
                 return Task.FromResult((GraphNetworkSchemaExtractor.ToJson(schema),
                     BuildCanvasHelpers.ExtractNonNeighbourGuids(schema)));

@@ -333,7 +333,7 @@ namespace GH_Plugin.InlineChat.Commands
                 "  commands extract (Ask, Edit, and Script all share one schema) for the",
                 "  current selection + optional prompt, and prints the resulting JSON in the",
                 "  chat. Does NOT call the backend. Prompt is optional; defaults to empty.",
-                "  Builds for the selected components, or the whole definition when none are.",
+                "  Builds for the selected components; an empty selection yields an empty schema.",
                 "  A leading ask|edit|script token is still accepted (and ignored) for",
                 "  backwards compatibility.",
                 "    /run schema",
@@ -1621,8 +1621,8 @@ namespace GH_Plugin.InlineChat.Commands
                 _ => (args ?? string.Empty).Trim()
             };
 
-            // The selection is passed through as given; with none the builder scopes the schema
-            // to the whole definition.
+            // The selection is passed through as given. Per the help text, an empty selection
+            // gives an empty schema and not the whole definition.
             var components = DocumentMapper.GetSelectedObjects(doc) ?? new List<IGH_DocumentObject>();
 
             string schemaJson;
@@ -1639,7 +1639,7 @@ namespace GH_Plugin.InlineChat.Commands
                 nodeCount = network.Nodes?.Count ?? 0;
                 edgeCount = network.Edges?.Count ?? 0;
 
-                var schema = GraphNetworkSchemaExtractor.ExtractSchema(network);
+                var schema = components.Count > 0 ? GraphNetworkSchemaExtractor.ExtractSchema(network) : CompressedSchema.Create();
                 schemaJson = GraphNetworkSchemaExtractor.ToJson(schema);
             }
             catch (Exception ex)

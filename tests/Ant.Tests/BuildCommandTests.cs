@@ -5,6 +5,7 @@ using GH_Plugin.InlineChat;
 using GH_Plugin.InlineChat.ChatWindow;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ant.Tests
@@ -85,6 +86,13 @@ namespace Ant.Tests
 
             PluginHost.WaitFor(() => ScriptsFrom(page, scripts).Any(s => s.Contains("finishBuildCard") && s.Contains("success\\\":true")), "the finished build card");
             PluginHost.WaitFor(() => ScriptsFrom(page, scripts).Any(s => s.Contains("addMessage(") && s.Contains("'assistant'") && s.Contains("in 2 step(s)")), "the build's final summary");
+
+            // A next build with nothing selected sends the planner an empty schema, not the canvas.
+            SlashCommandTests.Select(_ => false);
+            requests = P.Backend.Requests.Count;
+            Assert.True(Run(executor, "/build Add a Panel").Wait(60000), "the next build finishing");
+            var planner = JObject.Parse(P.Backend.Requests.Skip(requests).Single(r => r.Path == "/api/commands/build/planner").Body);
+            Assert.Empty(JObject.Parse((string)planner["SchemaInformation"])["components"]);
             P.ClearDocument();
         }
 

@@ -94,16 +94,6 @@ namespace Ant.Tests
             Assert.Equal(script.InstanceGuid.ToString(), (string)scriptEntry["InstanceGuid"]);
             Assert.Equal(new[] { "x << number_slider_1 [neighbour]" }, scriptEntry["IncomingEdges"].Values<string>());
             Assert.Equal(new[] { "a >> panel_1 [neighbour]" }, scriptEntry["OutgoingEdges"].Values<string>());
-
-            // A Build prompt with nothing selected: the planner gets the canvas and edits the script on it.
-            P.SignIn();
-            SlashCommandTests.Select(_ => false);
-            int sent = P.Backend.Requests.Count;
-            SlashCommandTests.Run("/build a C# script that adds x and y");
-            PluginHost.WaitFor(() => P.Backend.Requests.Skip(sent).Any(r => r.Path == "/api/commands/build/resume"), "the build step done", 60000);
-            var planner = JObject.Parse(P.Backend.Requests.Skip(sent).First(r => r.Path == "/api/commands/build/planner").Body);
-            Assert.Equal(ids, JObject.Parse((string)planner["SchemaInformation"])["components"].Select(c => (string)c["id"]));
-            Assert.Contains("xv + yv", P.Ui(() => script.TryGetSource(out var code) ? code : ""));
             P.ClearDocument();
         }
     }

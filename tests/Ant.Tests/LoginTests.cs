@@ -131,7 +131,7 @@ namespace Ant.Tests
                 Post(wv, "submitPrompt", new { text = "/ask what is on the canvas?", mode = "ask" });
                 var form = WaitDispatch(wv, n, "setAuthState", s => (string)s["state"] == "ProfileCompletion", "the profile completion view");
                 Assert.Equal("CZ", (string)form["country"]);
-                Assert.True((bool)form["requiresFullProfile"] && form["countries"][0]["name"] != null);
+                Assert.True((bool)form["requiresFullProfile"] && (bool)form["accountMode"] && form["countries"][0]["name"] != null);
 
                 Post(wv, "authCompleteProfile", new { firstName = "Test", lastName = "User", country = "CZ", accountType = "personal", vatId = "", acceptTerms = true });
                 PluginHost.WaitFor(() => P.Ui(() => HeadlessPlatform.ScriptsOf(wv).Any(x => x.Contains("your profile is complete"))), "the profile completed message");

@@ -250,6 +250,8 @@ namespace Ant.Tests
                 WaitForPanel("=== /run schema ===", "Selected: 2", "Prompt: \"what sets the radius\"", "Circle");
 
                 Select(o => false);
+                Run("/run schema");
+                WaitForPanel("=== /run schema ===", "Selected: 0", "\"components\": []");
                 Run("/run graph");
                 WaitForPanel("=== /run graph ===", "Scope: whole definition", "Edges: 1", "\"Name\": \"Circle\"");
 
