@@ -1689,8 +1689,8 @@ namespace GH_Plugin.InlineChat.ChatWindow
         }
         function healthRow(label, status) {
             return '<div class=""health-row""><span>' + label + '</span>'
-                + '<span class=""hr-status""><span class=""hr-dot st-' + status + '""></span>'
-                + capWord(status) + '</span></div>';
+                + '<span class=""hr-status""><span class=""hr-dot st-' + escapeHtml(status) + '""></span>'
+                + escapeHtml(capWord(status)) + '</span></div>';
         }
         function renderHealth() {
             if (!ovHealth.classList.contains('open')) return;
@@ -1702,7 +1702,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 : '';
             var antMsgHtml = antMsg ? '<div class=""health-msg"">' + antMsg + '</div>' : '';
             var llmMsg = (healthData.llm && healthData.llm.message) || '';
-            var llmMsgHtml = llmMsg ? '<div class=""health-msg"">' + llmMsg + '</div>' : '';
+            var llmMsgHtml = llmMsg ? '<div class=""health-msg"">' + escapeHtml(llmMsg) + '</div>' : '';
             ovHealth.innerHTML =
                 '<div class=""health-summary"">' + healthSummaryText(healthData.status) + '</div>'
                 + healthRow('Ant backend', ant)
