@@ -1238,15 +1238,19 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     // file still throws before its chip appears.
                     if (!ChatComposerState.IsSupportedFile(filePath))
                     {
-                        _session.SessionFiles.Add(new AttachedFileInfo
+                        var rejected = new AttachedFileInfo
                         {
                             FileName = fileName,
                             FilePath = filePath,
                             SizeBytes = sizeBytes,
                             IsUploading = false,
                             ErrorMessage = "Unsupported file type. Allowed: " + ChatComposerState.SupportedExtensionsLabel
+                        };
+                        Application.Instance?.AsyncInvoke(() =>
+                        {
+                            _session.SessionFiles.Add(rejected);
+                            RefreshChips(_session.SessionFiles);
                         });
-                        Application.Instance?.AsyncInvoke(() => RefreshChips(_session.SessionFiles));
                         continue;
                     }
 
@@ -1261,8 +1265,11 @@ namespace GH_Plugin.InlineChat.ChatWindow
                         fileInfo.ThumbnailDataUrl = ImageThumbnailHelper.TryBuildDataUrl(filePath, 240);
                     // The chip is shown in its uploading state before the upload starts, then
                     // redrawn after success or failure on the final refresh.
-                    _session.SessionFiles.Add(fileInfo);
-                    Application.Instance?.AsyncInvoke(() => RefreshChips(_session.SessionFiles));
+                    Application.Instance?.AsyncInvoke(() =>
+                    {
+                        _session.SessionFiles.Add(fileInfo);
+                        RefreshChips(_session.SessionFiles);
+                    });
 
                     try
                     {
@@ -1281,7 +1288,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                                 // next prompt join the same conversation.
                                 if (string.IsNullOrEmpty(_session.ConversationId) && !string.IsNullOrEmpty(uploadResponse.ConversationId))
                                 {
-                                    _session.ConversationId = uploadResponse.ConversationId;
+                                    Application.Instance?.Invoke(() => { _session.ConversationId = uploadResponse.ConversationId; });
                                 }
                             }
                             else
