@@ -246,6 +246,14 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 GH_Document.EnableSolutions = false;
                 try
                 {
+                    // The archive is first extracted into a scratch document so a snapshot that
+                    // cannot be read leaves the live document untouched.
+                    if (!archive.ExtractObject(new GH_Document(), "Definition"))
+                    {
+                        LogError("RestoreDocument", "GH_Archive.ExtractObject returned false");
+                        return false;
+                    }
+
                     foreach (var obj in document.Objects.ToList())
                         document.RemoveObject(obj, false);
 
