@@ -97,13 +97,14 @@ namespace GH_Plugin.InlineChat.ChatWindow
                         // Interval is in seconds: the thanks message stays for 2 s, then the view
                         // returns to chat.
                         _autoReturnTimer = new UITimer { Interval = 2.0 };
-                        _autoReturnTimer.Elapsed += (_, _) =>
+                        _autoReturnTimer.Elapsed += (sender, _) =>
                         {
                             // One-shot: the timer stops and disposes itself on its first tick, and
                             // Dispose only cleans up a timer that is still pending.
-                            _autoReturnTimer.Stop();
-                            _autoReturnTimer.Dispose();
-                            _autoReturnTimer = null;
+                            var firedTimer = (UITimer)sender;
+                            firedTimer.Stop();
+                            firedTimer.Dispose();
+                            if (ReferenceEquals(_autoReturnTimer, firedTimer)) _autoReturnTimer = null;
                             if (!_disposed) BackToChat?.Invoke(this, EventArgs.Empty);
                         };
                         _autoReturnTimer.Start();

@@ -122,7 +122,15 @@ namespace Ant.Tests
             int shown = Count(wv);
             Assert.StartsWith("Thank you!", (string)status["success"]);
             Assert.Contains(P.Backend.Requests, r => r.Path == "/api/commands/feedback" && (string)JObject.Parse(r.Body)["FeedbackText"] == "The revert button saved my afternoon.");
+            // A second submit while the thanks shows: the view returns once, and no timer tick fails after it.
+            object failed = null;
+            EventHandler<Eto.UnhandledExceptionEventArgs> onFailure = (_, e) => failed = e.ExceptionObject;
+            P.Ui(() => Eto.Forms.Application.Instance.UnhandledException += onFailure);
+            Post(wv, "feedbackSubmit", new JObject { ["text"] = "And the undo." });
             WaitScript(wv, shown, s => s.Contains("dispatch(\"focusComposer\""), "the return to the chat");
+            Thread.Sleep(4500);
+            P.Ui(() => Eto.Forms.Application.Instance.UnhandledException -= onFailure);
+            Assert.Null(failed);
         }
 
         [Fact]
