@@ -63,10 +63,13 @@ namespace GH_Plugin.InlineChat.ChatWindow
             if (_disposed)
                 return;
 
-            if (_isReady)
-                RunScript(js);
-            else
-                _pendingScripts.Enqueue(js);
+            lock (_pendingScripts)
+            {
+                if (_isReady)
+                    RunScript(js);
+                else
+                    _pendingScripts.Enqueue(js);
+            }
         }
 
         /// <summary>
@@ -200,8 +203,11 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 switch (action.ToLowerInvariant())
                 {
                     case "ready":
-                        _isReady = true;
-                        FlushPendingScripts();
+                        lock (_pendingScripts)
+                        {
+                            _isReady = true;
+                            FlushPendingScripts();
+                        }
                         break;
 
                     case "ack":
@@ -372,7 +378,8 @@ namespace GH_Plugin.InlineChat.ChatWindow
             _disposed = true;
 
             _webView.DocumentLoading -= OnDocumentLoading;
-            _pendingScripts.Clear();
+            lock (_pendingScripts)
+                _pendingScripts.Clear();
             _chunkBuffers.Clear();
             // Acks still pending are completed false, so anything awaiting them finishes instead
             // of hanging until the timeout.
