@@ -150,9 +150,13 @@ namespace GH_Plugin.InlineChat.Commands
                 if (response?.SubTasks == null || response.SubTasks.Count == 0)
                 {
                     // A response with no sub-tasks at any depth (including after
-                    // a clean "done" for the last sub-task) ends the loop — the
+                    // a clean "done" for the last sub-task) ends the run — the
                     // backend has nothing more for us to execute.
-                    break;
+                    var finalResponse = response ?? new BackendResponse { Message = "No response" };
+                    FinishBuildCardSummary(finalResponse, response != null);
+                    Context.ChatOutput?.OnCommandComplete(response != null, finalResponse.FinalSummary);
+                    LogCommandEnd(response != null ? "complete" : "complete_with_error");
+                    return;
                 }
 
                 // Only the head of the queue runs per cycle. The backend's continue response
@@ -460,7 +464,9 @@ namespace GH_Plugin.InlineChat.Commands
                     preResolvedTarget: preResolved);
             }
 
-            return BuildSuccessResult(subTask, outcome.Result?.Message ?? "Edit applied");
+            var editResult = BuildSuccessResult(subTask, outcome.Result?.Message ?? "Edit applied");
+            editResult.TouchedGuids = outcome.TouchedGuids != null ? new HashSet<Guid>(outcome.TouchedGuids) : null;
+            return editResult;
         }
 #endif // BUILDCOMMAND_LEGACY
 
@@ -865,9 +871,19 @@ namespace GH_Plugin.InlineChat.Commands
             HashSet<Guid> allTouchedGuids,
             TaskCompletionSource<bool> tcs)
         {
-            var result = await RunBuildClarificationResumeAsync(
-                canvas, document, pausedState, answers, skipped,
-                originalUserPrompt, displayNames, allTouchedGuids);
+            bool result;
+            try
+            {
+                result = await RunBuildClarificationResumeAsync(
+                    canvas, document, pausedState, answers, skipped,
+                    originalUserPrompt, displayNames, allTouchedGuids);
+            }
+            catch (Exception ex)
+            {
+                DevelopmentLogger.LogError("BuildCommand", ex, "Build clarification resume failed");
+                tcs.TrySetResult(false);
+                return;
+            }
 
             // Emit clarification resume log
             var answersCount = answers?.Count ?? 0;
@@ -880,8 +896,8 @@ namespace GH_Plugin.InlineChat.Commands
                 answersCount,
                 skippedCount);
 
-            // If RunBuildClarificationResumeAsync throws, this line is not reached and the
-            // awaiting caller's task never completes.
+            // If RunBuildClarificationResumeAsync throws, the catch above completes the
+            // awaiting caller's task with false instead.
             tcs.TrySetResult(result);
         }
 #endif // BUILDCOMMAND_LEGACY
