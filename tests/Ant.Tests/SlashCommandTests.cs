@@ -189,6 +189,8 @@ namespace Ant.Tests
             var script = P.Ui(() => P.Document.Objects.Single(o => ScriptMapper.IsScriptComponent(o)));
             Assert.Equal("python", P.Ui(() => ScriptMapper.GetScriptLanguage(script)).ToLowerInvariant());
             Assert.Contains("a = x + y", P.Ui(() => ScriptMapper.ExtractScriptContent(script).Content));
+            // Generated code that opens with a docstring keeps it whole.
+            Assert.Equal("'''Adds.'''\na = x + y", GH_Plugin.InlineChat.Commands.Utilities.ScriptUtilities.CleanGeneratedCode("```python\n'''Adds.'''\na = x + y\n```"));
         }
 
         [Fact]

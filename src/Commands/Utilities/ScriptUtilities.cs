@@ -52,10 +52,10 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
                 cleaned = cleaned.Trim();
 
                 // Handle triple quotes that some code generation might include
-                if (cleaned.StartsWith("'''"))
-                    cleaned = cleaned.Substring(3);
-                if (cleaned.EndsWith("'''"))
-                    cleaned = cleaned.Substring(0, cleaned.Length - 3);
+                // Only strip them when they wrap the whole text and no other triple quotes occur inside
+                if (cleaned.Length >= 6 && cleaned.StartsWith("'''") && cleaned.EndsWith("'''")
+                    && cleaned.IndexOf("'''", 3, cleaned.Length - 6, StringComparison.Ordinal) < 0)
+                    cleaned = cleaned.Substring(3, cleaned.Length - 6);
 
                 // Final trim
                 cleaned = cleaned.Trim();
