@@ -117,12 +117,12 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
                         {
                             try
                             {
-                                // Each kept proxy is instantiated just to read its name; a failure
+                                // Each kept proxy is instantiated to read a fallback name; a failure
                                 // skips that library rather than aborting the whole list.
                                 var instance = proxy.CreateInstance();
                                 var plugin = new PluginInfo
                                 {
-                                    Name = instance?.Name ?? "Unknown",
+                                    Name = componentServer.FindAssembly(proxy.LibraryGuid)?.Name ?? instance?.Name ?? "Unknown",
                                     Guid = proxy.LibraryGuid.ToString(),
                                     Type = GetPluginType(proxy),
                                     Version = "Unknown" // Version info not readily available from proxy
