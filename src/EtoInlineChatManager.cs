@@ -934,7 +934,7 @@ namespace GH_Plugin.InlineChat
                     _gettingStartedDialog = null;
                 }
                 
-                // Close form if it exists
+                // Hide form if it exists, so the next ShowChat can show it again
                 if (_chatForm != null)
                 {
                     // Temporarily remove close handler since this is intentional
@@ -945,13 +945,15 @@ namespace GH_Plugin.InlineChat
                     {
                         try 
                         { 
-                            _chatForm?.Close(); 
+                            if (_chatForm != null) _chatForm.Visible = false; 
                         } 
                         catch 
                         { 
                             // Ignore errors when closing form
                         }
                     });
+
+                    _chatForm.Closing += OnFormClosing;
                 }
             }
             catch (Exception ex)

@@ -45,6 +45,14 @@ namespace Ant.Tests
 
             P.Ui(() => P.Host.PressKey(Keys.OemQuestion | Keys.Shift));
             PluginHost.WaitFor(() => P.Ui(() => InlineChatPlugin.InlinePanel.IsActive), "Shift+/");
+
+            // Once the last document has closed, the panel's close box still only hides it.
+            var server = Grasshopper.Instances.DocumentServer;
+            P.Ui(() => { server.RemoveDocument(P.Document); server.AddDocument(P.Document); InlineChatPlugin.InlinePanel.ShowChat(); });
+            var panel = P.Ui(() => Eto.Forms.Application.Instance.Windows.OfType<Eto.Forms.Form>().Single(f => !f.IsDisposed && f.Title == "Inline Chat"));
+            P.Ui(() => panel.Close());
+            P.Ui(() => P.Host.PressKey(Keys.OemQuestion | Keys.Shift));
+            PluginHost.WaitFor(() => P.Ui(() => panel.Visible), "Shift+/ after the last document closed");
             P.Ui(() => InlineChatPlugin.InlinePanel.HideChat());
         }
     }
