@@ -405,7 +405,11 @@ namespace GH_Plugin.InlineChat
             {
                 // Covers changes that skip KeyPress, such as pasting, so the hint is dropped once
                 // the text differs from it.
+                int hintAt = _inputBox.Text.IndexOf(PLACEHOLDER_TEXT, StringComparison.Ordinal);
+                string typed = hintAt >= 0 ? _inputBox.Text.Remove(hintAt, PLACEHOLDER_TEXT.Length) : "";
                 ClearPlaceholderText();
+                _inputBox.Text = typed;
+                _inputBox.SelectionStart = typed.Length;
             }
             
             // Suggestions are refreshed before resizing, and the suggestion layout reads the input
@@ -828,8 +832,8 @@ namespace GH_Plugin.InlineChat
                 // The handle's Tag holds its corner, set when the handle was created.
                 _resizeDirection = (ResizeDirection)((Panel)sender).Tag;
                 _resizeStartSize = _chatPanel.Size;
-                // Start point is in the handle's own coordinates.
-                _resizeStartPoint = e.Location;
+                // Start point is in screen coordinates.
+                _resizeStartPoint = Control.MousePosition;
             }
         }
 
@@ -840,8 +844,8 @@ namespace GH_Plugin.InlineChat
         {
             if (_isResizing)
             {
-                var deltaX = e.X - _resizeStartPoint.X;
-                var deltaY = e.Y - _resizeStartPoint.Y;
+                var deltaX = Control.MousePosition.X - _resizeStartPoint.X;
+                var deltaY = Control.MousePosition.Y - _resizeStartPoint.Y;
                 
                 int newWidth = _resizeStartSize.Width;
                 int newHeight = _resizeStartSize.Height;
