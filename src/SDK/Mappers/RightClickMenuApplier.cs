@@ -343,6 +343,9 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
                 // subitems.
                 if (i < path.Count - 1)
                 {
+                    // Must run before reading HasDropDownItems or DropDownItems, because lazy
+                    // dropdowns are empty until they have been shown once.
+                    MaterializeDropDown(last);
                     if (!last.HasDropDownItems)
                     {
                         DevelopmentLogger.LogImmediateInfo(
@@ -351,9 +354,6 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
                         unresolvedAt = path[i + 1];
                         return null;
                     }
-                    // Must run before reading DropDownItems, because lazy dropdowns are empty
-                    // until they have been shown once.
-                    MaterializeDropDown(last);
                     current = last.DropDownItems;
                     DevelopmentLogger.LogImmediateInfo(
                         MAPPER_NAME, "WalkPath",
@@ -458,7 +458,7 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
         private static void MaterializeDropDown(ToolStripMenuItem item)
         {
             if (item == null) return;
-            if (!item.HasDropDownItems) return;
+            if (item.HasDropDownItems) return;
             // Skipped when items are already present, so an open or populated menu is never
             // flickered.
             if (item.DropDownItems.Count > 0) return;
