@@ -434,7 +434,8 @@ namespace GH_Plugin.InlineChat.UI
                 {
                     _isResizing = true;
                     _resizeEdge = edge;
-                    _resizeStartLocation = new Point((int)e.Location.X, (int)e.Location.Y);
+                    var startScreen = Mouse.Position;
+                    _resizeStartLocation = new Point((int)startScreen.X, (int)startScreen.Y);
                     _resizeStartSize = Size;
                     _resizeStartFormLocation = Location;
                 }
@@ -446,8 +447,9 @@ namespace GH_Plugin.InlineChat.UI
                 {
                     // Each step is computed from the stored starting size and position rather than
                     // from the previous step.
-                    var delta = new Point((int)e.Location.X - _resizeStartLocation.X,
-                                         (int)e.Location.Y - _resizeStartLocation.Y);
+                    var currentScreen = Mouse.Position;
+                    var delta = new Point((int)currentScreen.X - _resizeStartLocation.X,
+                                         (int)currentScreen.Y - _resizeStartLocation.Y);
                     
                     int newWidth = _resizeStartSize.Width;
                     int newHeight = _resizeStartSize.Height;
