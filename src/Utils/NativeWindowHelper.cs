@@ -69,6 +69,7 @@ namespace GH_Plugin.InlineChat.Utils
         private static extern void objc_msgSend_void_NSSize(IntPtr receiver, IntPtr selector, NSSize arg1);
 
         [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool objc_msgSend_retBool_IntPtr(IntPtr receiver, IntPtr selector, IntPtr arg1);
 
         [StructLayout(LayoutKind.Sequential)]
