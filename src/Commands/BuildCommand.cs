@@ -41,7 +41,7 @@ namespace GH_Plugin.InlineChat.Commands
         public override bool RequiresBackend => true;
         public override bool ModifiesDefinition => true;
 
-#if BUILDCOMMAND_LEGACY // older copies of ExecuteAsync (built: .6) and DriveOrchestrationLoopAsync (built: .5), left out of the build
+#if BUILDCOMMAND_LEGACY // older copies of ExecuteAsync (built: BuildCommand.Execute.cs) and DriveOrchestrationLoopAsync (built: BuildCommand.OrchestrationLoop.cs), left out of the build
         public override async Task ExecuteAsync(GH_Canvas canvas, string arguments, PointF? chatLocation)
         {
             LogCommandStart("build", arguments);
@@ -297,7 +297,7 @@ namespace GH_Plugin.InlineChat.Commands
             LogCommandEnd("cancelled");
         }
 
-#if BUILDCOMMAND_LEGACY // older copies of RunSubTaskAsync (built: .7) and ApplyEditSubTaskAsync (built: .3 ExecuteEditSubTaskAsync), left out of the build
+#if BUILDCOMMAND_LEGACY // older copies of RunSubTaskAsync (built: BuildCommand.RunSubTask.cs) and ApplyEditSubTaskAsync (built: ExecuteEditSubTaskAsync in BuildCommand.EditSubTask.cs), left out of the build
         private async Task<BuildSubTaskResultPayload> RunSubTaskAsync(
             GH_Canvas canvas,
             GH_Document document,
@@ -578,7 +578,7 @@ namespace GH_Plugin.InlineChat.Commands
             return capped;
         }
 
-#if BUILDCOMMAND_LEGACY // older copies of ApplyScriptSubTaskAsync (built: .4 ExecuteScriptSubTaskAsync), left out of the build
+#if BUILDCOMMAND_LEGACY // older copies of ApplyScriptSubTaskAsync (built: ExecuteScriptSubTaskAsync in BuildCommand.ScriptSubTask.cs), left out of the build
         private async Task<BuildSubTaskResultPayload> ApplyScriptSubTaskAsync(
             GH_Canvas canvas,
             GH_Document document,
@@ -859,7 +859,7 @@ namespace GH_Plugin.InlineChat.Commands
             return tcs.Task;
         }
 
-#if BUILDCOMMAND_LEGACY // older copies of SafeResumeClarificationAsync (built: .8), left out of the build
+#if BUILDCOMMAND_LEGACY // older copies of SafeResumeClarificationAsync (built: BuildCommand.ClarificationResume.cs), left out of the build
         private async Task SafeResumeClarificationAsync(
             GH_Canvas canvas,
             GH_Document document,

@@ -126,7 +126,7 @@ namespace GH_Plugin.InlineChat.Commands
             }
         }
 
-#if BUILDCOMMAND_LEGACY // a third RunSubTaskAsync (a polling loop nothing calls; built: .7), left out of the build
+#if BUILDCOMMAND_LEGACY // a third RunSubTaskAsync (a polling loop nothing calls; built: BuildCommand.RunSubTask.cs), left out of the build
         private async Task RunSubTaskAsync(
             Grasshopper.Kernel.GH_Document document,
             Guid scriptGuid,
