@@ -587,16 +587,16 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 i++;
                 while (i < lines.Length)
                 {
-                    string trimmed = lines[i];
-                    string trimmedTrimmed = trimmed.TrimStart();
+                    string nextLine = lines[i];
+                    string nextTrimmed = nextLine.TrimStart();
                     // Paragraphs stop at a new fence, header or bullet, but a numbered line
                     // continues the paragraph instead of starting a list.
-                    if (string.IsNullOrWhiteSpace(trimmed) ||
-                        trimmedTrimmed.StartsWith("```") ||
-                        trimmedTrimmed.StartsWith("#") ||
-                        (trimmedTrimmed.StartsWith("===") && trimmedTrimmed.EndsWith("===")) ||
-                        trimmedTrimmed.StartsWith("- ") ||
-                        trimmedTrimmed.StartsWith("* "))
+                    if (string.IsNullOrWhiteSpace(nextLine) ||
+                        nextTrimmed.StartsWith("```") ||
+                        nextTrimmed.StartsWith("#") ||
+                        (nextTrimmed.StartsWith("===") && nextTrimmed.EndsWith("===")) ||
+                        nextTrimmed.StartsWith("- ") ||
+                        nextTrimmed.StartsWith("* "))
                     {
                         break;
                     }

@@ -56,13 +56,12 @@ namespace GH_Plugin.InlineChat.Commands
             {
                 contextSchemaJson = await BuildEditorContextSchemaJsonAsync(document, subTask.ContextSeedGuids);
             }
-            string documentXml = contextSchemaJson;
             BackendResponse response;
             // The client is disposed right after dispatch, before any edits are applied to the
             // canvas.
             using (dynamic backendClient = Context.GetBackendClient())
             {
-                response = await BuildSubTaskDispatcher.DispatchAsync(backendClient, subTask, Context.RunId, documentXml, displayNames, Context.ConversationId, Context.UserMessageId, Context.CancellationToken);
+                response = await BuildSubTaskDispatcher.DispatchAsync(backendClient, subTask, Context.RunId, contextSchemaJson, displayNames, Context.ConversationId, Context.UserMessageId, Context.CancellationToken);
             }
             // The local cancellation token is checked as well as the backend status, so a cancel
             // that lands after the request returns still counts as cancelled.
@@ -90,17 +89,16 @@ namespace GH_Plugin.InlineChat.Commands
             {
                 // Snapshot of the touched GUIDs before this step applies, used later to compute
                 // what this step alone added.
-                HashSet<Guid> hashSet = new HashSet<Guid>(allTouchedGuids);
-                string kind = subTask.Kind;
-                BuildSubTaskResultPayload value;
-                switch (kind)
+                HashSet<Guid> touchedBeforeStep = new HashSet<Guid>(allTouchedGuids);
+                BuildSubTaskResultPayload stepResult;
+                switch (subTask.Kind)
                 {
                     case "edit":
-                        value = await ExecuteEditSubTaskAsync(document, subTask, response, allTouchedGuids, displayNames, canvas);
+                        stepResult = await ExecuteEditSubTaskAsync(document, subTask, response, allTouchedGuids, displayNames, canvas);
                         break;
                     case "csharp":
                     case "python":
-                        value = await ExecuteScriptSubTaskAsync(document, subTask, response, scopedNode, allTouchedGuids, originalUserPrompt, displayNames, canvas);
+                        stepResult = await ExecuteScriptSubTaskAsync(document, subTask, response, scopedNode, allTouchedGuids, originalUserPrompt, displayNames, canvas);
                         break;
                     default:
                         // An unknown kind returns at once, skipping the per-step schema attachment
@@ -109,13 +107,13 @@ namespace GH_Plugin.InlineChat.Commands
                 }
                 if (subTask.Kind == "edit")
                 {
-                    HashSet<Guid> hashSet2 = new HashSet<Guid>(allTouchedGuids);
+                    HashSet<Guid> addedByStep = new HashSet<Guid>(allTouchedGuids);
                     // Only GUIDs first touched during this edit step stay in the set, since the
                     // snapshot was taken before the edit ran and the edit adds to the shared set.
-                    hashSet2.ExceptWith(hashSet);
-                    AttachPerStepSchema(document, value, hashSet2);
+                    addedByStep.ExceptWith(touchedBeforeStep);
+                    AttachPerStepSchema(document, stepResult, addedByStep);
                 }
-                result = value;
+                result = stepResult;
             }
             return result;
         }

@@ -80,14 +80,14 @@ namespace GH_Plugin.InlineChat.Commands
             int cumulativeSucceeded = firstStepExecution.SuccessfulOperations;
             int cumulativeFailed = firstStepExecution.FailedOperations;
             string currentResponseContent = stepResponse.Content;
-            string currentCsCode = ExtractScriptCodeFromOps(stepEditRequest) ?? string.Empty;
+            string currentScriptCode = ExtractScriptCodeFromOps(stepEditRequest) ?? string.Empty;
 
             // Counts solve attempts, not fix requests. With three fixes applied it ends at 4, and
             // the "after N attempt(s)" texts report that value, one more than the fixes requested.
             int scriptRetryAttempt = 1; // 1-based count of solve attempts so far.
             var failedOpsForCard = new List<FailedOperationInfo>();
             CollectFailedOps(failedOpsForCard, firstStepExecution);
-            if (!string.IsNullOrEmpty(currentCsCode))
+            if (!string.IsNullOrEmpty(currentScriptCode))
             {
                 Card?.SetPassResult(Context.RunId, subTask.SubTaskIndex, 1, "Code injected");
             }
@@ -142,7 +142,7 @@ namespace GH_Plugin.InlineChat.Commands
                     fixResponse = await backendClient.SendBuildIterateScriptAsync(
                         runId: Context.RunId,
                         language: subTask.Kind,
-                        previousCode: currentCsCode,
+                        previousCode: currentScriptCode,
                         errorMessage: errorText,
                         originalUserPrompt: originalUserPrompt,
                         schemaInformation: scriptSchemaJson,
@@ -239,7 +239,7 @@ namespace GH_Plugin.InlineChat.Commands
                 var fixCode = ExtractScriptCodeFromOps(fixRequest);
                 // An empty fix code keeps the previous code, so the next request still sends the
                 // last known script instead of nothing.
-                if (!string.IsNullOrEmpty(fixCode)) currentCsCode = fixCode;
+                if (!string.IsNullOrEmpty(fixCode)) currentScriptCode = fixCode;
 
                 // Append Iterator's ops to the running response content so the
                 // full edit chain is kept.

@@ -269,8 +269,8 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
             var builder = new GraphNetworkBuilder(document, GraphNetworkBuildConfig.Minimal);
             // With no resolvable GUIDs the builder gets null focus instead of an empty list,
             // unlike BuildEditorContextSchema which returns an empty schema in that case.
-            var genome = builder.Build(string.Empty, focus.Count > 0 ? focus : null);
-            return GraphNetworkSchemaExtractor.ExtractSchema(genome);
+            var network = builder.Build(string.Empty, focus.Count > 0 ? focus : null);
+            return GraphNetworkSchemaExtractor.ExtractSchema(network);
         }
 
         /// <summary>
@@ -298,8 +298,8 @@ namespace GH_Plugin.InlineChat.Commands.Utilities
             if (focus.Count == 0) return CompressedSchema.Create();
 
             var builder = new GraphNetworkBuilder(document, GraphNetworkBuildConfig.Minimal);
-            var genome = builder.Build(string.Empty, focus);
-            return GraphNetworkSchemaExtractor.ExtractSchema(genome);
+            var network = builder.Build(string.Empty, focus);
+            return GraphNetworkSchemaExtractor.ExtractSchema(network);
         }
 
         /// <summary>

@@ -50,18 +50,18 @@ public static class TopologicalOrderUtil
             }
 
             var maxIncoming = 0;
-            var incomes     = getPredecessors(id);
+            var predecessors = getPredecessors(id);
 
             // A null predecessor result is treated like no predecessors, so the node becomes a
             // root at layer 0.
-            if (incomes != null)
+            if (predecessors != null)
             {
-                foreach (var srcId in incomes)
+                foreach (var srcId in predecessors)
                 {
                     // Each predecessor adds one layer. For C→B→A, C is 0, B is 1 and A is 2.
-                    var srcPath = LongestPathTo(srcId) + 1;
-                    if (srcPath > maxIncoming)
-                        maxIncoming = srcPath;
+                    var lengthViaSource = LongestPathTo(srcId) + 1;
+                    if (lengthViaSource > maxIncoming)
+                        maxIncoming = lengthViaSource;
                 }
 
             }

@@ -516,13 +516,13 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
                 var intervalType = intervalObj.GetType();
                 // Interval types name their bounds either T0/T1 or Min/Max. T0/T1 is tried first,
                 // and a type that has neither pair is reported as no interval.
-                var tProperty = intervalType.GetProperty("T0") ?? intervalType.GetProperty("Min");
-                var aProperty = intervalType.GetProperty("T1") ?? intervalType.GetProperty("Max");
-                if (tProperty == null || aProperty == null)
+                var lowerBoundProperty = intervalType.GetProperty("T0") ?? intervalType.GetProperty("Min");
+                var upperBoundProperty = intervalType.GetProperty("T1") ?? intervalType.GetProperty("Max");
+                if (lowerBoundProperty == null || upperBoundProperty == null)
                     return false;
 
-                min = Convert.ToDouble(tProperty.GetValue(intervalObj));
-                max = Convert.ToDouble(aProperty.GetValue(intervalObj));
+                min = Convert.ToDouble(lowerBoundProperty.GetValue(intervalObj));
+                max = Convert.ToDouble(upperBoundProperty.GetValue(intervalObj));
                 return true;
             }
             catch (Exception)
@@ -558,19 +558,19 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
                         }
 
                         // Tier 2: Existing instance — try setting T0/T1 or Min/Max properties
-                        var intervalObj2 = prop.GetValue(mdSlider);
-                        if (intervalObj2 != null)
+                        var existingInterval = prop.GetValue(mdSlider);
+                        if (existingInterval != null)
                         {
                             var innerType = intervalType;
                             var innerT0 = innerType.GetProperty("T0") ?? innerType.GetProperty("Min");
                             var innerT1 = innerType.GetProperty("T1") ?? innerType.GetProperty("Max");
 
-                            if (innerT0 != null && innerT0.CanWrite) innerT0.SetValue(intervalObj2, min);
-                            if (innerT1 != null && innerT1.CanWrite) innerT1.SetValue(intervalObj2, max);
+                            if (innerT0 != null && innerT0.CanWrite) innerT0.SetValue(existingInterval, min);
+                            if (innerT1 != null && innerT1.CanWrite) innerT1.SetValue(existingInterval, max);
 
                             // Assigning back is what makes Tier 2 take effect when GetValue
                             // returned a boxed copy.
-                            prop.SetValue(mdSlider, intervalObj2);
+                            prop.SetValue(mdSlider, existingInterval);
                             return true;
                         }
                     }
