@@ -1376,7 +1376,7 @@ namespace GH_Plugin.InlineChat.Authentication
             {
                 // DeviceDpi is read by reflection. When it is not present the scale stays 1, which
                 // gives the macOS-style calculation.
-                var dpiProperty = ((object)_canvas).GetType()
+                var dpiProperty = _canvas.GetType()
                     .GetProperty("DeviceDpi");
                 if (dpiProperty != null)
                 {

@@ -614,20 +614,17 @@ namespace GH_Plugin.InlineChat.ChatWindow
         {
             if (type != null && type.StartsWith("auth", StringComparison.Ordinal))
             {
-                // Copied into locals so the deferred lambda captures this call's values.
-                var t = type; var pj = payloadJson;
                 Eto.Forms.Application.Instance?.AsyncInvoke(() =>
                 {
-                    AuthActionReceived?.Invoke(t, pj);
+                    AuthActionReceived?.Invoke(type, payloadJson);
                 });
                 return;
             }
             if (type != null && type.StartsWith("feedback", StringComparison.Ordinal))
             {
-                var t = type; var pj = payloadJson;
                 Eto.Forms.Application.Instance?.AsyncInvoke(() =>
                 {
-                    FeedbackActionReceived?.Invoke(t, pj);
+                    FeedbackActionReceived?.Invoke(type, payloadJson);
                 });
                 return;
             }

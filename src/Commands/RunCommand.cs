@@ -1897,9 +1897,7 @@ namespace GH_Plugin.InlineChat.Commands
                 {
                     // One bad component is logged and counted, but does not stop the loop. The
                     // rest of the selection is still reported.
-                    string cn = CLASS_NAME;
-                    string logMessage = $"[ExecuteDbInfoSelection] Failed for {component?.GetType().Name}: {ex.GetType().Name}: {ex.Message}";
-                    DevelopmentLogger.LogWarning(cn, logMessage);
+                    DevelopmentLogger.LogWarning(CLASS_NAME, $"[ExecuteDbInfoSelection] Failed for {component?.GetType().Name}: {ex.GetType().Name}: {ex.Message}");
                     errorCount++;
                 }
             }

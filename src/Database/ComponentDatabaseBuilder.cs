@@ -468,9 +468,8 @@ namespace GH_Plugin.InlineChat.Database
             }
             catch (Exception ex)
             {
-                const string loggerPrefix = "ComponentDatabaseBuilder";
                 global::InlineChat.Logging.DevelopmentLogger.LogWarning(
-                    loggerPrefix,
+                    "ComponentDatabaseBuilder",
                     $"[{nameof(FindProxyForComponent)}] Lookup failed for {component?.GetType().Name}: {ex.GetType().Name}: {ex.Message}");
                 return null;
             }

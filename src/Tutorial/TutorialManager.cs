@@ -870,7 +870,7 @@ if (!panelExists)
                         // guard only prevents an index error and does not check the name, so a
                         // Polygon with a different input order gets the slider on whatever input
                         // sits at index 2.
-                        EditorMapper.CreateConnection((IGH_Param)_sidesSlider, polygonComp.Params.Input[2]);
+                        EditorMapper.CreateConnection(_sidesSlider, polygonComp.Params.Input[2]);
                     }
                 }
 
@@ -932,7 +932,7 @@ if (!panelExists)
                 {
                     if (unitZComp.Params.Input.Count > 0)
                     {
-                        EditorMapper.CreateConnection((IGH_Param)_distanceSlider, unitZComp.Params.Input[0]);
+                        EditorMapper.CreateConnection(_distanceSlider, unitZComp.Params.Input[0]);
                     }
                 }
 
@@ -1241,14 +1241,14 @@ if (!panelExists)
                     {
                         scriptParams.Input[0].NickName = "BasePolygon";
                         scriptParams.Input[0].Name = "BasePolygon";
-                        EditorMapper.CreateConnection((IGH_Param)_sidesInputSlider, scriptParams.Input[0]);
+                        EditorMapper.CreateConnection(_sidesInputSlider, scriptParams.Input[0]);
                     }
 
                     if (scriptParams.Input.Count > 1)
                     {
                         scriptParams.Input[1].NickName = "Height";
                         scriptParams.Input[1].Name = "Height";
-                        EditorMapper.CreateConnection((IGH_Param)_heightInputSlider, scriptParams.Input[1]);
+                        EditorMapper.CreateConnection(_heightInputSlider, scriptParams.Input[1]);
                     }
                 }
 
@@ -1509,7 +1509,7 @@ public class Script_Instance : GH_ScriptInstance
                         // Index 1 is taken as the Polygon radius input and index 2 as the segment
                         // count; the canned explanation says the first slider sets radius 5 and
                         // the second sets 6 sides, so it relies on this mapping.
-                        EditorMapper.CreateConnection((IGH_Param)_radiusSlider, _polygonExplainComponent.Params.Input[1]);
+                        EditorMapper.CreateConnection(_radiusSlider, _polygonExplainComponent.Params.Input[1]);
                     }
                 }
 
@@ -1517,7 +1517,7 @@ public class Script_Instance : GH_ScriptInstance
                 {
                     if (_polygonExplainComponent.Params.Input.Count > 2)
                     {
-                        EditorMapper.CreateConnection((IGH_Param)_segmentsSlider, _polygonExplainComponent.Params.Input[2]);
+                        EditorMapper.CreateConnection(_segmentsSlider, _polygonExplainComponent.Params.Input[2]);
                     }
                 }
 
@@ -1678,7 +1678,7 @@ The definition demonstrates a simple geometric transformation pipeline where a p
                 {
                     if (_askPolygonComponent.Params.Input.Count > 1)
                     {
-                        EditorMapper.CreateConnection((IGH_Param)_askRadiusSlider, _askPolygonComponent.Params.Input[1]);
+                        EditorMapper.CreateConnection(_askRadiusSlider, _askPolygonComponent.Params.Input[1]);
                     }
                 }
 
@@ -1686,7 +1686,7 @@ The definition demonstrates a simple geometric transformation pipeline where a p
                 {
                     if (_askPolygonComponent.Params.Input.Count > 2)
                     {
-                        EditorMapper.CreateConnection((IGH_Param)_askSegmentsSlider, _askPolygonComponent.Params.Input[2]);
+                        EditorMapper.CreateConnection(_askSegmentsSlider, _askPolygonComponent.Params.Input[2]);
                     }
                 }
 

@@ -95,7 +95,7 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
             {
                 // The branch is returned as is, not copied, so changes made through the returned
                 // list may reach the structure; a missing path gives an empty list.
-                return structure.get_Branch(path) ?? (IList)new List<object>();
+                return structure.get_Branch(path) ?? new List<object>();
             }
             catch (Exception ex)
             {

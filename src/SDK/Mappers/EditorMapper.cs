@@ -561,9 +561,8 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
                         var existingInterval = prop.GetValue(mdSlider);
                         if (existingInterval != null)
                         {
-                            var innerType = intervalType;
-                            var innerT0 = innerType.GetProperty("T0") ?? innerType.GetProperty("Min");
-                            var innerT1 = innerType.GetProperty("T1") ?? innerType.GetProperty("Max");
+                            var innerT0 = intervalType.GetProperty("T0") ?? intervalType.GetProperty("Min");
+                            var innerT1 = intervalType.GetProperty("T1") ?? intervalType.GetProperty("Max");
 
                             if (innerT0 != null && innerT0.CanWrite) innerT0.SetValue(existingInterval, min);
                             if (innerT1 != null && innerT1.CanWrite) innerT1.SetValue(existingInterval, max);
