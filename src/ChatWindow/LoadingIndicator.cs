@@ -218,7 +218,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             string word = FunWords[_currentWordIndex];
             // Places text 8 pixels to the right of the 16 pixel spinner that starts at x 2, so
             // text begins at x 26.
-            float textX = spinnerX + SPINNER_SIZE + 8;
+            float textX = spinnerX + SPINNER_SIZE + TEXT_LEFT_MARGIN;
 
             using (var font = new Font(SystemFont.Default, 10f))
             {

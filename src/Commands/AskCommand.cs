@@ -62,7 +62,7 @@ namespace GH_Plugin.InlineChat.Commands
 
             var selectedObjects = DocumentMapper.GetSelectedObjects(document);
             // More than 70 selected objects are rejected before any backend call is made.
-            if (selectedObjects.Count > 70)
+            if (selectedObjects.Count > MaxSelectedObjects)
             {
                 Context.ChatOutput?.AddMessage(new ChatMessage(MessageRole.Error, SelectionLimitExceededMessage(selectedObjects.Count)));
                 Context.ChatOutput?.OnCommandComplete(false);

@@ -37,7 +37,7 @@ namespace GH_Plugin.InlineChat.Commands
 
             var selectedObjects = SDK.Mappers.DocumentMapper.GetSelectedObjects(document);
             // The limit is exclusive: exactly 70 selected objects are still accepted.
-            if (selectedObjects.Count > 70)
+            if (selectedObjects.Count > MaxSelectedObjects)
             {
                 Context.ChatOutput?.AddMessage(new ChatMessage(MessageRole.Error, SelectionLimitExceededMessage(selectedObjects.Count)));
                 Context.ChatOutput?.OnCommandComplete(false);
