@@ -108,7 +108,7 @@ html, body {{
 ::-webkit-scrollbar-thumb {{ background: var(--loading-dot-color); border-radius: 3px; }}
 ::-webkit-scrollbar-thumb:hover {{ background: var(--secondary-text); }}
 
-/* ─── In-DOM header (Phase 2; only present + active when body.has-header) ─── */
+/* ─── In-DOM header (only present + active when body.has-header) ─── */
 /* When the header is present the body becomes a non-scrolling flex column and the
    message content scrolls inside #scroll-area; without .has-header the body scrolls
    exactly as before (Hybrid mode is byte-for-byte unchanged). */
@@ -804,7 +804,7 @@ body.dark .theme-moon {{ display: none; }}
     gap: 20px;
 }}
 
-/* ─── In-DOM composer (Phase 3a; present only in FullWeb + webInput) ─── */
+/* ─── In-DOM composer (present only in FullWeb + webInput) ─── */
 /* Fixed bottom bar in the flex column. Self-gates: when #composer isn't emitted
    (Hybrid, or FullWeb without webInput) none of these rules match anything. */
 #composer {{
@@ -899,7 +899,7 @@ body.dark .theme-moon {{ display: none; }}
 #composer-send.is-stop, #composer-send.is-stop:disabled {{ background: var(--accent-primary); cursor: pointer; }}
 #composer-send.is-stop:hover {{ filter: brightness(1.08); }}
 
-/* ─── Composer attach / capture icon buttons (Phase 3c) ─── */
+/* ─── Composer attach / capture icon buttons ─── */
 .composer-icon {{
     width: 28px; height: 28px;
     padding: 0; border: none; background: transparent;
@@ -912,7 +912,7 @@ body.dark .theme-moon {{ display: none; }}
 .composer-icon svg {{ width: 17px; height: 17px; display: block; }}
 .composer-icon svg .stroke {{ fill: none; stroke: currentColor; stroke-width: 1.6; stroke-linecap: round; stroke-linejoin: round; }}
 
-/* ─── Composer file chips (Phase 3c) ─── */
+/* ─── Composer file chips ─── */
 #composer-files {{ display: flex; flex-wrap: wrap; gap: 4px; padding: 6px 2px 0 2px; }}
 #composer-files:empty {{ display: none; }}
 .cfile-chip {{
@@ -942,7 +942,7 @@ body.dark .theme-moon {{ display: none; }}
     flex-shrink: 0;
 }}
 
-/* ─── Composer 'N files in conversation context' pill (Phase 3c; popover itself is Phase 4) ─── */
+/* ─── Composer 'N files in conversation context' pill ─── */
 #composer-context {{ display: flex; justify-content: flex-end; padding: 6px 2px 0 2px; }}
 #composer-context:empty {{ display: none; }}
 .ccontext-pill {{
@@ -960,10 +960,10 @@ body.dark .theme-moon {{ display: none; }}
 .ccontext-pill svg {{ width: 9px; height: 9px; }}
 .ccontext-pill svg .stroke {{ fill: none; stroke: var(--secondary-text); stroke-width: 1.6; stroke-linecap: round; stroke-linejoin: round; }}
 
-/* Drag-over cue for OS file drag-drop (Phase 3c) */
+/* Drag-over cue for OS file drag-drop */
 #composer.drag-over {{ box-shadow: inset 0 0 0 2px var(--accent-primary); }}
 
-/* ─── Composer plugin selector chip row (Phase 3d; picker popup is Phase 4) ─── */
+/* ─── Composer plugin selector chip row ─── */
 #composer-plugins {{
     display: none;            /* shown via .has-plugins when the catalog is non-empty */
     align-items: center;
@@ -998,7 +998,7 @@ body.dark .theme-moon {{ display: none; }}
 .plug-remove {{ cursor: pointer; color: var(--secondary-text); font-size: 10pt; line-height: 1; }}
 .plug-remove:hover {{ color: var(--primary-text); }}
 
-/* ─── In-DOM overlays (Phase 4): history, context-files, plugin picker ─── */
+/* ─── In-DOM overlays: history, context-files, plugin picker ─── */
 /* Replace the three borderless Eto popup Forms. A transparent full-window backdrop
    captures click-outside; overlays are position:fixed, clamped to the window, and
    scroll internally so none need to escape window bounds. */
@@ -1095,7 +1095,7 @@ body.dark .theme-moon {{ display: none; }}
 .ovp-explain {{ margin-top: 4px; text-align: left; line-height: 1.35; color: var(--secondary-text); }}
 .ovp-explain b {{ color: var(--primary-text); font-weight: 600; }}
 
-/* ─── In-DOM login + feedback views (Phase 5) ─── */
+/* ─── In-DOM login + feedback views ─── */
 /* Replace the Eto ChatLoginPanel / ChatFeedbackPanel. An opaque, scrollable view covers the
    content below the header (scroll-area + composer); the DOM header stays visible, mirroring the
    Eto hybrid where the header row persisted during login/feedback. Present only in FullWeb + webInput
@@ -1225,8 +1225,8 @@ select.auth-input option {{ background: var(--input-bg); color: var(--input-text
 
 /* ─── Build card (Build mode only; one card per run, fed by the event poller) ─── */
 /* Outer = the live plan (done/active/pending/failed steps + progress); middle = the agent
-   that owns each step. Inner per-pass detail (tool chips, messages) is added in Phase 3 — the
-   .build-step-body container is rendered here but stays empty until then. Present only when a
+   that owns each step; inner per-pass detail (tool chips, messages) goes into the
+   .build-step-body container. Present only when a
    Build run renders a card into #messages-container, so these rules match nothing otherwise. */
 .build-card {{
     margin: 4px 12px;
@@ -1347,7 +1347,7 @@ select.auth-input option {{ background: var(--input-bg); color: var(--input-text
     color: var(--error-text);
     background: var(--error-bubble);
 }}
-/* Inner per-pass body — a vertical timeline of executor/iterator passes (Phase 3);
+/* Inner per-pass body — a vertical timeline of executor/iterator passes;
    hidden until the step is expanded. */
 .build-step-body {{ display: none; padding: 2px 12px 12px 39px; }}
 .build-step.open .build-step-body {{ display: block; }}
@@ -1476,7 +1476,7 @@ select.auth-input option {{ background: var(--input-bg); color: var(--input-text
 }}
 .build-note:empty {{ display: none; }}
 
-/* ─── Plan-revision marker + step add/remove states + entrance animation (Phase 4) ─── */
+/* ─── Plan-revision marker + step add/remove states + entrance animation ─── */
 /* All colours come from theme vars, so a ChatTheme switch needs no re-extraction.
    Animations use only transform/opacity keyframes + the offsetWidth reflow restart —
    supported identically on WebView2 (Chromium) and WKWebView (WebKit). */

@@ -990,7 +990,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         document.getElementById('clarification-form').innerHTML = '';
     }
 
-    // Register clarification on the structured window.ant channel (Phase 1). C# drives the form
+    // Register clarification on the structured window.ant channel. C# drives the form
     // via ant.dispatch('showClarification' / 'removeClarification', …); submit/skip post back and
     // component-selection capture uses ant.request — see renderClarificationForm above.
     window.ant.on('showClarification', function(p) {
@@ -1003,7 +1003,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         window.renderWelcomeCards((p && p.cards) || []);
     });
 
-    // ─── In-DOM header (Phase 2) ───
+    // ─── In-DOM header ───
     // Only wires up when the header DOM is present (FullWeb mode). In Hybrid mode the header
     // div doesn't exist, so this whole block no-ops and the Eto header drives the chrome.
     (function wireHeader() {
@@ -1019,7 +1019,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             });
         }
         onClick('hdr-newchat', 'newChat');
-        // 'hdr-history' is owned by wireOverlays (Phase 4) — it toggles the in-DOM history overlay.
+        // 'hdr-history' is owned by wireOverlays — it toggles the in-DOM history overlay.
         onClick('hdr-theme', 'toggleTheme');
         onClick('hdr-user', 'openUser');
         onClick('hdr-close', 'closeWindow');
@@ -1198,7 +1198,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         if (t) t.setAttribute('data-tip', dark ? 'Switch to light theme' : 'Switch to dark theme');
     });
 
-    // ─── In-DOM composer (Phase 3a) ───
+    // ─── In-DOM composer ───
     // Self-gates: only wires up when #composer is present (FullWeb + webInput). In every other
     // mode the composer DOM is absent, so this whole block no-ops and the Eto input panel drives
     // the input. SlashCommandHistory stays in C#; JS keeps only a lightweight nav-state mirror so
@@ -1302,8 +1302,8 @@ namespace GH_Plugin.InlineChat.ChatWindow
         });
 
         input.addEventListener('keydown', function(e) {
-            // Never act on keys delivered mid-IME-composition (full IME support lands in 3b; this
-            // guard just prevents Enter from sending while a CJK candidate is open).
+            // Never act on keys delivered mid-IME-composition (this guard just
+            // prevents Enter from sending while a CJK candidate is open).
             if (e.isComposing || e.keyCode === 229) return;
 
             if (devMode) {
@@ -1342,11 +1342,11 @@ namespace GH_Plugin.InlineChat.ChatWindow
             }
         });
 
-        // Clipboard image paste (Phase 3b). The browser hands us the image bytes directly — no OS
+        // Clipboard image paste. The browser hands us the image bytes directly — no OS
         // clipboard round-trip — so a screenshot / 'Copy image' pastes straight through. We send the
         // data URL over the chunked transport (auto-split for big images); C# decodes it to a temp PNG
         // and feeds the SAME upload pipeline as the Eto path. Non-image (text) pastes fall through to
-        // the textarea's native paste. OS-file paths / drag-drop stay native (Phase 3c).
+        // the textarea's native paste. OS-file paths / drag-drop stay native.
         input.addEventListener('paste', function(e) {
             if (processing) return;
             var cd = e.clipboardData;
@@ -1381,7 +1381,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             reader.readAsDataURL(file);
         });
 
-        // ─── Native attachments + file chips (Phase 3c) ───
+        // ─── Native attachments + file chips ───
         // Paperclip → OS file picker; camera → Rhino viewport capture. Both are native (C# owns the
         // dialog / Rhino capture); the composer just posts the intent.
         if (attachBtn) attachBtn.addEventListener('click', function() { if (!processing) window.ant.post('pickFiles'); });
@@ -1444,7 +1444,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 poly.setAttribute('points', '4 6 8 10 12 6');
                 chev.appendChild(poly);
                 pill.appendChild(chev);
-                // Click is handled by wireOverlays (Phase 4) via delegation on #composer-context,
+                // Click is handled by wireOverlays via delegation on #composer-context,
                 // which toggles the in-DOM context-files overlay.
                 contextBox.appendChild(pill);
             }
@@ -1463,7 +1463,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
             window.antThumbRegistry = (p && p.map) || {};
         });
 
-        // OS file drag-drop (Phase 3c). The browser hands us the dropped File objects directly, so we
+        // OS file drag-drop. The browser hands us the dropped File objects directly, so we
         // read their bytes (FileReader) and ship them over the bridge — the SAME path as paste, no
         // native OS drop target / real-path plumbing needed. We must preventDefault on dragover or the
         // WebView would navigate to the dropped file. Only react when actual files are being dragged.
@@ -1520,10 +1520,10 @@ namespace GH_Plugin.InlineChat.ChatWindow
             if (e.dataTransfer && e.dataTransfer.files && e.dataTransfer.files.length) readDrop(e.dataTransfer.files);
         });
 
-        // ─── Plugin selector chip row (Phase 3d) ───
+        // ─── Plugin selector chip row ───
         // chips render the active selection. The catalog + selection live in C# (ChatInputPanel) —
         // JS only renders pushed state and posts removals. The +Add button is owned by wireOverlays
-        // (Phase 4) — it toggles the in-DOM plugin picker overlay.
+        // — it toggles the in-DOM plugin picker overlay.
         function renderPlugins(payload) {
             if (!pluginRow || !plugChips) return;
             pluginRow.classList.toggle('has-plugins', !!(payload && payload.hasPlugins));
@@ -1612,7 +1612,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         autoGrow();
     })();
 
-    // ─── In-DOM overlays (Phase 4): history, context-files, plugin picker ───
+    // ─── In-DOM overlays: history, context-files, plugin picker ───
     // Replaces the three borderless Eto popup Forms (ChatHistoryDropdown / ContextFilesDropdown /
     // PluginSelectorPopup). JS owns open/close + click-outside dismiss; C# supplies the data
     // (setHistory / setContextFiles / setPluginCatalog) and handles item actions over the bridge.
@@ -1953,7 +1953,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         window.ant.on('closeOverlays', hideAll);
     })();
 
-    // ─── In-DOM login + feedback views (Phase 5) ───
+    // ─── In-DOM login + feedback views ───
     // Replaces the Eto ChatLoginPanel / ChatFeedbackPanel. JS renders + collects only; the login
     // state machine + auth API calls + feedback submit live in C# (WebLoginController /
     // WebFeedbackController), which drives these via setAuthState / setAuthStatus / showFeedback /
@@ -2584,8 +2584,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
 
     // ─── Build card (Build mode only) ───
     // One live card per Build run, keyed by runId, rendered into #messages-container and
-    // updated in place by the event poller (Feed A). Phase 2 covers the outer plan + step
-    // states + terminals; inner per-pass detail (tool chips, messages) lands in Phase 3.
+    // updated in place by the event poller (Feed A).
     function buildAgentLabel(kind) {
         if (kind === 'csharp') return 'C# Scriptor';
         if (kind === 'python') return 'Python Scriptor';
@@ -2785,7 +2784,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         updateBuildProgress(runId);
     };
 
-    // ─── Plan revision (Phase 4) ───
+    // ─── Plan revision ───
     // The forecast is non-binding: the planner may re-outline mid-run. markPlanUpdated shows
     // an inline 'Plan updated' banner; revisePlan reconciles the step list in place WITHOUT
     // disturbing steps already in flight or finished.
@@ -2841,7 +2840,7 @@ namespace GH_Plugin.InlineChat.ChatWindow
         updateBuildProgress(runId);
     };
 
-    // ─── Inner per-pass detail (Phase 3) ───
+    // ─── Inner per-pass detail ───
     // Each step's .build-step-body holds a vertical timeline of passes keyed by attempt
     // (1 = initial executor pass, iter+1 = the Nth iterator debug attempt). Two feeds
     // populate it: Feed A (poller) creates passes + tool chips + marks the fix badge;

@@ -56,15 +56,14 @@ namespace GH_Plugin.InlineChat.Services {
         private PluginProfileStatus _profileStatus;
 
         /// <summary>
-        /// 2026-06-09 (migration 178): structured two-axis profile
+        /// 2026-06-09: structured two-axis profile
         /// snapshot decoded from <see cref="AdditionalData"/>["profileStatus"].
         /// Populated on both the profile-incomplete 409 path and the
-        /// welcome_gate_required 409 path. Null when the backend isn't
-        /// migration-178 aware, the backend didn't emit the field, or the
+        /// welcome_gate_required 409 path. Null when the backend didn't
+        /// emit the field, or the
         /// value could not be decoded - the dock's input area binds against
         /// <c>ProfileStatus?.WelcomeGatePending</c> and falls back to
-        /// locking the input on a null status (matches the migration
-        /// 176 plan's fail-safe direction so old servers don't briefly
+        /// locking the input on a null status (fail-safe, so old servers don't briefly
         /// enable input before the dock's welcome path can fire).
         /// </summary>
         public PluginProfileStatus ProfileStatus {
@@ -107,9 +106,9 @@ namespace GH_Plugin.InlineChat.Services {
         /// </summary>
         public List<ParameterModificationData> ParameterModifications { get; set; }
 
-        // Tier 2 infinite-loop fields (migration 089). RhinoExecResponseBuilder
+        // Tier 2 infinite-loop fields. RhinoExecResponseBuilder
         // populates these on success/analyzer-failure paths; absent on legacy
-        // responses. PRESERVED UNCHANGED across slice 3.4c -- the new BuildPlanner
+        // responses. PRESERVED UNCHANGED -- the new BuildPlanner
         // tiers (TierOneLoop, etc.) read these instead of the AdditionalData dict
         // for minor-version-drift defense.
         /// <summary>
@@ -142,7 +141,7 @@ namespace GH_Plugin.InlineChat.Services {
         /// </summary>
         public bool PartialResult { get; set; }
 
-        // Slice 3.4c multi-tier wire fields (migration 090/091):
+        // Multi-tier wire fields:
         // NextSubTask carries the backend's plan decision for the NEXT iteration;
         // FinalSummary carries the completion sentinel. See migration090_MultiTierPrompt.sql
         // for the §6.2 / §6.3 response shapes.
@@ -225,7 +224,7 @@ namespace GH_Plugin.InlineChat.Services {
         public int SubTaskIndex { get; set; }      // for logging + UI labels
 
         /// <summary>
-        /// Migration 177 cross-phase typed-context wire: GUIDs (Rhino
+        /// Cross-phase typed-context wire: GUIDs (Rhino
         /// object IDs) the prior sub-task produced and whose property
         /// facts are included in this dispatch's
         /// <c>schemaInformation</c>. Non-empty for sub-tasks 1..N-1;
@@ -239,7 +238,7 @@ namespace GH_Plugin.InlineChat.Services {
     }
 
     /// <summary>
-    /// Phase 1 typed-context wire payload (migration 177). Carried by
+    /// Typed-context wire payload. Carried by
     /// <see cref="BackendApiClient.SendBuildSubTaskResultAsync"/> as the
     /// JSON body of <c>POST /api/dev/agent-loop/runs/{runId}/subtask-result</c>.
     /// Echoes the sub-task descriptor back to the backend so the per-tier
@@ -282,7 +281,7 @@ namespace GH_Plugin.InlineChat.Services {
         public string ErrorMessage { get; set; }
 
         /// <summary>
-        /// Migration 177 wire: zero-based index of the sub-task within
+        /// Zero-based index of the sub-task within
         /// the cross-phase loop (0 = first sub-task). The backend uses
         /// this to discriminate between the persistent context snapshot
         /// (sub-task 0 only) and the per-run-scoped typed-output table
@@ -307,7 +306,7 @@ namespace GH_Plugin.InlineChat.Services {
         public string PostSubTaskSchema { get; set; }
 
         /// <summary>
-        /// Migration 177 wire: deterministic-contract seed list. GUIDs of
+        /// Deterministic-contract seed list. GUIDs of
         /// objects the just-completed sub-task produced. The backend
         /// unions this with the
         /// <c>_plugin_last_creations_guids_json</c> field it already
@@ -315,16 +314,15 @@ namespace GH_Plugin.InlineChat.Services {
         /// joins for the next sub-task even when the LLM omits the
         /// <c># created-guid:</c> comment in the generated code.
         ///
-        /// Phase 1 populates this from the dispatched
+        /// It is populated from the dispatched
         /// <c>BuildSubTaskInfo.ParentStrategy.ContextSeedGuids</c> (the
         /// parallel-tier case where sub-task N dispatches with the guids
-        /// of all prior siblings). Phase 2 may extend this to a true
-        /// runtime union with captured <c>ObjectsCreated</c>.
+        /// of all prior siblings).
         /// </summary>
         public List<string> SeedGuids { get; set; }
 
         /// <summary>
-        /// L5 iteration N=2, sub-step 5b: non-empty when the executor
+        /// Non-empty when the executor
         /// dispatched successfully but at least one operation inside
         /// returned <c>success: false</c> (e.g. ApplyProperties 100%
         /// coverage gate miss). Each entry carries the failing op's
@@ -441,7 +439,7 @@ namespace GH_Plugin.InlineChat.Services {
         /// one. The dock's <c>RestoreConversationAsync</c> on-select handler reads
         /// this and calls
         /// <c>DataPanel.LoadBuildTraceFromEnvelope</c> so the LLM CONTEXT tab is
-        /// populated after restore (PR #191 23ae451 - the panel is the source of
+        /// populated after restore (the panel is the source of
         /// truth on reload, not the chat-bubble caption).
         ///
         /// Pre-2026-05-14 backends omit the field; the deserialiser leaves it
@@ -453,7 +451,7 @@ namespace GH_Plugin.InlineChat.Services {
 
     /// <summary>
     /// Response shape for the per-conversation file-list endpoint
-    /// (migration 086). Lets the plugin replay the dock's file panel after
+    /// Lets the plugin replay the dock's file panel after
     /// a backend restart wipes in-memory state.
     /// </summary>
     public class ConversationFilesListBackendResponse {
@@ -506,7 +504,7 @@ namespace GH_Plugin.InlineChat.Services {
     /// <summary>
     /// Tier 2 chat-mode context info, returned inside ExecuteResponse
     /// so the plugin can render budget utilization / summary existence
-    /// in the CONTEXT tab (slice 2.7, ThisPlan.md L 1718-1736).
+    /// in the CONTEXT tab.
     /// </summary>
     public class ContextInfoResponse {
         public int TotalMessages { get; set; }

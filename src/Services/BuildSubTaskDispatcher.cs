@@ -7,20 +7,20 @@ using InlineChat.Logging;
 namespace GH_Plugin.InlineChat.Services
 {
     /// <summary>
-    /// Build-Planner sub-task dispatcher (slices 3.4c.2 / 3.4c.3 / 3.4c.4).
+    /// Build-Planner sub-task dispatcher.
     /// Given a <see cref="BuildSubTaskInfo"/> from a Tier 2 / multi-tier
     /// response, routes the next iteration to the correct tier endpoint.
     ///
     /// <para>Kind routing:</para>
     /// <list type="bullet">
     ///   <item><c>"edit"</c> -> <see cref="BackendApiClient.SendBuildEditStepAsync"/>
-    ///     (slice 3.4c.2; POST /api/dev/agent-loop/execute with
+    ///     (POST /api/dev/agent-loop/execute with
     ///     <c>agent_name = "rhino_script_optimize"</c>).</item>
     ///   <item><c>"csharp"</c> -> <see cref="BackendApiClient.SendBuildCSharpStepAsync"/>
-    ///     (slice 3.4c.3; POST /api/dev/agent-loop/execute with
+    ///     (POST /api/dev/agent-loop/execute with
     ///     <c>agent_name = "rhino_script_run_scoped"</c>).</item>
     ///   <item><c>"python"</c> -> <see cref="BackendApiClient.SendBuildPythonStepAsync"/>
-    ///     (slice 3.4c.4; POST /api/dev/agent-loop/execute with
+    ///     (POST /api/dev/agent-loop/execute with
     ///     <c>agent_name = "rhino_script_python"</c>).</item>
     /// </list>
     ///
@@ -29,7 +29,7 @@ namespace GH_Plugin.InlineChat.Services
     /// <c>Success==true</c> means the sub-step completed (driver continues),
     /// <c>RequiresRetry==true</c> means retry, <c>Error</c> means user-visible
     /// dead-end. The dispatcher does NOT chase NextSubTask decisions - the
-    /// driver owns the strict-2 round loop (Phase 3.4c.5) and consults
+    /// driver owns the strict-2 round loop and consults
     /// NextSubTask between iterations.</para>
     /// </summary>
     public static class BuildSubTaskDispatcher {

@@ -7,7 +7,7 @@ namespace GH_Plugin.InlineChat.Services
 {
     /// <summary>
     /// Lookup request sent to the backend by the <c>use_ask_mode</c>
-    /// exploration agent (migration 139). The backend's
+    /// exploration agent. The backend's
     /// <c>DevToolLookupService</c> routes this anonymously to
     /// <c>/api/dev/search-components</c> and returns a text block the LLM
     /// reads through its tool-result message.
@@ -35,7 +35,7 @@ namespace GH_Plugin.InlineChat.Services
         public string Category { get; set; }
 
         /// <summary>
-        /// Optional plugin filter (migration 147). Restricts the search to a
+        /// Optional plugin filter. Restricts the search to a
         /// single plugin's components by passing the plugin's UUID - the
         /// value the backend stamps in plugins.json as plugin_id. 2026-05-22:
         /// switched from friendly name to UUID so renaming a plugin in the

@@ -20,12 +20,12 @@ using Xunit;
 
 namespace Ant.Tests
 {
-    /// <summary>The plug-in's tools and background services (jobs 5, 6, 40–47), each started from the job that calls it.</summary>
+    /// <summary>The plug-in's tools and background services, each started from the job that calls it.</summary>
     public class ToolsTests
     {
         private static readonly PluginHost P = PluginHost.Instance;
 
-        // Job 40: /ask fingerprints the installed plug-ins, builds the component database and sends it; /run dbinfo dumps it.
+        // /ask fingerprints the installed plug-ins, builds the component database and sends it; /run dbinfo dumps it.
         [Fact]
         public void Ask_SendsTheComponentDatabaseOfTheInstalledComponents()
         {
@@ -42,7 +42,7 @@ namespace Ant.Tests
             Assert.Contains($"Total components: {P.Ui(() => Instances.ComponentServer.ObjectProxies.Count)}", dump);
         }
 
-        // Job 41: the backend's parameter_data_sample pause is answered with samples of the named output's tree.
+        // the backend's parameter_data_sample pause is answered with samples of the named output's tree.
         [Fact]
         public void Ask_AboutValues_AnswersThePauseWithSamplesOfTheTree()
         {
@@ -65,7 +65,7 @@ namespace Ant.Tests
             Assert.Equal(string.Join(", ", items), sampled);
         }
 
-        // Job 42: /script's right-click pause is answered with the context-menu options of the component it names.
+        // /script's right-click pause is answered with the context-menu options of the component it names.
         [Fact]
         public void Script_RightClickPause_IsAnsweredWithTheComponentsMenu()
         {
@@ -85,7 +85,7 @@ namespace Ant.Tests
             Assert.Contains($"Right-click options: {id}: " + string.Join("; ", ports), reply);
         }
 
-        // Job 43: /run organizer lays the selection out by its wires.
+        // /run organizer lays the selection out by its wires.
         [Fact]
         public void RunOrganizer_PutsWiredComponentsLeftToRightWithoutOverlap()
         {
@@ -108,7 +108,7 @@ namespace Ant.Tests
                 Assert.True(bounds[i - 1].Right <= bounds[i].Left, $"{chain[i - 1].Name} ends at {bounds[i - 1].Right}, {chain[i].Name} starts at {bounds[i].Left}");
         }
 
-        // Job 44: /explain in dev mode saves the definition's graph network as a .gngraph file.
+        // /explain in dev mode saves the definition's graph network as a .gngraph file.
         [Fact]
         public void Explain_InDevMode_SavesTheGraphNetwork()
         {
@@ -133,7 +133,7 @@ namespace Ant.Tests
             Assert.All(ids, id => Assert.Contains(id, text));
         }
 
-        // Job 46: a command run with dev logging on writes its own session log under the log directory.
+        // a command run with dev logging on writes its own session log under the log directory.
         [Fact]
         public void DevLogging_WritesASessionLogPerCommand()
         {
@@ -149,7 +149,7 @@ namespace Ant.Tests
             Assert.Contains("prompt: help", text);
         }
 
-        // Job 45: the environment report goes once per change, system information with /ask, telemetry only while signed in.
+        // the environment report goes once per change, system information with /ask, telemetry only while signed in.
         [Fact]
         public void Reports_EnvironmentOncePerChange_SystemInfoWithAsk_TelemetryWhenSignedIn()
         {
@@ -189,7 +189,7 @@ namespace Ant.Tests
             PluginHost.WaitFor(() => (int)P.Backend.ClientReportsOf("env3@example.com")["telemetryEvents"] > 0, "the queued telemetry event", 20000);
         }
 
-        // Job 47: the API key, the state sections and the definition snapshots are stored encrypted and read back as written.
+        // the API key, the state sections and the definition snapshots are stored encrypted and read back as written.
         [Fact]
         public void LocalState_IsEncrypted_AndReadsBackAsWritten()
         {
@@ -217,7 +217,7 @@ namespace Ant.Tests
             Assert.Contains("Circle", P.Ui(() => P.Document.Objects.Select(o => o.Name).ToList()));
         }
 
-        // Job 5: the floating widget opens the chat on a click and keeps its place after a drag.
+        // the floating widget opens the chat on a click and keeps its place after a drag.
         [Fact]
         public void Widget_DragSavesItsPosition_ClickOpensTheChat()
         {
@@ -244,7 +244,7 @@ namespace Ant.Tests
             P.Ui(() => manager.HideChat());
         }
 
-        // Job 6: the inline panel's widget shows the getting-started dialog first; "do not show again" is kept.
+        // the inline panel's widget shows the getting-started dialog first; "do not show again" is kept.
         [Fact]
         public void InlineWidget_ShowsGettingStartedOnce_ThenTheCommandPanel()
         {

@@ -10,7 +10,7 @@ using Keys = System.Windows.Forms.Keys;
 namespace Ant.Tests
 {
     /// <summary>
-    /// Job 4: a tutorial component starts its tutorial; Shift+/ and the commands typed into the
+    /// A tutorial component starts its tutorial; Shift+/ and the commands typed into the
     /// inline panel take it through its steps, each command run against the backend stand-in.
     /// </summary>
     public class TutorialTests

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Ant.Tests
 {
-    /// <summary>Job 33: /unittest from the chat window's Dev mode runs the in-plug-in suites and reports each scenario.</summary>
+    /// <summary>/unittest from the chat window's Dev mode runs the in-plug-in suites and reports each scenario.</summary>
     public class UnitTestCommandTests
     {
         private static readonly PluginHost P = PluginHost.Instance;

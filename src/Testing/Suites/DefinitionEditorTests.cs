@@ -98,7 +98,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                 log.AppendLine("  - setRightClickProperty (toggle / radio / idempotent / not-found / invalid-value)");
                 log.AppendLine();
 
-                // Phase 2: Script component assertions
+                // Script component assertions
                 log.AppendLine("Script Component Assertions:");
                 log.AppendLine("───────────────────────────────────");
                 // These run after Execute against the same document, so they check what actually
@@ -439,7 +439,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                         Target = new ConnectionEndpoint { OperationId = "csharp_script", ParameterName = "radius" },
                     },
 
-                    // 14. Phase 2b — setRightClickProperty: toggle (Multiline on the output panel)
+                    // 14. setRightClickProperty: toggle (Multiline on the output panel)
                     new EditOperation
                     {
                         Type = "setRightClickProperty",
@@ -450,7 +450,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                         PropertyValue = true,
                     },
 
-                    // 15. Phase 2b — setRightClickProperty: idempotent (set the same value again → success, current)
+                    // 15. setRightClickProperty: idempotent (set the same value again → success, current)
                     new EditOperation
                     {
                         Type = "setRightClickProperty",
@@ -461,7 +461,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                         PropertyValue = true,
                     },
 
-                    // 16. Phase 2b — setRightClickProperty: radio (Wire Display = "Faint")
+                    // 16. setRightClickProperty: radio (Wire Display = "Faint")
                     new EditOperation
                     {
                         Type = "setRightClickProperty",
@@ -472,7 +472,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                         PropertyValue = "Faint",
                     },
 
-                    // 17. Phase 2b — setRightClickProperty: error path (path doesn't exist)
+                    // 17. setRightClickProperty: error path (path doesn't exist)
                     new EditOperation
                     {
                         Type = "setRightClickProperty",
@@ -483,7 +483,7 @@ namespace GH_Plugin.InlineChat.Testing.Suites
                         PropertyValue = true,
                     },
 
-                    // 18. Phase 2b — setRightClickProperty: error path (invalid radio value)
+                    // 18. setRightClickProperty: error path (invalid radio value)
                     new EditOperation
                     {
                         Type = "setRightClickProperty",
