@@ -937,9 +937,7 @@ namespace GH_Plugin.InlineChat
                 // Hide form if it exists, so the next ShowChat can show it again
                 if (_chatForm != null)
                 {
-                    // Temporarily remove close handler since this is intentional
-                    _chatForm.Closing -= OnFormClosing;
-                    
+                    // Hiding raises no Closing, so OnFormClosing stays attached for the next close.
                     // Use Eto's thread marshaling
                     Application.Instance?.Invoke(() =>
                     {
@@ -949,11 +947,9 @@ namespace GH_Plugin.InlineChat
                         } 
                         catch 
                         { 
-                            // Ignore errors when closing form
+                            // Ignore errors when hiding form
                         }
                     });
-
-                    _chatForm.Closing += OnFormClosing;
                 }
             }
             catch (Exception ex)
