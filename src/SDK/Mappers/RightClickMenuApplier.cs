@@ -458,7 +458,6 @@ namespace GH_Plugin.InlineChat.SDK.Mappers
         private static void MaterializeDropDown(ToolStripMenuItem item)
         {
             if (item == null) return;
-            if (item.HasDropDownItems) return;
             // Skipped when items are already present, so an open or populated menu is never
             // flickered.
             if (item.DropDownItems.Count > 0) return;
