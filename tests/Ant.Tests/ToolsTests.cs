@@ -42,7 +42,7 @@ namespace Ant.Tests
             Assert.Contains($"Total components: {P.Ui(() => Instances.ComponentServer.ObjectProxies.Count)}", dump);
         }
 
-        // the backend's parameter_data_sample pause is answered with samples of the named output's tree.
+        // The backend's parameter_data_sample pause is answered with samples of the named output's tree.
         [Fact]
         public void Ask_AboutValues_AnswersThePauseWithSamplesOfTheTree()
         {
@@ -133,7 +133,7 @@ namespace Ant.Tests
             Assert.All(ids, id => Assert.Contains(id, text));
         }
 
-        // a command run with dev logging on writes its own session log under the log directory.
+        // A command run with dev logging on writes its own session log under the log directory.
         [Fact]
         public void DevLogging_WritesASessionLogPerCommand()
         {
@@ -149,7 +149,7 @@ namespace Ant.Tests
             Assert.Contains("prompt: help", text);
         }
 
-        // the environment report goes once per change, system information with /ask, telemetry only while signed in.
+        // The environment report goes once per change, system information with /ask, telemetry only while signed in.
         [Fact]
         public void Reports_EnvironmentOncePerChange_SystemInfoWithAsk_TelemetryWhenSignedIn()
         {
@@ -189,7 +189,7 @@ namespace Ant.Tests
             PluginHost.WaitFor(() => (int)P.Backend.ClientReportsOf("env3@example.com")["telemetryEvents"] > 0, "the queued telemetry event", 20000);
         }
 
-        // the API key, the state sections and the definition snapshots are stored encrypted and read back as written.
+        // The API key, the state sections and the definition snapshots are stored encrypted and read back as written.
         [Fact]
         public void LocalState_IsEncrypted_AndReadsBackAsWritten()
         {
@@ -217,7 +217,7 @@ namespace Ant.Tests
             Assert.Contains("Circle", P.Ui(() => P.Document.Objects.Select(o => o.Name).ToList()));
         }
 
-        // the floating widget opens the chat on a click and keeps its place after a drag.
+        // The floating widget opens the chat on a click and keeps its place after a drag.
         [Fact]
         public void Widget_DragSavesItsPosition_ClickOpensTheChat()
         {
@@ -244,7 +244,7 @@ namespace Ant.Tests
             P.Ui(() => manager.HideChat());
         }
 
-        // the inline panel's widget shows the getting-started dialog first; "do not show again" is kept.
+        // The inline panel's widget shows the getting-started dialog first; "do not show again" is kept.
         [Fact]
         public void InlineWidget_ShowsGettingStartedOnce_ThenTheCommandPanel()
         {
