@@ -788,6 +788,9 @@ namespace GH_Plugin.InlineChat.ChatWindow
                 if (response.RemainingAttempts.HasValue)
                 {
                     _remainingAttempts = response.RemainingAttempts.Value;
+                    // This must come before ShowError. The rebuild creates a new error label, and
+                    // text set earlier would land on the discarded one.
+                    BuildStateUI(); // Rebuild to update attempts
 
                     // Zero or below means this code can no longer be used, and only Resend can
                     // continue the flow.
@@ -800,10 +803,6 @@ namespace GH_Plugin.InlineChat.ChatWindow
                     {
                         ShowError($"{response.Message} ({_remainingAttempts} attempts remaining)");
                     }
-
-                    // The rebuild creates a fresh error label, so the message set just above is
-                    // not what ends up displayed.
-                    BuildStateUI(); // Rebuild to update attempts and remove error from _errorLabel
                 }
                 else
                 {

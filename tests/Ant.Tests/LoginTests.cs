@@ -166,6 +166,19 @@ namespace Ant.Tests
             PluginHost.WaitFor(() => !AuthenticationManager.Instance.IsLoginFlowActive, "the dialog closing");
             Assert.False(ApiKeyManager.HasStoredApiKey());
 
+            // The chat window's login panel.
+            var panel = P.Ui(() => new ChatLoginPanel());
+            try
+            {
+                Set(panel, "_emailTextBox", email);
+                Handler(panel, "OnSendOtpClick");
+                PluginHost.WaitFor(() => State(panel) == LoginDialogState.Otp, "the panel's code step");
+                Set(panel, "_otpTextBox", WrongCode(email));
+                Handler(panel, "OnVerifyOtpClick");
+                PluginHost.WaitFor(() => P.Ui(() => Field<Label>(panel, "_errorLabel").Text) == "That code is not correct. (4 attempts remaining)", "the panel's wrong-code answer");
+            }
+            finally { P.Ui(() => panel.DisposeResources()); }
+
             // The chat window's account view.
             var wv = OpenChat();
             int n = Dispatched(wv).Count;
@@ -205,18 +218,18 @@ namespace Ant.Tests
             return CurrentDialog();
         }
 
-        private static T Field<T>(LoginDialog d, string name)
-            => (T)typeof(LoginDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d);
+        private static T Field<T>(object d, string name)
+            => (T)d.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d);
 
-        private static LoginDialogState State(LoginDialog d) => P.Ui(() => Field<LoginDialogState>(d, "_currentState"));
+        private static LoginDialogState State(object d) => P.Ui(() => Field<LoginDialogState>(d, "_currentState"));
 
-        private static void Set(LoginDialog d, string box, string text) => P.Ui(() => Field<TextBox>(d, box).Text = text);
+        private static void Set(object d, string box, string text) => P.Ui(() => Field<TextBox>(d, box).Text = text);
 
         private static void Click(LoginDialog d, string button)
             => P.Ui(() => HeadlessPlatform.RaiseEvent(Field<Button>(d, button), "OnClick", EventArgs.Empty));
 
-        private static void Handler(LoginDialog d, string name)
-            => P.Ui(() => typeof(LoginDialog).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d, new object[] { null, EventArgs.Empty }));
+        private static void Handler(object d, string name)
+            => P.Ui(() => d.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d, new object[] { null, EventArgs.Empty }));
 
         private static string WrongCode(string email)
             => ((int.Parse(P.Backend.OtpFor(email)) + 1) % 1000000).ToString("D6");
